@@ -1,0 +1,6 @@
+namespace ThreeDLabManager {
+    
+    
+    public partial class About {
+    }
+}

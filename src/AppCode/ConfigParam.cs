@@ -1,0 +1,5 @@
+using System.Web;
+
+namespace ThreeDLabManager.AppCode
+{
+}

@@ -1,0 +1,29 @@
+using System.Web;
+
+namespace ThreeDLabManager.Massive
+{
+    public class AspNetUsers : DynamicModel
+    {
+        public AspNetUsers() : base("MainConnectionString", "AspNetUsers", "Id", "Email") { }
+
+        /// <summary>
+        /// Returns the user Id for an email, or an empty string when no row matches.
+        /// </summary>
+        internal static string GetUidFromEmail(string email)
+        {
+            string uid = "";
+
+            dynamic user = new ThreeDLabManager.Massive.AspNetUsers();
+
+            dynamic oUid = user.Scalar("SELECT Id FROM AspNetUsers WHERE Email = @0", email);
+
+            // A missing row gives null, so the empty default is kept.
+            if(oUid != null)
+            {
+                uid = oUid.ToString();
+            }
+
+            return uid;
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using log4net;
+using ThreeDLabManager.Models;
+
+namespace ThreeDLabManager
+{
+    public partial class SiteEquipment : CalendarState
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            ax.Debug("Entering SiteEquipment.aspx");
+        }
+    }
+}
