@@ -11,6 +11,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using ThreeDLabManager.AppCode;
 using ThreeDLabManager.Entity;
+using Utility = ThreeDLabManager.Entity.Utility;
 using ThreeDLabManager.Models;
 using System.Data.Common;
 
@@ -21,10 +22,10 @@ namespace ThreeDLabManager
        
         protected void Page_Load(object sender, EventArgs e)
         {
-            ax.Error("Entering ReservationCalendar.");
+            log.Error("Entering ReservationCalendar.");
             if( !Context.User.Identity.IsAuthenticated)
                 {
-                ax.Error("Not authenticated. " + Context.User.Identity.Name);
+                log.Error("Not authenticated. " + Context.User.Identity.Name);
                 Response.Redirect("~/Account/Login?ReturnUrl=~/ReservationCalendar.aspx");
                 }
 
@@ -60,7 +61,7 @@ namespace ThreeDLabManager
 
             else
             {
-                ax.Error("User is logged in, but has no role");
+                log.Error("User is logged in, but has no role");
                 Response.Redirect("~/Default.aspx");
             }
         }
@@ -85,7 +86,7 @@ namespace ThreeDLabManager
             catch (Exception ex)
             {
                 ddlUser.SelectedIndex = -1;
-                ax.Error("Uid " + Uid + " was not found in ddlUser.", ex);
+                log.Error("Uid " + Uid + " was not found in ddlUser.", ex);
                 HttpContext.Current.Session["SeldUserName"] = "No user selected";
             }
             ddlUser.Visible = true;
@@ -115,7 +116,7 @@ namespace ThreeDLabManager
             catch (Exception ex)
             {
                 ddlUser.SelectedIndex = -1;
-                ax.Error("Uid " + Uid + " was not found in ddlUser.", ex);
+                log.Error("Uid " + Uid + " was not found in ddlUser.", ex);
                 HttpContext.Current.Session["SeldUserName"] = "No user selected";
             }
             ddlUser.Visible = true;

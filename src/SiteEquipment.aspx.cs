@@ -14,7 +14,7 @@ namespace ThreeDLabManager
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            ax.Debug("Entering SiteEquipment.aspx");
+            log.Debug("Entering SiteEquipment.aspx");
         }
     }
 }

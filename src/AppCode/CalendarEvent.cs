@@ -61,7 +61,7 @@ namespace ThreeDLabManager.AppCode
             int.TryParse(HttpContext.Current.Session["UserRole"].ToString(), out userRole);
             // Other users' bookings show "Locked" as the description unless the role value reaches
             // the authenticatedUser level. The title still shows.
-            if (userId != uid && userRole < Account.Manage.GetRoleValByDesc("authenticatedUser"))
+            if (userId != uid && userRole < Entity.Utility.GetRoleValueFromRoleName("authenticatedUser"))
             {
                 linkUrl = "Locked";
             }
@@ -248,7 +248,7 @@ namespace ThreeDLabManager.AppCode
             sql += "(event_start < @start AND event_end > @end))";
 
             SqlDataReader dr = null;
-            SqlCommand command = Utility.GetSqlCommand(sql);
+            SqlCommand command = Entity.Utility.GetSqlCommand(sql);
             try
             {
                 command.Parameters.AddWithValue("@equipmentKeyId", equipmentKeyId);
@@ -284,7 +284,7 @@ namespace ThreeDLabManager.AppCode
             finally
             {
                 // The command and its connection are closed whether or not the query succeeded.
-                Utility.CloseSqlCommand(command);
+                Entity.Utility.CloseSqlCommand(command);
             }
             return availableEquipmentKeyIds;
         }
@@ -300,7 +300,7 @@ namespace ThreeDLabManager.AppCode
             
             SqlDataReader dr = null;
 
-            SqlCommand command = Utility.GetSqlCommand(sql);
+            SqlCommand command = Entity.Utility.GetSqlCommand(sql);
 
             try
             {
@@ -335,7 +335,7 @@ namespace ThreeDLabManager.AppCode
             }
             finally
             {
-                Utility.CloseSqlCommand(command);
+                Entity.Utility.CloseSqlCommand(command);
             }
 
             return output;
@@ -369,7 +369,7 @@ namespace ThreeDLabManager.AppCode
 
             object obj = null;
 
-            SqlCommand command = Utility.GetSqlCommand(sql);
+            SqlCommand command = Entity.Utility.GetSqlCommand(sql);
 
             try
             {
@@ -388,7 +388,7 @@ namespace ThreeDLabManager.AppCode
             }
             finally
             {
-                Utility.CloseSqlCommand(command);
+                Entity.Utility.CloseSqlCommand(command);
             }
 
             int count;

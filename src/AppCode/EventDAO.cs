@@ -87,7 +87,7 @@ namespace ThreeDLabManager.AppCode
 
             try
             {
-                bool hasStaffPrivilages = cs.UserRole > Utility.GetRoleValueFromRoleName("authenticatedUser");
+                bool hasStaffPrivilages = cs.UserRole > Entity.Utility.GetRoleValueFromRoleName("authenticatedUser");
                 conn.Open();
                 SqlDataReader rdr = cmd.ExecuteReader();
                 while (rdr.Read())
@@ -128,7 +128,7 @@ namespace ThreeDLabManager.AppCode
         {
             string sql = "SELECT siteEquipmentKeyId FROM siteEquipment WHERE equipmentCatalogKeyId IN (" + eqList;
             sql = sql + ") GROUP BY siteEquipmentKeyId;";
-            string result = Utility.GetSqlList(sql);
+            string result = Entity.Utility.GetSqlList(sql);
             return result;
         }
 
@@ -142,7 +142,7 @@ namespace ThreeDLabManager.AppCode
         {
             string sql = "SELECT equipmentCatalogKeyId FROM courseEquipment WHERE crn IN (" + crnList;
             sql = sql + ") GROUP BY equipmentCatalogKeyId;";
-            string result = Utility.GetSqlList(sql);
+            string result = Entity.Utility.GetSqlList(sql);
             return result;
         }
         /// <summary>
@@ -157,15 +157,15 @@ namespace ThreeDLabManager.AppCode
 
             //if user is a staff or helpdesk or developer, get all crns for this termKeyId (terms have a campus) 
 
-            if ((cs.UserRole > Utility.GetRoleValueFromRoleName("instructor"))
-                || cs.UserRole == Utility.GetRoleValueFromRoleName("helpDesk"))
+            if ((cs.UserRole > Entity.Utility.GetRoleValueFromRoleName("instructor"))
+                || cs.UserRole == Entity.Utility.GetRoleValueFromRoleName("helpDesk"))
             {
                 sql = "SELECT courseInstructor.crn FROM courseInstructor INNER JOIN crn ON courseInstructor.crn = crn.crn ";
                 sql += " WHERE termKeyId = " + cs.TermId;
                 sql = sql + " GROUP BY courseInstructor.crn;";
             }
             //if user is  an instructor, get all crns for this termKeyId that they teach
-            else if (cs.UserRole == Utility.GetRoleValueFromRoleName("instructor"))
+            else if (cs.UserRole == Entity.Utility.GetRoleValueFromRoleName("instructor"))
             {
                 sql = "SELECT courseInstructor.crn FROM courseInstructor INNER JOIN crn ON courseInstructor.crn = crn.crn ";
                 sql += " WHERE courseInstructor.aspNetUsersId = '" + safeUid + "' ";
@@ -181,7 +181,7 @@ namespace ThreeDLabManager.AppCode
                 sql = sql + " GROUP BY courseEnrollment.crn;";
             }
             //return a string of crns "('1034','4234')
-            crnList = Utility.GetSqlList(sql);
+            crnList = Entity.Utility.GetSqlList(sql);
             return crnList;
         }
 
@@ -260,7 +260,7 @@ namespace ThreeDLabManager.AppCode
                 sql += "AS EventDesc FROM equipmentCatalog AS ec INNER JOIN siteEquipment AS se ON ";
                 sql += "ec.equipmentCatalogKeyId = se.equipmentCatalogKeyId RIGHT OUTER JOIN event AS e ON ";
                 sql += "se.siteEquipmentKeyId = e.equipmentKeyId WHERE e.event_id = " + ourEvent.id;
-                object equipmentDetails = Utility.ExecuteScalar(sql);
+                object equipmentDetails = Entity.Utility.ExecuteScalar(sql);
                 if (equipmentDetails != null)
                 {
                     equipmentDetailsForEmail = HttpUtility.HtmlEncode(equipmentDetails.ToString()) + " <br /> ";
@@ -362,7 +362,7 @@ namespace ThreeDLabManager.AppCode
                 sql += "AS EventDesc FROM equipmentCatalog AS ec INNER JOIN siteEquipment AS se ON ";
                 sql += "ec.equipmentCatalogKeyId = se.equipmentCatalogKeyId RIGHT OUTER JOIN event AS e ON ";
                 sql += "se.siteEquipmentKeyId = e.equipmentKeyId WHERE e.event_id = " + ourEvent.id;
-                object equipmentDetails = Utility.ExecuteScalar(sql);
+                object equipmentDetails = Entity.Utility.ExecuteScalar(sql);
                 if (equipmentDetails != null)
                 {
                     equipmentDetailsForEmail = HttpUtility.HtmlEncode(equipmentDetails.ToString()) + " <br /> ";

@@ -15,7 +15,7 @@ namespace ThreeDLabManager.ApplicationAdmin
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            ax.Debug("Entering AppAdminPage page.");
+            log.Debug("Entering AppAdminPage page.");
             if (!Context.User.Identity.IsAuthenticated)
             {
                 Response.Redirect("~/Account/Login?ReturnUrl=~/ApplicationAdmin/AppAdminPage.aspx");

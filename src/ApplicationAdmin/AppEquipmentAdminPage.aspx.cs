@@ -14,6 +14,7 @@ using Microsoft.AspNet.Identity.EntityFramework;
 
 using ThreeDLabManager.Models;
 using ThreeDLabManager.Entity;
+using Utility = ThreeDLabManager.Entity.Utility;
 using log4net;
 using ThreeDLabManager.AppCode;
 

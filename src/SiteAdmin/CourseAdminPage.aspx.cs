@@ -17,7 +17,7 @@ using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.EntityFramework;
 using Microsoft.AspNet.Identity.Owin;
 using Microsoft.Owin.Security;
-using Excel;
+using ExcelDataReader;
 using System.Drawing;
 
 namespace ThreeDLabManager.SiteAdmin
@@ -28,17 +28,17 @@ namespace ThreeDLabManager.SiteAdmin
     {
       if (!Page.IsPostBack)
       {
-        ax.Debug("Entering the CourseAdminPage");
+        log.Debug("Entering the CourseAdminPage");
 
         if ((Context == null) || (Context.User == null) || (Context.User.Identity == null))
         {
-          ax.Fatal("CourseAdminPage has a null Context");
+          log.Fatal("CourseAdminPage has a null Context");
           Response.Redirect("~/");
         }
 
         if (!Context.User.Identity.IsAuthenticated)
         {
-          ax.Debug("User not authenticated, redirect to Login");
+          log.Debug("User not authenticated, redirect to Login");
           Response.Redirect("~/Account/Login?ReturnUrl=SiteAdmin/CourseAdminPage.aspx");
         }
 
@@ -48,27 +48,27 @@ namespace ThreeDLabManager.SiteAdmin
         cbxEditRoom.Visible = false;
         if (manager.IsInRole(aspNetId, "appAdmin"))
         {
-          ax.Info(Context.User.Identity.Name + " is logged in as appAdmin.");
+          log.Info(Context.User.Identity.Name + " is logged in as appAdmin.");
           cbxEditRoom.Visible = true;
         }
         else if (manager.IsInRole(aspNetId, "admin"))
         {
-          ax.Info(Context.User.Identity.Name + " is logged in as admin.");
+          log.Info(Context.User.Identity.Name + " is logged in as admin.");
           cbxEditRoom.Visible = true;
         }
         else if (manager.IsInRole(aspNetId, "maintenance"))
         {
-          ax.Info(Context.User.Identity.Name + " is logged in as maintenance.");
+          log.Info(Context.User.Identity.Name + " is logged in as maintenance.");
         }
         else if (manager.IsInRole(aspNetId, "instructor"))
         {
-          ax.Info(Context.User.Identity.Name + " is logged in as instructor.");
+          log.Info(Context.User.Identity.Name + " is logged in as instructor.");
           pnlInstructorAssignment.Visible = false; // not ready for deployment
           pnlExcel.Visible = false; // not ready for deployment
         }
         else
         {
-          ax.Warn(Context.User.Identity.Name + " attempted to access SiteAdmin/CourseAdminPage.aspx.  Not authorized.");
+          log.Warn(Context.User.Identity.Name + " attempted to access SiteAdmin/CourseAdminPage.aspx.  Not authorized.");
           Response.Redirect("~/");
         }
 
@@ -198,7 +198,7 @@ namespace ThreeDLabManager.SiteAdmin
             }
             catch (Exception e)
             {
-              ax.Error("Error adding record - ", e);
+              log.Error("Error adding record - ", e);
             }
           }
           else if (action.Equals("Remove"))
@@ -214,7 +214,7 @@ namespace ThreeDLabManager.SiteAdmin
             }
             catch (Exception e)
             {
-              ax.Error("Error deleting record - " + deleteEnrollment, e);
+              log.Error("Error deleting record - " + deleteEnrollment, e);
             }
           }
         }
@@ -309,7 +309,7 @@ namespace ThreeDLabManager.SiteAdmin
           }
           catch (Exception e)
           {
-            ax.Error("Error adding record - ", e);
+            log.Error("Error adding record - ", e);
           }
         }
         else if (action.Equals("Remove"))
@@ -325,7 +325,7 @@ namespace ThreeDLabManager.SiteAdmin
           }
           catch (Exception e)
           {
-            ax.Error("Error deleting record - " + deleteEnrollment, e);
+            log.Error("Error deleting record - " + deleteEnrollment, e);
           }
         }
       }
@@ -410,7 +410,7 @@ namespace ThreeDLabManager.SiteAdmin
           }
           catch (Exception e)
           {
-            ax.Error("Error adding record - ", e);
+            log.Error("Error adding record - ", e);
           }
         }
         else if (action.Equals("Remove"))
@@ -425,7 +425,7 @@ namespace ThreeDLabManager.SiteAdmin
           }
           catch (Exception e)
           {
-            ax.Error("Error deleting record - " + deleteEnrollment, e);
+            log.Error("Error deleting record - " + deleteEnrollment, e);
           }
         }
       }
@@ -566,16 +566,16 @@ namespace ThreeDLabManager.SiteAdmin
         // Make sure the courses are Labs and add the user and password for each row
         if (IsALabCourse(dataRow[courseIndex]))
         {
-          ax.Info("Add the user to AspNetUsers");
+          log.Info("Add the user to AspNetUsers");
           try
           {
             AddUserAndRole(dataRow[campusIndex], "authenticatedUser");
 
-            ax.Info("Enroll the user");
+            log.Info("Enroll the user");
             string enrollQuery = "EXEC AddStudentEnrollment @0, @1";
             var aspNetRoles = new AspNetRoles();
             aspNetRoles.Execute(enrollQuery, new[] { dataRow[campusIndex], dataRow[crnIndex] });
-            ax.Info("User add finished");
+            log.Info("User add finished");
 
             // Add instructors from the crn sheet - DO THIS DURING THE ADD USER
             if (dataRow[instIndex] != null)
@@ -586,7 +586,7 @@ namespace ThreeDLabManager.SiteAdmin
           }
           catch (Exception e)
           {
-            ax.Error("Import error. Did not add " + dataRow[campusIndex], e);
+            log.Error("Import error. Did not add " + dataRow[campusIndex], e);
           }
         }
       }
@@ -659,7 +659,7 @@ namespace ThreeDLabManager.SiteAdmin
 
     private void AddInstructors(HashSet<string> instructors, string term)
     {
-      ax.Info("Instructors and crns add started");
+      log.Info("Instructors and crns add started");
       foreach (string crnItem in instructors)
       {
         try
@@ -679,7 +679,7 @@ namespace ThreeDLabManager.SiteAdmin
           AddUserAndRole(email, "instructor");
           string userId = AspNetUsers.GetUidFromEmail(email);
           // Add the instructor to this section's course
-          ax.Info("Add the instructor to course");
+          log.Info("Add the instructor to course");
 
           query = "EXEC AddInstructorToCourse @0, @1" ;
           var courseInstructor = new CourseInstructor();
@@ -689,7 +689,7 @@ namespace ThreeDLabManager.SiteAdmin
           }
           catch(Exception e)
           {
-            ax.Error("Could not add instructor " + email + " to " + crnAspNetUID + " in database", e);
+            log.Error("Could not add instructor " + email + " to " + crnAspNetUID + " in database", e);
           }
 
           // Add the section to the CRN database using lab rooms assigned
@@ -702,17 +702,17 @@ namespace ThreeDLabManager.SiteAdmin
           }
           catch( Exception e)
           {
-            ax.Error("Could not add crn " + crnAspNetUID + " to database", e);
+            log.Error("Could not add crn " + crnAspNetUID + " to database", e);
           }
 
           AddDefaultEquip(crnAspNetUID);
         }
         catch (Exception e)
         {
-          ax.Error("Error adding instructor ", e);
+          log.Error("Error adding instructor ", e);
         }
       }
-      ax.Info("Instructors add finished");
+      log.Info("Instructors add finished");
     }
 
 
@@ -736,7 +736,7 @@ namespace ThreeDLabManager.SiteAdmin
       }
       catch(Exception e)
       {
-        ax.Error("SELECT error " + query, e);
+        log.Error("SELECT error " + query, e);
       }
       return labId;
     }
@@ -778,8 +778,8 @@ namespace ThreeDLabManager.SiteAdmin
       }
       catch(Exception e)
       {
-        ax.Error("Equip add failed ", e);
-        ax.Error("query = " + query);
+        log.Error("Equip add failed ", e);
+        log.Error("query = " + query);
         count = -1;
       }
       finally
@@ -822,7 +822,7 @@ namespace ThreeDLabManager.SiteAdmin
 
     private bool AddUserAndRole(object calvevanEmail, string role)
     {
-      ax.Info("Entering AddUserAndRole");
+      log.Info("Entering AddUserAndRole");
       bool retVal = false;
       try {
         ApplicationDbContext context = new ApplicationDbContext();
@@ -831,7 +831,7 @@ namespace ThreeDLabManager.SiteAdmin
         var portalResult = manager.Create(newUser, "<initial-password>");
         if (portalResult.Succeeded)
         {
-          ax.Info("User added, set role to " + role);
+          log.Info("User added, set role to " + role);
           if (!manager.IsInRole(manager.FindByEmail(calvevanEmail.ToString()).Id, role))
           {
             portalResult = manager.AddToRole(manager.FindByEmail(calvevanEmail.ToString()).Id, role);
@@ -878,9 +878,9 @@ namespace ThreeDLabManager.SiteAdmin
       }
       catch(Exception e)
       {
-        ax.Error("Error adding user ", e);
+        log.Error("Error adding user ", e);
       }
-      ax.Info("Leaving AddUserAndRole");
+      log.Info("Leaving AddUserAndRole");
       return retVal;
     }
 

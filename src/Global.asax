@@ -1,0 +1,1 @@
+<%@ Application Inherits="ThreeDLabManager.Global" Language="C#" %>
