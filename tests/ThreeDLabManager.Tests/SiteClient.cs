@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
+
+namespace ThreeDLabManager.Tests
+{
+    /// <summary>
+    /// A browser-like client for the started site: keeps cookies, follows redirects, and posts Web
+    /// Forms pages back with their hidden fields, inputs and selected options.
+    /// </summary>
+    public class SiteClient : IDisposable
+    {
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("SITE_URL") ?? "http://127.0.0.1:8080/";
+        public const string AdminEmail = "appadmin@example.edu";
+        public const string AdminPassword = "LabAdmin#2026";
+
+        private readonly HttpClient http;
+        public string Html { get; private set; }
+        public Uri Url { get; private set; }
+
+        public SiteClient(string userAgent = null)
+        {
+            http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(BaseUrl), Timeout = TimeSpan.FromMinutes(5) };
+            if (userAgent != null)
+                http.DefaultRequestHeaders.UserAgent.ParseAdd(userAgent);
+        }
+
+        public string Get(string path)
+        {
+            return Send(http.GetAsync(path).Result);
+        }
+
+        private string Send(HttpResponseMessage response)
+        {
+            Url = response.RequestMessage.RequestUri;
+            Html = response.Content.ReadAsStringAsync().Result;
+            if (response.StatusCode != HttpStatusCode.OK)
+                throw new InvalidOperationException((int)response.StatusCode + " from " + Url + "\n" + Html);
+            return Html;
+        }
+
+        /// <summary>The form's current values: inputs, text areas and selected options.</summary>
+        public Dictionary<string, string> FormFields()
+        {
+            var fields = new Dictionary<string, string>();
+            foreach (Match m in Regex.Matches(Html, "<input[^>]*>", RegexOptions.IgnoreCase))
+            {
+                string name = Attr(m.Value, "name"), type = (Attr(m.Value, "type") ?? "text").ToLower();
+                if (name == null || type == "submit" || type == "button" || type == "image" || type == "file") continue;
+                if ((type == "checkbox" || type == "radio") && !Regex.IsMatch(m.Value, @"\schecked", RegexOptions.IgnoreCase)) continue;
+                fields[name] = HttpUtility.HtmlDecode(Attr(m.Value, "value") ?? (type == "checkbox" ? "on" : ""));
+            }
+            foreach (Match m in Regex.Matches(Html, "<textarea[^>]*name=\"([^\"]*)\"[^>]*>(.*?)</textarea>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+                fields[HttpUtility.HtmlDecode(m.Groups[1].Value)] = HttpUtility.HtmlDecode(m.Groups[2].Value.TrimStart('\r', '\n'));
+            foreach (Match m in Regex.Matches(Html, "<select[^>]*name=\"([^\"]*)\"[^>]*>(.*?)</select>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+            {
+                var options = Regex.Matches(m.Groups[2].Value, "<option[^>]*>", RegexOptions.IgnoreCase).Cast<Match>().ToList();
+                var chosen = options.FirstOrDefault(o => o.Value.Contains("selected")) ?? options.FirstOrDefault();
+                if (chosen != null)
+                    fields[HttpUtility.HtmlDecode(m.Groups[1].Value)] = HttpUtility.HtmlDecode(Attr(chosen.Value, "value"));
+            }
+            return fields;
+        }
+
+        /// <summary>
+        /// Posts the page back. A field whose name ends with a key of <paramref name="values"/> gets
+        /// that value; a null value removes the field. The button, if given, is sent as the submitter;
+        /// eventTarget raises a __doPostBack event instead.
+        /// </summary>
+        public string PostBack(Dictionary<string, string> values = null, string button = null, string eventTarget = null, string eventArgument = "")
+        {
+            var fields = FormFields();
+            foreach (var v in values ?? new Dictionary<string, string>())
+            {
+                string name = FieldName(v.Key, fields.Keys.Concat(InputNames()));
+                if (v.Value == null) fields.Remove(name); else fields[name] = v.Value;
+            }
+            if (button != null)
+            {
+                string name = FieldName(button, InputNames());
+                fields[name] = Attr(Regex.Match(Html, "<input[^>]*name=\"" + Regex.Escape(name) + "\"[^>]*>").Value, "value") ?? "";
+            }
+            if (eventTarget != null)
+            {
+                fields["__EVENTTARGET"] = FieldName(eventTarget, InputNames().Concat(Regex.Matches(Html, @"__doPostBack\(&#39;([^&]*)&#39;|__doPostBack\('([^']*)'").Cast<Match>().Select(m => m.Groups[1].Value + m.Groups[2].Value)));
+                fields["__EVENTARGUMENT"] = eventArgument;
+            }
+            string action = HttpUtility.HtmlDecode(Attr(Regex.Match(Html, "<form[^>]*>", RegexOptions.IgnoreCase).Value, "action") ?? "");
+            var url = new Uri(Url, action);
+            return Send(http.PostAsync(url, new FormUrlEncodedContent(fields)).Result);
+        }
+
+        /// <summary>Calls a [WebMethod] of a page the way the page's script does, and returns the "d" JSON value.</summary>
+        public string PageMethod(string pagePath, string method, string json)
+        {
+            var response = http.PostAsync(pagePath + "/" + method, new StringContent(json, Encoding.UTF8, "application/json")).Result;
+            string body = response.Content.ReadAsStringAsync().Result;
+            if (response.StatusCode != HttpStatusCode.OK)
+                throw new InvalidOperationException((int)response.StatusCode + " from " + method + "\n" + body);
+            return body;
+        }
+
+        public void Login(string email = AdminEmail, string password = AdminPassword, string returnUrl = null)
+        {
+            Get("Account/Login" + (returnUrl == null ? "" : "?ReturnUrl=" + HttpUtility.UrlEncode(returnUrl)));
+            PostBack(new Dictionary<string, string> { { "Email", email }, { "Password", password } }, button: "LogInButton");
+        }
+
+        private IEnumerable<string> InputNames()
+        {
+            return Regex.Matches(Html, "<(?:input|select|textarea)[^>]*name=\"([^\"]*)\"", RegexOptions.IgnoreCase).Cast<Match>().Select(m => HttpUtility.HtmlDecode(m.Groups[1].Value));
+        }
+
+        private static string FieldName(string key, IEnumerable<string> names)
+        {
+            return names.FirstOrDefault(n => n == key || n.EndsWith("$" + key)) ?? key;
+        }
+
+        private static string Attr(string tag, string name)
+        {
+            var m = Regex.Match(tag, @"\s" + name + "=\"([^\"]*)\"", RegexOptions.IgnoreCase);
+            return m.Success ? HttpUtility.HtmlDecode(m.Groups[1].Value) : null;
+        }
+
+        public void Dispose()
+        {
+            http.Dispose();
+        }
+    }
+}
