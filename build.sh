@@ -1,8 +1,15 @@
 #!/usr/bin/env bash
-# Builds the site into src/bin, the SQL Server stand-in, and copies the browser libraries from
+# Installs what this machine lacks (Debian: Mono, mono-fastcgi-server4, nginx; npm packages),
+# builds the site into src/bin and the SQL Server stand-in, and copies the browser libraries from
 # npm into src/lib.
 set -euo pipefail
 cd "$(dirname "$0")"
+need=()
+for p in mono-devel mono-fastcgi-server4 nginx; do dpkg -s "$p" >/dev/null 2>&1 || need+=("$p"); done
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -q
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${need[@]}"
+fi
 [ -d node_modules/fullcalendar ] || npm install --no-audit --no-fund --loglevel=error
 mkdir -p src/lib/jquery src/lib/moment src/lib/fullcalendar
 cp node_modules/jquery/dist/jquery.min.js src/lib/jquery/

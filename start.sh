@@ -5,6 +5,7 @@
 # Settings: SITE_PORT (default 8080), FASTCGI_PORT (default 9010); the database port is the one
 # in src/Web.config's MainConnectionString.
 set -euo pipefail
+export LANG=en_US.UTF-8
 cd "$(dirname "$0")"
 ROOT=$PWD
 RUN=$ROOT/run

@@ -61,10 +61,10 @@ namespace ThreeDLabManager
             GridView gv = (GridView)sender;
 
             // If we are editing...
-            if (gv.EditIndex > -1 && gv.Rows.Count == gv.EditIndex + 1)
+            if (gv.EditIndex > -1 && e.Row.RowIndex == gv.EditIndex)
             {
                 int editIndex = gv.EditIndex;
-                GridViewRow gvr = gv.Rows[editIndex];
+                GridViewRow gvr = e.Row;
                 TableCellCollection tcc = gvr.Cells;
 
                 // Cell 3 holds the full usage start and cell 6 the usage end; edit controls live
@@ -205,6 +205,7 @@ namespace ThreeDLabManager
                 // not resend it.
                 if(cbxMReq.Checked && ru.MaintenanceRequested != cbxMReq.Checked)
                 {
+                    ru.Save(); // the mail's query joins resourceUsage, so the row must exist first
                     SendMaintenanceRequestEmail(ru);
                 }
                 // The flag is stored after the mail check, because the check compares against the

@@ -270,7 +270,7 @@ namespace ThreeDLabManager.Account
       }
 
       Page.Session["courseId"] = 0;
-      Page.Session["resourseId"] = 0;
+      Page.Session["resourceId"] = 0;
       Page.Session["equipId"] = 0;
       Page.Session["courseId"] = 0;
 

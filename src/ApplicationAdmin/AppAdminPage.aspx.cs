@@ -260,6 +260,7 @@ namespace ThreeDLabManager.ApplicationAdmin
                 {
                     SqlRoomDS.InsertParameters["siteKeyId"].DefaultValue = ddlSite.SelectedValue;
                     SqlRoomDS.InsertParameters["RoomNum"].DefaultValue = txtRoomNumber.Text;
+                    SqlRoomDS.Insert();
                 }
 
                 btnCancelAddRoom_Click(sender, e);

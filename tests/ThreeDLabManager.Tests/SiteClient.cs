@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web;
+
 
 namespace ThreeDLabManager.Tests
 {
@@ -53,16 +53,16 @@ namespace ThreeDLabManager.Tests
                 string name = Attr(m.Value, "name"), type = (Attr(m.Value, "type") ?? "text").ToLower();
                 if (name == null || type == "submit" || type == "button" || type == "image" || type == "file") continue;
                 if ((type == "checkbox" || type == "radio") && !Regex.IsMatch(m.Value, @"\schecked", RegexOptions.IgnoreCase)) continue;
-                fields[name] = HttpUtility.HtmlDecode(Attr(m.Value, "value") ?? (type == "checkbox" ? "on" : ""));
+                fields[name] = WebUtility.HtmlDecode(Attr(m.Value, "value") ?? (type == "checkbox" ? "on" : ""));
             }
             foreach (Match m in Regex.Matches(Html, "<textarea[^>]*name=\"([^\"]*)\"[^>]*>(.*?)</textarea>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
-                fields[HttpUtility.HtmlDecode(m.Groups[1].Value)] = HttpUtility.HtmlDecode(m.Groups[2].Value.TrimStart('\r', '\n'));
+                fields[WebUtility.HtmlDecode(m.Groups[1].Value)] = WebUtility.HtmlDecode(m.Groups[2].Value.TrimStart('\r', '\n'));
             foreach (Match m in Regex.Matches(Html, "<select[^>]*name=\"([^\"]*)\"[^>]*>(.*?)</select>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
             {
                 var options = Regex.Matches(m.Groups[2].Value, "<option[^>]*>", RegexOptions.IgnoreCase).Cast<Match>().ToList();
                 var chosen = options.FirstOrDefault(o => o.Value.Contains("selected")) ?? options.FirstOrDefault();
                 if (chosen != null)
-                    fields[HttpUtility.HtmlDecode(m.Groups[1].Value)] = HttpUtility.HtmlDecode(Attr(chosen.Value, "value"));
+                    fields[WebUtility.HtmlDecode(m.Groups[1].Value)] = WebUtility.HtmlDecode(Attr(chosen.Value, "value"));
             }
             return fields;
         }
@@ -90,7 +90,7 @@ namespace ThreeDLabManager.Tests
                 fields["__EVENTTARGET"] = FieldName(eventTarget, InputNames().Concat(Regex.Matches(Html, @"__doPostBack\(&#39;([^&]*)&#39;|__doPostBack\('([^']*)'").Cast<Match>().Select(m => m.Groups[1].Value + m.Groups[2].Value)));
                 fields["__EVENTARGUMENT"] = eventArgument;
             }
-            string action = HttpUtility.HtmlDecode(Attr(Regex.Match(Html, "<form[^>]*>", RegexOptions.IgnoreCase).Value, "action") ?? "");
+            string action = WebUtility.HtmlDecode(Attr(Regex.Match(Html, "<form[^>]*>", RegexOptions.IgnoreCase).Value, "action") ?? "");
             var url = new Uri(Url, action);
             return Send(http.PostAsync(url, new FormUrlEncodedContent(fields)).Result);
         }
@@ -107,13 +107,13 @@ namespace ThreeDLabManager.Tests
 
         public void Login(string email = AdminEmail, string password = AdminPassword, string returnUrl = null)
         {
-            Get("Account/Login" + (returnUrl == null ? "" : "?ReturnUrl=" + HttpUtility.UrlEncode(returnUrl)));
+            Get("Account/Login" + (returnUrl == null ? "" : "?ReturnUrl=" + WebUtility.UrlEncode(returnUrl)));
             PostBack(new Dictionary<string, string> { { "Email", email }, { "Password", password } }, button: "LogInButton");
         }
 
         private IEnumerable<string> InputNames()
         {
-            return Regex.Matches(Html, "<(?:input|select|textarea)[^>]*name=\"([^\"]*)\"", RegexOptions.IgnoreCase).Cast<Match>().Select(m => HttpUtility.HtmlDecode(m.Groups[1].Value));
+            return Regex.Matches(Html, "<(?:input|select|textarea)[^>]*name=\"([^\"]*)\"", RegexOptions.IgnoreCase).Cast<Match>().Select(m => WebUtility.HtmlDecode(m.Groups[1].Value));
         }
 
         private static string FieldName(string key, IEnumerable<string> names)
@@ -124,7 +124,7 @@ namespace ThreeDLabManager.Tests
         private static string Attr(string tag, string name)
         {
             var m = Regex.Match(tag, @"\s" + name + "=\"([^\"]*)\"", RegexOptions.IgnoreCase);
-            return m.Success ? HttpUtility.HtmlDecode(m.Groups[1].Value) : null;
+            return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
         }
 
         public void Dispose()
