@@ -18,7 +18,7 @@
             <asp:BoundField DataField="comments" HeaderText="Comments" ControlStyle-CssClass="form-control input-sm" />
         </Columns>
     </asp:GridView>
-    <asp:SqlDataSource ID="SqlCurrentReservationsDS" runat="server"
+    <asp:SqlDataSource ID="SqlCurrentReservationsDS" runat="server" EnableViewState="false"
         UpdateCommand="UPDATE resourceUsage SET lastUpdated = GETDATE() WHERE event_id = @event_id" />
 
     <h4>Past reservations without recorded usage</h4>
@@ -36,7 +36,7 @@
             <asp:BoundField DataField="comments" HeaderText="Comments" ControlStyle-CssClass="form-control input-sm" />
         </Columns>
     </asp:GridView>
-    <asp:SqlDataSource ID="SqlPastReservationsDS" runat="server"
+    <asp:SqlDataSource ID="SqlPastReservationsDS" runat="server" EnableViewState="false"
         UpdateCommand="UPDATE resourceUsage SET lastUpdated = GETDATE() WHERE event_id = @event_id" />
 
     <h4>Future reservations</h4>
@@ -50,10 +50,10 @@
             <asp:BoundField DataField="event_end" HeaderText="End" DataFormatString="{0:g}" />
         </Columns>
     </asp:GridView>
-    <asp:SqlDataSource ID="SqlFutureReservationsDS" runat="server" />
+    <asp:SqlDataSource ID="SqlFutureReservationsDS" runat="server" EnableViewState="false" />
 
     <h4>Lifetime usage</h4>
-    <asp:GridView ID="gvLifetimeUsage" runat="server" DataSourceID="SqlLifetimeUsageDS"
+    <asp:GridView ID="gvLifetimeUsage" runat="server" DataSourceID="SqlLifetimeUsageDS" EnableViewState="false"
         AutoGenerateColumns="false" CssClass="table table-condensed table-striped" GridLines="None"
         EmptyDataText="No equipment used yet.">
         <Columns>
@@ -61,5 +61,5 @@
             <asp:BoundField DataField="HrsUsage" HeaderText="Hours" DataFormatString="{0:N2}" />
         </Columns>
     </asp:GridView>
-    <asp:SqlDataSource ID="SqlLifetimeUsageDS" runat="server" />
+    <asp:SqlDataSource ID="SqlLifetimeUsageDS" runat="server" EnableViewState="false" />
 </asp:Content>

@@ -51,13 +51,22 @@
                 </SelectParameters>
             </asp:SqlDataSource>
         </ContentTemplate>
+        <%-- Full postbacks: the master's menu and the legend are Substitutions, which write straight into the
+             response and so break a partial update; the full page also renders the legend for the new choices. --%>
+        <Triggers>
+            <asp:PostBackTrigger ControlID="ddlTerm" />
+            <asp:PostBackTrigger ControlID="ddlEnrolledCourses" />
+            <asp:PostBackTrigger ControlID="ddlAvailableResources" />
+            <asp:PostBackTrigger ControlID="ddlUser" />
+        </Triggers>
     </asp:UpdatePanel>
     <div class="row">
-        <div id="legendBox" class="col-md-10"><asp:Substitution ID="legend" runat="server" MethodName="GetLegend" /></div>
+        <div class="col-md-10"><asp:Substitution ID="legend" runat="server" MethodName="GetLegend" /></div>
         <div class="col-md-2 text-right"><asp:HyperLink ID="hplUserGuide" runat="server" NavigateUrl="~/About" Text="User guide" /></div>
     </div>
     <div id="calMessage" class="alert alert-info" style="display: none; margin: 6px 0"></div>
     <div id="jsonDiv" runat="server"></div>
+    <%-- hdClient keeps the week shown across postbacks. --%>
     <input type="hidden" id="hdClient" runat="server" />
 
     <div class="modal fade" id="eventDialog" tabindex="-1" role="dialog">
@@ -80,14 +89,14 @@
     <script>
         $(function () {
             var page = '<%= ResolveUrl("~/ReservationCalendar.aspx") %>', cal = $('#<%= jsonDiv.ClientID %>'), hd = $('#<%= hdClient.ClientID %>');
-            var dlg = $('#eventDialog'), desc = $('#eventDescription'), current = null, slot = null, source = '';
+            var dlg = $('#eventDialog'), desc = $('#eventDescription'), current = null, slot = null;
             var answers = { '-1': 'Choose a resource, and use only letters, digits and spaces in the description.', '-2': 'The room is closed then, or no unit of this resource is free.', '0': 'The reservation could not be saved.' };
             function say(text) { $('#calMessage').text(text).toggle(!!text); }
             function call(method, arg, done) {
                 $.ajax({ type: 'POST', url: page + '/' + method, data: JSON.stringify(arg), contentType: 'application/json; charset=utf-8', dataType: 'json' })
                     .done(function (r) { done(r.d); }).fail(function (x) { say('The server refused ' + method + ' (' + x.status + ').'); });
             }
-            function fmt(m) { return m.format('YYYY-MM-DDTHH:mm:ss'); }
+            function fmt(m) { return m.format('YYYY-MM-DD[T]HH:mm:ss'); }
             function refresh() { call('refreshCal', {}, function () { cal.fullCalendar('refetchEvents'); }); }
             function open(ev, start, end) {
                 current = ev; slot = ev ? null : { start: start, end: end };
@@ -117,24 +126,20 @@
                 dlg.modal('hide');
             });
             desc.keydown(function (e) { if (e.which === 13) { e.preventDefault(); $('#eventSave:visible').click(); } });
-            cal.fullCalendar({
-                header: { left: 'prev,next today', center: 'title', right: 'month,agendaWeek,agendaDay' },
-                defaultView: 'agendaWeek', defaultDate: hd.val() || undefined, allDaySlot: false, nowIndicator: true, height: 'auto',
-                minTime: '07:00:00', maxTime: '23:00:00', selectable: true, selectHelper: true,
-                events: { url: '<%= ResolveUrl("~/EventsJson.ashx") %>', cache: false },
-                select: function (start, end) { open(null, start, end); cal.fullCalendar('unselect'); },
-                eventClick: function (ev) { open(ev); },
-                eventRender: function (ev, el) { if (ev.description) el.find('.fc-title').append($('<div class="small">').html(ev.description)); },
-                eventDrop: moved, eventResize: moved,
-                viewRender: function (view) { hd.val(view.intervalStart.format('YYYY-MM-DD')); }
-            });
-            var prm = Sys.WebForms.PageRequestManager.getInstance();
-            prm.add_beginRequest(function (s, a) { source = a.get_postBackElement().id; });
-            prm.add_endRequest(function () {
-                var user = $('#<%= ddlUser.ClientID %>').val();
-                call('Ddl_SelectedIndexChanged', { sels: { title: $('#<%= ddlEnrolledCourses.ClientID %>').val(), equipmentKeyId: parseInt($('#<%= ddlAvailableResources.ClientID %>').val(), 10) || 0, userId: user || null, eventKeyId: parseInt($('#<%= ddlTerm.ClientID %>').val(), 10) || 0 } }, function () {
-                    if (/ddlTerm|ddlEnrolledCourses/.test(source)) $('#legendBox').load(location.pathname + ' #legendBox > *');
-                    refresh();
+            // The choices shown are reported first, so the events feed reads the same course, resource, user and term.
+            call('Ddl_SelectedIndexChanged', { sels: { title: $('#<%= ddlEnrolledCourses.ClientID %>').val(), equipmentKeyId: parseInt($('#<%= ddlAvailableResources.ClientID %>').val(), 10) || 0,
+                userId: $('#<%= ddlUser.ClientID %>').val() || null, eventKeyId: parseInt($('#<%= ddlTerm.ClientID %>').val(), 10) || 0 } }, function () {
+                cal.fullCalendar({
+                    header: { left: 'prev,next today', center: 'title', right: 'month,agendaWeek,agendaDay' },
+                    defaultView: 'agendaWeek', defaultDate: hd.val() || undefined, allDaySlot: false, nowIndicator: true, height: 'auto',
+                    minTime: '07:00:00', maxTime: '23:00:00', selectable: true, selectHelper: true,
+                    selectOverlap: function (ev) { return ev.rendering !== 'background'; },
+                    events: { url: '<%= ResolveUrl("~/EventsJson.ashx") %>', cache: false },
+                    select: function (start, end) { open(null, start, end); cal.fullCalendar('unselect'); },
+                    eventClick: function (ev) { open(ev); },
+                    eventRender: function (ev, el) { if (ev.description) el.find('.fc-title').append($('<div class="small">').html(ev.description)); },
+                    eventDrop: moved, eventResize: moved,
+                    viewRender: function (view) { hd.val(view.intervalStart.format('YYYY-MM-DD')); }
                 });
             });
         });

@@ -59,9 +59,9 @@ namespace ThreeDLabManager.AppCode
             // Session["UserRole"] must be set, or ToString throws. If parsing fails, userRole
             // stays 0.
             int.TryParse(HttpContext.Current.Session["UserRole"].ToString(), out userRole);
-            // Other users' bookings show "Locked" as the description unless the role value reaches
+            // Other users' bookings show "Locked" as the description unless the role value is above
             // the authenticatedUser level. The title still shows.
-            if (userId != uid && userRole < Entity.Utility.GetRoleValueFromRoleName("authenticatedUser"))
+            if (userId != uid && userRole <= Entity.Utility.GetRoleValueFromRoleName("authenticatedUser"))
             {
                 linkUrl = "Locked";
             }

@@ -17,7 +17,7 @@
     </div>
     <div id="addSiteForm" class="collapse well well-sm" style="margin-top:10px">
         <div class="row">
-            <div class="col-md-2 form-group"><label for="siteKeyId">Key</label><input id="siteKeyId" class="form-control" maxlength="4" placeholder="next free" /></div>
+            <div class="col-md-2 form-group"><label for="siteKeyId">Key</label><input id="siteKeyId" class="form-control" maxlength="10" placeholder="next free" /></div>
             <div class="col-md-4 form-group"><label for="siteName">Name</label><input id="siteName" class="form-control" /></div>
             <div class="col-md-2 form-group"><label for="shortSiteName">Short name</label><input id="shortSiteName" class="form-control" /></div>
             <div class="col-md-4 form-group"><label for="siteAddress">Address</label><input id="siteAddress" class="form-control" /></div>

@@ -224,7 +224,7 @@ namespace ThreeDLabManager.ApplicationAdmin
 
             if (File.Exists(Server.MapPath("~/Images/siteMainLogo.jpg")))
             {
-                backup = Server.MapPath(@"~\Images\siteMainLogo.jpg") + DateTime.Now.ToString("yyyyMMdd_HHmmss.bak");
+                backup = Server.MapPath("~/Images/siteMainLogo.jpg") + DateTime.Now.ToString("yyyyMMdd_HHmmss.bak");
                 File.Copy(@Server.MapPath("~/Images/siteMainLogo.jpg"), @backup);
             }
             /* Save the uploaded file over the old logo, whatever it was named. */
@@ -238,7 +238,7 @@ namespace ThreeDLabManager.ApplicationAdmin
 
             if (File.Exists(Server.MapPath("~/Images/favicon.ico")))
             {
-                backup = Server.MapPath(@"~\Images\favicon.ico") + DateTime.Now.ToString("yyyyMMdd_HHmmss.bak");
+                backup = Server.MapPath("~/Images/favicon.ico") + DateTime.Now.ToString("yyyyMMdd_HHmmss.bak");
                 File.Copy(@Server.MapPath("~/Images/favicon.ico"), @backup);
             }
             /* Save the uploaded file over the old icon, whatever it was named. */

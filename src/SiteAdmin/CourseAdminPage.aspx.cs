@@ -174,14 +174,13 @@ namespace ThreeDLabManager.SiteAdmin
         {
           // Assign equipment to all sections of this course...
           string allCrns = GetAllAvailableCrns(selectedCrn.ToString());
-          crnArray = allCrns.Split(new[] { "," }, StringSplitOptions.None);
+          crnArray = allCrns.Split(new[] { "," }, StringSplitOptions.None).Select(c => c.Trim(' ', '\'')).ToArray(); // the list comes as 'a', 'b'
         }
         else
         {
           // Otherwise, just assign it the this particular section of the course.
           crnArray = new string[1];
           crnArray[0] = selectedCrn.ToString();
-          cbxThisSectionOnly.Checked = false;
         }
         foreach (String tmpCrn in crnArray)
         {
@@ -226,6 +225,7 @@ namespace ThreeDLabManager.SiteAdmin
 
     private void UpdateEquipmentAssignmentDisplay()
     {
+      cbxThisSectionOnly.Checked = false; // reset once the whole action is done, not after its first item
       lsbAssignedEquipment.DataBind();
       lsbUnassignedEquipment.DataBind();
     }

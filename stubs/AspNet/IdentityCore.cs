@@ -136,7 +136,6 @@ namespace Microsoft.AspNet.Identity
     public class UserManager<TUser> : IDisposable where TUser : IdentityUser, new()
     {
         private const string ConfirmationPurpose = "EmailConfirmation";
-        private static readonly TimeSpan TokenLifespan = TimeSpan.FromDays(1);
 
         public UserManager(UserStore<TUser> store)
         {
@@ -288,20 +287,6 @@ namespace Microsoft.AspNet.Identity
             return Convert.ToBase64String(token).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
 
-        /// <summary>Marks the email confirmed when the token is one this user was sent.</summary>
-        public virtual IdentityResult ConfirmEmail(string userId, string token)
-        {
-            TUser user = Get(userId);
-            if (!VerifyToken(user, ConfirmationPurpose, token))
-                return IdentityResult.Failed("Invalid token.");
-            if (!user.EmailConfirmed)
-            {
-                user.EmailConfirmed = true;
-                Store.Update(user);
-            }
-            return IdentityResult.Success;
-        }
-
         /// <summary>Mails the user's Email address through EmailService; nothing when there is none.</summary>
         public virtual void SendEmail(string userId, string subject, string body)
         {
@@ -330,33 +315,6 @@ namespace Microsoft.AspNet.Identity
             if (user == null)
                 throw new InvalidOperationException("UserId not found.");
             return user;
-        }
-
-        private static bool VerifyToken(TUser user, string purpose, string token)
-        {
-            if (string.IsNullOrEmpty(token) || string.IsNullOrEmpty(user.SecurityStamp))
-                return false;
-            byte[] bytes;
-            try
-            {
-                string base64 = token.Trim().Replace('-', '+').Replace('_', '/').Replace(' ', '+');
-                bytes = Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='));
-            }
-            catch (FormatException)
-            {
-                return false;
-            }
-            if (bytes.Length != 8 + 32)
-                return false;
-            byte[] ticks = new byte[8];
-            byte[] mac = new byte[32];
-            Buffer.BlockCopy(bytes, 0, ticks, 0, 8);
-            Buffer.BlockCopy(bytes, 8, mac, 0, 32);
-            if (!Microsoft.AspNet.Identity.PasswordHasher.FixedTimeEquals(mac, TokenMac(user, purpose, ticks)))
-                return false;
-            long issued = BitConverter.ToInt64(ticks, 0);
-            long now = DateTime.UtcNow.Ticks;
-            return issued <= now + TimeSpan.TicksPerMinute * 5 && now - issued <= TokenLifespan.Ticks;
         }
 
         private static byte[] TokenMac(TUser user, string purpose, byte[] ticks)
