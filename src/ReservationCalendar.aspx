@@ -51,8 +51,7 @@
                 </SelectParameters>
             </asp:SqlDataSource>
         </ContentTemplate>
-        <%-- Full postbacks: the master's menu and the legend are Substitutions, which write straight into the
-             response and so break a partial update; the full page also renders the legend for the new choices. --%>
+        <%-- Full postbacks, so the legend below the panel is drawn for the new choices. --%>
         <Triggers>
             <asp:PostBackTrigger ControlID="ddlTerm" />
             <asp:PostBackTrigger ControlID="ddlEnrolledCourses" />

@@ -168,7 +168,7 @@
             <asp:Panel ID="pnlUpload" runat="server" CssClass="row">
                 <div class="col-md-6">
                     <label>Equipment images (.jpg, .png)</label>
-                    <asp:FileUpload ID="fluEquipmentImage" runat="server" accept=".jpg,.png" />
+                    <asp:FileUpload ID="fluEquipmentImage" runat="server" AllowMultiple="true" accept=".jpg,.png" />
                     <asp:Button ID="btnUploadImage" runat="server" Text="Upload Images" CssClass="btn btn-default" OnClick="btnUploadImage_Click" />
                 </div>
                 <div class="col-md-6">

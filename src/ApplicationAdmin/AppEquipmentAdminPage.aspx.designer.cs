@@ -55,8 +55,8 @@ namespace ThreeDLabManager.ApplicationAdmin
         protected global::System.Web.UI.WebControls.Button btnShowUpload;
         protected global::System.Web.UI.WebControls.Panel pnlUpload;
         protected global::System.Web.UI.WebControls.Button btnUploadImage;
-        protected global::System.Web.UI.WebControls.FileUpload fluEquipmentImage;
+        protected global::AspNetStubs.WebControls.FileUpload fluEquipmentImage;
         protected global::System.Web.UI.WebControls.Button btnUploadDatasheet;
-        protected global::System.Web.UI.WebControls.FileUpload fluEquipmentDatasheet;
+        protected global::AspNetStubs.WebControls.FileUpload fluEquipmentDatasheet;
     }
 }

@@ -42,15 +42,14 @@
         OnSelectedIndexChanged="gvLog_SelectedIndexChanged" EmptyDataText="No log entries match.">
         <Columns>
             <asp:CommandField ShowSelectButton="true" />
-            <asp:BoundField DataField="Date" HeaderText="Date" DataFormatString="{0:yyyy-MM-dd HH:mm:ss}" />
+            <asp:BoundField DataField="Date" HeaderText="Date" DataFormatString="{0:yyyy-MM-dd HH:mm:ss}" ItemStyle-Wrap="false" />
             <asp:BoundField DataField="Level" HeaderText="Level" />
             <asp:BoundField DataField="Logger" HeaderText="Logger" />
             <asp:BoundField DataField="Message" HeaderText="Message" />
-            <asp:BoundField DataField="Thread" HeaderText="Thread" />
         </Columns>
     </asp:GridView>
     <asp:SqlDataSource ID="SqlLogDS" runat="server" ConnectionString="<%$ ConnectionStrings:MainConnectionString %>" CancelSelectOnNullParameter="false"
-        SelectCommand="SELECT Id, [Date], Level, Logger, Message, Thread FROM Log WHERE (@level IS NULL OR Level = @level) AND (@logger IS NULL OR Logger = @logger) AND [Date] >= @start AND [Date] < DATEADD(day, 1, @end) ORDER BY Id DESC">
+        SelectCommand="SELECT Id, [Date], Level, Logger, Message FROM Log WHERE (@level IS NULL OR Level = @level) AND (@logger IS NULL OR Logger = @logger) AND [Date] >= @start AND [Date] < DATEADD(day, 1, @end) ORDER BY Id DESC">
         <SelectParameters>
             <asp:ControlParameter Name="level" ControlID="ddlLevel" PropertyName="SelectedValue" Type="String" />
             <asp:ControlParameter Name="logger" ControlID="ddlLogger" PropertyName="SelectedValue" Type="String" />

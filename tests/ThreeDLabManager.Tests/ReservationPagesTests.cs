@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using ThreeDLabManager.Entity;
 using Xunit;
@@ -222,18 +221,17 @@ namespace ThreeDLabManager.Tests
             string eq;
             DateTime start = Minutes(DateTime.Today.AddDays(-3).AddHours(8));
             int ev = AddEvent(TestData.UserId(TestData.CreateUser("authenticatedUser")), NewEquipment(out eq), start, 2);
-            MethodInfo save = typeof(ResourceUsageDB).GetMethod("Save", BindingFlags.Instance | BindingFlags.NonPublic);
 
             // Insert: no row for the event yet; an unset end is stored as NULL.
             var first = new ResourceUsageDB { EventKeyId = ev, UsageStart = start, Comments = "first" };
-            int key = (int)save.Invoke(first, null);
+            int key = first.Save();
             Assert.Equal(key, Convert.ToInt32(Usage(ev, "resourceUsageKeyId")));
             Assert.Equal(start, Usage(ev, "usageStart"));
             Assert.Equal(DBNull.Value, Usage(ev, "usageEnd"));
 
             // Update found by the event id: a new object without a key changes the same row.
             var second = new ResourceUsageDB { EventKeyId = ev, UsageStart = start.AddMinutes(5), UsageEnd = start.AddMinutes(95), Comments = "it's second", MaintenanceRequested = true };
-            Assert.Equal(key, (int)save.Invoke(second, null));
+            Assert.Equal(key, second.Save());
             Assert.Equal(1, Convert.ToInt32(TestData.Scalar("SELECT COUNT(*) FROM resourceUsage WHERE event_id = @0", ev)));
             Assert.Equal(start.AddMinutes(95), Usage(ev, "usageEnd"));
             Assert.Equal("it's second", Usage(ev, "comments"));
@@ -241,7 +239,7 @@ namespace ThreeDLabManager.Tests
 
             // Update by key.
             var third = new ResourceUsageDB { ResourceUsageKeyId = key, EventKeyId = ev, UsageStart = start.AddMinutes(5), Comments = "third" };
-            Assert.Equal(key, (int)save.Invoke(third, null));
+            Assert.Equal(key, third.Save());
             Assert.Equal("third", Usage(ev, "comments"));
             Assert.Equal(DBNull.Value, Usage(ev, "usageEnd"));
         }

@@ -3,83 +3,74 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Net;
 using Xunit;
 
 namespace ThreeDLabManager.Tests
 {
-    /// <summary>Site admin (room hours, site information) and course admin (assignments, lab room, Argos import).</summary>
     public class SiteAdminTests
     {
-        private const string AdminPage = "SiteAdmin/AdminPage.aspx";
-        private static readonly string Term = Convert.ToString(TestData.Scalar("SELECT termKeyId FROM term WHERE calvevanTermCode = 'CURRENT'"));
+        private const string Admin = "SiteAdmin/AdminPage.aspx";
+        private static readonly string Term = S("SELECT termKeyId FROM term WHERE calvevanTermCode = 'CURRENT'");
 
         [Fact]
         public void AdminAddsOneOffAndWeeklyOpeningsThatShowAndBook_ThenMovesRecommentsAndDeletesThem()
         {
             var s = NewSite(2);
             string crn = s.Crns[0];
-            DateTime monday = WeekStart().AddDays(1), wednesday = monday.AddDays(2);
+            DateTime mon = WeekStart().AddDays(1), wed = mon.AddDays(2), start = (DateTime)TestData.Scalar("SELECT termStart FROM term WHERE termKeyId = @0", Term);
             using (var site = AdminSession(crn, true, out string page))
             {
                 Assert.Contains("Room " + s.Room + " Open Hours:", page);
-                Assert.Contains("-1", site.PageMethod(AdminPage, "addHours", Hours(monday, "10:00:00", "12:00:00", "One off", 0)) + "-1");
-                int oneOff = Convert.ToInt32(TestData.Scalar("SELECT roomHoursKeyId FROM RoomHours WHERE crn = @0 AND comments = 'One off'", crn));
-                site.PageMethod(AdminPage, "addHours", Hours(wednesday, "13:00:00", "15:00:00", "Weekly", 1));
-
-                // Weekly: one opening on that weekday for every week of the term.
-                DateTime start = (DateTime)TestData.Scalar("SELECT termStart FROM term WHERE termKeyId = @0", Term), end = (DateTime)TestData.Scalar("SELECT termEnd FROM term WHERE termKeyId = @0", Term);
-                int weeks = 0;
-                for (DateTime d = start; d <= end; d = d.AddDays(1)) if (d.DayOfWeek == DayOfWeek.Wednesday) weeks++;
-                Assert.Equal(weeks, Convert.ToInt32(TestData.Scalar("SELECT COUNT(*) FROM RoomHours WHERE crn = @0 AND comments = 'Weekly'", crn)));
+                int oneOff = int.Parse(D(site.PageMethod(Admin, "addHours", Hours(mon, "10:00", "12:00", "One off", 0))));
+                site.PageMethod(Admin, "addHours", Hours(wed, "13:00", "15:00", "Weekly", 1));
+                int weeks = 0;   // weekly: that weekday in every week of the term
+                for (DateTime d = start; d <= (DateTime)TestData.Scalar("SELECT termEnd FROM term WHERE termKeyId = @0", Term); d = d.AddDays(1)) if (d.DayOfWeek == DayOfWeek.Wednesday) weeks++;
+                Assert.Equal(weeks, N("SELECT COUNT(*) FROM RoomHours WHERE crn = @0 AND comments = 'Weekly'", crn));
 
                 string json = site.Get(Feed(WeekStart()));
-                Assert.Contains("\"start\":  \"" + monday.ToString("yyyy-MM-dd") + "T10:00:00\"", json);
-                Assert.Contains("\"start\":  \"" + wednesday.ToString("yyyy-MM-dd") + "T13:00:00\"", json);
+                Assert.Contains("\"start\":  \"" + At(mon, "10:00") + "\"", json);
+                Assert.Contains("\"start\":  \"" + At(wed, "13:00") + "\"", json);
 
-                // The reservation calendar (same session, same course) takes a slot inside an opening only; the lab's own printer.
-                TestData.Scalar("INSERT INTO equipmentCatalog (equipmentDescription) VALUES (@0)", "Printer " + s.Room);
-                string printer = Convert.ToString(TestData.Scalar("SELECT equipmentCatalogKeyId FROM equipmentCatalog WHERE equipmentDescription = @0", "Printer " + s.Room));
-                TestData.Scalar("INSERT INTO siteEquipment (equipmentSerialNumber, equipmentCatalogKeyId, LabKeyId) VALUES (@0, @1, @2)", s.Room, int.Parse(printer), int.Parse(s.Lab));
-                string booked = site.PageMethod("ReservationCalendar.aspx", "addEvent", Booking(monday, "10:30", "11:30", printer));
+                // The reservation calendar (same session and course) takes a slot inside an opening only; the lab's own printer.
+                S("INSERT INTO equipmentCatalog (equipmentDescription) VALUES (@0)", "Printer " + s.Room);
+                string printer = S("SELECT equipmentCatalogKeyId FROM equipmentCatalog WHERE equipmentDescription = @0", "Printer " + s.Room);
+                S("INSERT INTO siteEquipment (equipmentSerialNumber, equipmentCatalogKeyId, LabKeyId) VALUES (@0, @1, @2)", s.Room, int.Parse(printer), int.Parse(s.Lab));
+                string booked = site.PageMethod("ReservationCalendar.aspx", "addEvent", Booking(mon, "10:30", "11:30", printer));
                 Assert.True(int.Parse(D(booked)) > 0, booked);
-                Assert.Equal("-2", D(site.PageMethod("ReservationCalendar.aspx", "addEvent", Booking(monday, "12:30", "13:00", printer))));
+                Assert.Equal("-2", D(site.PageMethod("ReservationCalendar.aspx", "addEvent", Booking(mon, "12:30", "13:00", printer))));
 
-                site.PageMethod(AdminPage, "UpdateHours", "{\"chours\":{\"RoomHoursKeyId\":" + oneOff + ",\"Dates\":\"" + monday.AddDays(1).ToString("yyyy-MM-dd") + "\",\"OpenTime\":\"14:00:00\",\"CloseTime\":\"16:30:00\"}}");
-                Assert.Equal("14:00:00 16:30:00 " + monday.AddDays(1).ToString("yyyy-MM-dd"), Row(oneOff, "openTime + ' ' + closeTime + ' ' + CONVERT(varchar(10), dates, 120)"));
-                site.PageMethod(AdminPage, "UpdateRoomHoursComments", "{\"chours\":{\"RoomHoursKeyId\":" + oneOff + ",\"Comments\":\"Moved opening\"}}");
+                site.PageMethod(Admin, "UpdateHours", Move(oneOff, mon.AddDays(1), "14:00", "16:30"));
+                Assert.Equal("14:00:00 16:30:00 " + mon.AddDays(1).ToString("yyyy-MM-dd"), Row(oneOff, "openTime + ' ' + closeTime + ' ' + CONVERT(varchar(10), dates, 120)"));
+                site.PageMethod(Admin, "UpdateRoomHoursComments", Json("chours", "RoomHoursKeyId", oneOff, "Comments", "Moved opening"));
                 Assert.Equal("Moved opening", Row(oneOff, "comments"));
-                site.PageMethod(AdminPage, "deleteRoomHoursEvent", "{\"RoomHoursId\":" + oneOff + "}");
-                Assert.Equal("0", Convert.ToString(TestData.Scalar("SELECT COUNT(*) FROM RoomHours WHERE roomHoursKeyId = @0", oneOff)));
+                site.PageMethod(Admin, "deleteRoomHoursEvent", "{\"RoomHoursId\":" + oneOff + "}");
+                Assert.Equal(0, N("SELECT COUNT(*) FROM RoomHours WHERE roomHoursKeyId = @0", oneOff));
             }
         }
 
         [Fact]
-        public void RoomHoursRefusePunctuationAndOpeningsNotShownToTheSession()
+        public void RoomHoursRefusePunctuation_AndEditsOfOpeningsTheSessionWasNotShown()
         {
             var s = NewSite(1);
             string crn = s.Crns[0];
-            DateTime monday = WeekStart().AddDays(1);
+            DateTime mon = WeekStart().AddDays(1);
+            int id;
             using (var site = AdminSession(crn, true, out _))
             {
-                Assert.Equal("-1", D(site.PageMethod(AdminPage, "addHours", Hours(monday, "10:00:00", "12:00:00", "Open, come in!", 0))));
-                Assert.Equal("0", Convert.ToString(TestData.Scalar("SELECT COUNT(*) FROM RoomHours WHERE crn = @0", crn)));
-                site.PageMethod(AdminPage, "addHours", Hours(monday, "10:00:00", "12:00:00", "Open", 0));
-                int id = Convert.ToInt32(TestData.Scalar("SELECT roomHoursKeyId FROM RoomHours WHERE crn = @0", crn));
-                site.PageMethod(AdminPage, "UpdateRoomHoursComments", "{\"chours\":{\"RoomHoursKeyId\":" + id + ",\"Comments\":\"Open; 9-5\"}}");
+                Assert.Equal("-1", D(site.PageMethod(Admin, "addHours", Hours(mon, "10:00", "12:00", "Open, come in!", 0))));
+                Assert.Equal(0, N("SELECT COUNT(*) FROM RoomHours WHERE crn = @0", crn));
+                id = int.Parse(D(site.PageMethod(Admin, "addHours", Hours(mon, "10:00", "12:00", "Open", 0))));
+                site.PageMethod(Admin, "UpdateRoomHoursComments", Json("chours", "RoomHoursKeyId", id, "Comments", "Open; 9-5"));
                 Assert.Equal("Open", Row(id, "comments"));
             }
-            // Another session that never loaded this opening in its calendar may not change or delete it.
-            using (var other = AdminSession(crn, false, out _))
+            using (var other = AdminSession(crn, false, out _))   // never loaded the calendar
             {
-                int id = Convert.ToInt32(TestData.Scalar("SELECT roomHoursKeyId FROM RoomHours WHERE crn = @0", crn));
-                Assert.Contains("Locked", other.PageMethod(AdminPage, "deleteRoomHoursEvent", "{\"RoomHoursId\":" + id + "}"));
-                Assert.Contains("Locked", other.PageMethod(AdminPage, "UpdateHours", "{\"chours\":{\"RoomHoursKeyId\":" + id + ",\"Dates\":\"" + monday.ToString("yyyy-MM-dd") + "\",\"OpenTime\":\"01:00:00\",\"CloseTime\":\"02:00:00\"}}"));
+                Assert.Contains("Locked", other.PageMethod(Admin, "deleteRoomHoursEvent", "{\"RoomHoursId\":" + id + "}"));
+                Assert.Contains("Locked", other.PageMethod(Admin, "UpdateHours", Move(id, mon, "01:00", "02:00")));
                 Assert.Equal("10:00:00", Row(id, "openTime"));
             }
         }
@@ -88,19 +79,19 @@ namespace ThreeDLabManager.Tests
         public void HoursJsonGivesTheWeeksOpeningAndTheSitesClosedHours()
         {
             var s = NewSite(1);
-            DateTime sunday = WeekStart(), tuesday = sunday.AddDays(2);
-            TestData.Scalar("INSERT INTO RoomHours (hoursType, days, dates, openTime, closeTime, comments, crn, termKeyId, roomKeyId) VALUES ('', 0, @0, '10:00:00', '12:00:00', 'Lab open', @1, @2, @3)",
-                tuesday.ToString("yyyy-MM-dd"), s.Crns[0], Term, s.Lab);
+            DateTime sun = WeekStart(), tue = sun.AddDays(2);
+            S("INSERT INTO RoomHours (hoursType, days, dates, openTime, closeTime, comments, crn, termKeyId, roomKeyId) VALUES ('', 0, @0, '10:00:00', '12:00:00', 'Lab open', @1, @2, @3)",
+                tue.ToString("yyyy-MM-dd"), s.Crns[0], Term, s.Lab);
             using (var site = AdminSession(s.Crns[0], false, out _))
             {
-                var items = Regex.Matches(site.Get(Feed(sunday)), @"\{[^{}]*\}").Cast<Match>().Select(m =>
-                    Field(m.Value, "start") + "|" + Field(m.Value, "end") + "|" + (Field(m.Value, "rendering") ?? Field(m.Value, "title"))).ToList();
-                var expected = new List<string> { At(tuesday, "10:00") + "|" + At(tuesday, "12:00") + "|Lab open", At(sunday, "00:00") + "|" + At(sunday, 1) + "|background" };
-                for (int d = 1; d <= 6; d++)
+                var items = Regex.Matches(site.Get(Feed(sun)), @"\{[^{}]*\}").Cast<Match>()
+                    .Select(m => Field(m.Value, "start") + "|" + Field(m.Value, "end") + "|" + (Field(m.Value, "rendering") ?? Field(m.Value, "title"))).ToList();
+                var expected = new List<string> { At(tue, "10:00") + "|" + At(tue, "12:00") + "|Lab open", At(sun, "00:00") + "|" + At(sun.AddDays(1), "00:00") + "|background" };
+                for (int d = 1; d <= 6; d++)   // the site's default hours: Mon-Fri 08-21, Sat 09-17, Sunday closed
                 {
-                    DateTime day = sunday.AddDays(d);
+                    DateTime day = sun.AddDays(d);
                     expected.Add(At(day, "00:00") + "|" + At(day, d == 6 ? "09:00" : "08:00") + "|background");
-                    expected.Add(At(day, d == 6 ? "17:00" : "21:00") + "|" + At(day, 1) + "|background");
+                    expected.Add(At(day, d == 6 ? "17:00" : "21:00") + "|" + At(day.AddDays(1), "00:00") + "|background");
                 }
                 Assert.Equal(expected, items);
             }
@@ -112,7 +103,7 @@ namespace ThreeDLabManager.Tests
             using (var site = new SiteClient())
             {
                 site.Login(TestData.CreateUser("instructor"), TestData.Password);
-                site.Get(AdminPage);
+                site.Get(Admin);
                 Assert.Contains("ddlCrn", site.Html);
                 Assert.DoesNotContain("btnGenerateSI", site.Html);
                 Assert.DoesNotContain("gvSiteInformation", site.Html);
@@ -120,29 +111,27 @@ namespace ThreeDLabManager.Tests
             using (var site = new SiteClient())
             {
                 site.Login(TestData.CreateUser("authenticatedUser"), TestData.Password);
-                site.Get(AdminPage);
+                site.Get(Admin);
                 Assert.DoesNotContain("ddlCrn", site.Html);
             }
             var s = NewSite(0);
             using (var site = new SiteClient())
             {
                 site.Login(TestData.CreateUser("admin"), TestData.Password);
-                site.Get(AdminPage);
-                site.PostBack(new Dictionary<string, string> { { "ddlSite", s.Key } }, eventTarget: "ddlSite");
+                site.Get(Admin);
+                site.PostBack(Dict("ddlSite", s.Key), eventTarget: "ddlSite");
                 site.PostBack(button: "btnGenerateSI");
-                string first = Convert.ToString(TestData.Scalar("SELECT siteKeyId FROM siteInformation"));
-                Func<string, string> keys = k => Convert.ToString(TestData.Scalar("SELECT COUNT(*) FROM siteInformation WHERE siteKeyId = @0", k)) + " "
-                    + Convert.ToString(TestData.Scalar("SELECT MIN(DescriptionKey) + MAX(DescriptionKey) FROM siteInformation WHERE siteKeyId = @0", k));
-                Assert.Equal(keys(first), keys(s.Key));
-                string key = Convert.ToString(TestData.Scalar("SELECT MIN(DescriptionKey) FROM siteInformation WHERE siteKeyId = @0", s.Key));
+                Func<string, string> keys = k => S("SELECT COUNT(*) FROM siteInformation WHERE siteKeyId = @0", k) + " " + S("SELECT MIN(DescriptionKey) + MAX(DescriptionKey) FROM siteInformation WHERE siteKeyId = @0", k);
+                Assert.Equal(keys(S("SELECT siteKeyId FROM siteInformation")), keys(s.Key));
+                string key = S("SELECT MIN(DescriptionKey) FROM siteInformation WHERE siteKeyId = @0", s.Key);
                 Assert.Contains(key, site.Html);
                 Assert.DoesNotContain("btnGenerateSI", site.Html);
 
                 site.PostBack(eventTarget: "gvSiteInformation", eventArgument: "Edit$0");
                 string box = Regex.Match(site.Html, "<input[^>]*type=\"text\"[^>]*name=\"([^\"]*gvSiteInformation[^\"]*)\"").Groups[1].Value;
-                string update = Regex.Match(site.Html, @"__doPostBack\(&#39;([^&]*gvSiteInformation\$[^&]*)&#39;,&#39;&#39;\)").Groups[1].Value;   // Mono: the Update link posts as itself
-                site.PostBack(new Dictionary<string, string> { { box, "Room 7 desk" } }, eventTarget: update);
-                Assert.Equal("Room 7 desk", Convert.ToString(TestData.Scalar("SELECT Value FROM siteInformation WHERE siteKeyId = @0 AND DescriptionKey = @1", s.Key, key)));
+                string update = Regex.Match(site.Html, @"__doPostBack\(&#39;([^&]*gvSiteInformation\$[^&]*)&#39;,&#39;&#39;\)").Groups[1].Value;   // Mono: Update posts as itself
+                site.PostBack(Dict(box, "Room 7 desk"), eventTarget: update);
+                Assert.Equal("Room 7 desk", S("SELECT Value FROM siteInformation WHERE siteKeyId = @0 AND DescriptionKey = @1", s.Key, key));
             }
         }
 
@@ -151,74 +140,72 @@ namespace ThreeDLabManager.Tests
         {
             var s = NewSite(2);
             string a = s.Crns[0], b = s.Crns[1], tag = "ca" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            string i1 = TestData.CreateUser("instructor", prefix: tag + "i"), i2 = TestData.CreateUser("instructor", prefix: tag + "j");
-            var st = Enumerable.Range(0, 3).Select(n => TestData.CreateUser("authenticatedUser", prefix: tag + "s")).ToArray();
-            string eq = Convert.ToString(TestData.Scalar("SELECT MIN(equipmentCatalogKeyId) FROM equipmentCatalog WHERE inActive = 0"));
-            Func<string, string, int> count = (table, c) => Convert.ToInt32(TestData.Scalar("SELECT COUNT(*) FROM " + table + " WHERE crn = @0", c));
+            string i1 = TestData.UserId(TestData.CreateUser("instructor", prefix: tag + "i")), i2 = TestData.UserId(TestData.CreateUser("instructor", prefix: tag + "j"));
+            var st = Enumerable.Range(0, 3).Select(n => TestData.UserId(TestData.CreateUser("authenticatedUser", prefix: tag + "s"))).OrderBy(x => x).ToArray();
+            string eq = S("SELECT MIN(equipmentCatalogKeyId) FROM equipmentCatalog WHERE inActive = 0");
+            Func<string, string, int> count = (table, c) => N("SELECT COUNT(*) FROM " + table + " WHERE crn = @0", c);
+            Func<string, int[]> both = table => new[] { count(table, a), count(table, b) };
             using (var site = new SiteClient())
             {
                 site.Login();
                 site.Get("SiteAdmin/CourseAdminPage");
-                site.PostBack(new Dictionary<string, string> { { "ddlTerm", Term } }, eventTarget: "ddlTerm");
-                site.PostBack(new Dictionary<string, string> { { "ddlCourse", a } }, eventTarget: "ddlCourse");
+                site.PostBack(Dict("ddlTerm", Term), eventTarget: "ddlTerm");
+                site.PostBack(Dict("ddlCourse", a), eventTarget: "ddlCourse");
                 Assert.Contains("Equipment Assigment for " + s.Course + "-L1", site.Html);
 
-                Submit(site, "btnAssignEq", new Dictionary<string, string[]> { { "lsbUnassignedEquipment", new[] { eq } } });
-                Assert.Equal(new[] { 1, 1 }, new[] { count("courseEquipment", a), count("courseEquipment", b) });   // all sections
-                Assert.Contains(eq, Options(site.Html, "lsbAssignedEquipment"));
-                Submit(site, "btnUnassignEq", new Dictionary<string, string[]> { { "lsbAssignedEquipment", new[] { eq } }, { "cbxThisSectionOnly", new[] { "on" } } });
-                Assert.Equal(new[] { 0, 1 }, new[] { count("courseEquipment", a), count("courseEquipment", b) });
-                int catalog = Options(site.Html, "lsbUnassignedEquipment").Count;
-                Submit(site, "btnAssignAllEq", new Dictionary<string, string[]> { { "cbxThisSectionOnly", new[] { "on" } } });
-                Assert.Equal(new[] { catalog, 1 }, new[] { count("courseEquipment", a), count("courseEquipment", b) });   // this section only, for every item
-                Assert.Empty(Options(site.Html, "lsbUnassignedEquipment"));
+                Submit(site, "btnAssignEq", "lsbUnassignedEquipment", eq);
+                Assert.Equal(new[] { 1, 1 }, both("courseEquipment"));   // every section of the course
+                Assert.Contains(eq, Options(site, "lsbAssignedEquipment"));
+                Submit(site, "btnUnassignEq", "lsbAssignedEquipment", eq, "cbxThisSectionOnly", "on");
+                Assert.Equal(new[] { 0, 1 }, both("courseEquipment"));
+                int catalog = Options(site, "lsbUnassignedEquipment").Count;
+                Submit(site, "btnAssignAllEq", "cbxThisSectionOnly", "on");
+                Assert.Equal(new[] { catalog, 1 }, both("courseEquipment"));   // this section only, for every item
+                Assert.Empty(Options(site, "lsbUnassignedEquipment"));
                 Submit(site, "btnUnassignAllEq");
                 Assert.Equal(0, count("courseEquipment", a));
 
-                Submit(site, "btnAssign", new Dictionary<string, string[]> { { "lsbUnassignedInstructors", new[] { TestData.UserId(i1) } } });
-                Assert.Equal(1, count("courseInstructor", a));
+                Submit(site, "btnAssign", "lsbUnassignedInstructors", i1);
+                Assert.Equal(new[] { i1 }, Options(site, "lsbAssignedInstructors"));
                 Submit(site, "btnAssignAll");
-                Assert.Contains(TestData.UserId(i2), Options(site.Html, "lsbAssignedInstructors"));
-                Submit(site, "btnUnassign", new Dictionary<string, string[]> { { "lsbAssignedInstructors", new[] { TestData.UserId(i1) } } });
-                Assert.DoesNotContain(TestData.UserId(i1), Options(site.Html, "lsbAssignedInstructors"));
+                Submit(site, "btnUnassign", "lsbAssignedInstructors", i1);
+                Assert.Contains(i2, Options(site, "lsbAssignedInstructors"));
+                Assert.DoesNotContain(i1, Options(site, "lsbAssignedInstructors"));
                 Submit(site, "btnUnassignAll");
                 Assert.Equal(0, count("courseInstructor", a));
 
-                Submit(site, "btnApplyFilter", new Dictionary<string, string[]> { { "txtFilter", new[] { tag + "s" } } });
-                var ids = st.Select(TestData.UserId).ToArray();
-                Assert.Equal(ids.OrderBy(x => x), Options(site.Html, "lsbUnenrolled").OrderBy(x => x));
-                Submit(site, "btnAdd", new Dictionary<string, string[]> { { "lsbUnenrolled", new[] { ids[0], ids[1] } } });
-                Assert.Equal(ids.Take(2).OrderBy(x => x), Options(site.Html, "lsbEnrolled").OrderBy(x => x));
-                Submit(site, "btnRemove", new Dictionary<string, string[]> { { "lsbEnrolled", new[] { ids[0] } } });
+                Submit(site, "btnApplyFilter", "txtFilter", tag + "s");
+                Assert.Equal(st, Options(site, "lsbUnenrolled").OrderBy(x => x));
+                Submit(site, "btnAdd", "lsbUnenrolled", st[0], "lsbUnenrolled", st[1]);
+                Assert.Equal(st.Take(2), Options(site, "lsbEnrolled").OrderBy(x => x));
+                Submit(site, "btnRemove", "lsbEnrolled", st[0]);
                 Submit(site, "btnAddAll");
                 Assert.Equal(3, count("courseEnrollment", a));
-                Assert.Empty(Options(site.Html, "lsbUnenrolled"));
+                Assert.Empty(Options(site, "lsbUnenrolled"));
                 Submit(site, "btnRemoveAll");
                 Assert.Equal(0, count("courseEnrollment", a));
 
-                string other = Convert.ToString(TestData.Scalar("SELECT MIN(LabKeyId) FROM Lab WHERE LabKeyId <> @0", s.Lab));
-                site.PostBack(new Dictionary<string, string> { { "ddlLab", other } }, eventTarget: "ddlLab");   // not in edit mode: ignored
-                Assert.Equal(s.Lab, Convert.ToString(TestData.Scalar("SELECT LabKeyId FROM crn WHERE crn = @0", a)));
-                site.PostBack(new Dictionary<string, string> { { "ddlLab", s.Lab } }, eventTarget: "ddlLab");
-                site.PostBack(new Dictionary<string, string> { { "cbxEditRoom", "on" } }, eventTarget: "cbxEditRoom");
-                site.PostBack(new Dictionary<string, string> { { "ddlLab", other } }, eventTarget: "ddlLab");
-                Assert.Equal(other, Convert.ToString(TestData.Scalar("SELECT LabKeyId FROM crn WHERE crn = @0", a)));
-                Assert.Equal(s.Lab, Convert.ToString(TestData.Scalar("SELECT LabKeyId FROM crn WHERE crn = @0", b)));
+                string other = S("SELECT MIN(LabKeyId) FROM Lab WHERE LabKeyId <> @0", s.Lab), lab = "SELECT LabKeyId FROM crn WHERE crn = @0";
+                site.PostBack(Dict("ddlLab", other), eventTarget: "ddlLab");   // not in edit mode: ignored
+                Assert.Equal(s.Lab, S(lab, a));
+                site.PostBack(Dict("ddlLab", s.Lab), eventTarget: "ddlLab");
+                site.PostBack(Dict("cbxEditRoom", "on"), eventTarget: "cbxEditRoom");
+                site.PostBack(Dict("ddlLab", other), eventTarget: "ddlLab");
+                Assert.Equal(new[] { other, s.Lab }, new[] { S(lab, a), S(lab, b) });
             }
         }
 
         [Fact]
         public void ArgosImportCreatesStudentsEnrollmentsInstructorCrnAndWelcomeMails_AndRefusesOtherFiles()
         {
-            string n = new Random().Next(10000, 99999).ToString(), course = "A" + n, crn = "7" + n, instructor = "a" + "zq" + n + "@college.example";
+            string n = new Random().Next(10000, 99999).ToString(), course = "A" + n, crn = "7" + n, instructor = "azq" + n + "@college.example";
             string[] students = { "argosa" + n + "@example.edu", "argosb" + n + "@example.edu", "argosc" + n + "@example.edu" };
-            TestData.Scalar("INSERT INTO course (course, courseDescription, isLabCourse) VALUES (@0, 'Argos test lab', 1)", course);
+            S("INSERT INTO course (course, courseDescription, isLabCourse) VALUES (@0, 'Argos test lab', 1)", course);
             var rows = new List<string[]> { new[] { "Name", "ID", "Status", "Term", "CRN", "Course", "Instructor", "Credits", "Site", "Campus" } };
-            rows.Add(new[] { "Stu A", "1", "E", "CURRENT", crn, course + "-L07", "Zq" + n + " Alex", "3", "M", students[0] });
-            rows.Add(new[] { "Stu B", "2", "E", "CURRENT", crn, course + "-L07", "Zq" + n + " Alex", "3", "M", students[1] });
-            rows.Add(new[] { "Stu C", "3", "E", "CURRENT", "6" + n, "ENG100-L01", "Zq" + n + " Alex", "3", "M", students[2] });   // not a lab course
+            for (int i = 0; i < 3; i++)   // the third is not a lab course
+                rows.Add(new[] { "Stu " + i, "" + i, "E", "CURRENT", i < 2 ? crn : "6" + n, i < 2 ? course + "-L07" : "ENG100-L01", "Zq" + n + " Alex", "3", "M", students[i] });
             byte[] xlsx = Xlsx(rows);
-            Func<string, int> users = e => Convert.ToInt32(TestData.Scalar("SELECT COUNT(*) FROM AspNetUsers WHERE Email = @0", e));
+            Func<string, int> users = e => N("SELECT COUNT(*) FROM AspNetUsers WHERE Email = @0", e);
             using (var site = new SiteClient())
             {
                 site.Login();
@@ -230,11 +217,12 @@ namespace ThreeDLabManager.Tests
                 Submit(site, "btnImportBanner", file: Tuple.Create("Argos_Lab_Roster.xlsx", xlsx));
                 Assert.Contains("2 new students and 1 new instructors were added.", site.Html);
             }
+            string uid = TestData.UserId(instructor);
             Assert.Equal(new[] { 1, 1, 0, 1 }, new[] { users(students[0]), users(students[1]), users(students[2]), users(instructor) });
-            Assert.Equal("2", Convert.ToString(TestData.Scalar("SELECT COUNT(*) FROM courseEnrollment WHERE crn = @0", crn)));
-            Assert.Equal(TestData.UserId(instructor), Convert.ToString(TestData.Scalar("SELECT AspNetUsersId FROM courseInstructor WHERE crn = @0", crn)));
-            Assert.Equal(course + " L07 " + Term + " " + TestData.UserId(instructor), Convert.ToString(TestData.Scalar(
-                "SELECT c.course + ' ' + crn.courseSection + ' ' + CONVERT(varchar(10), crn.termKeyId) + ' ' + crn.instructorKeyId FROM crn INNER JOIN course c ON c.courseKeyId = crn.courseKeyId WHERE crn.crn = @0", crn)));
+            Assert.Equal(2, N("SELECT COUNT(*) FROM courseEnrollment WHERE crn = @0", crn));
+            Assert.Equal(uid, S("SELECT AspNetUsersId FROM courseInstructor WHERE crn = @0", crn));
+            Assert.Equal(course + " L07 " + Term + " " + uid, S("SELECT c.course + ' ' + crn.courseSection + ' ' + CONVERT(varchar(10), crn.termKeyId) + ' ' + crn.instructorKeyId"
+                + " FROM crn INNER JOIN course c ON c.courseKeyId = crn.courseKeyId WHERE crn.crn = @0", crn));
             var mails = Directory.GetFiles("/tmp/ThreeDLabManager/mail", "*.eml").Select(File.ReadAllText).Where(m => m.Contains("Welcome to the CALVEVAN")).ToList();
             foreach (string to in new[] { students[0], students[1], instructor })
                 Assert.Single(mails, m => Regex.IsMatch(m, "^To: .*" + Regex.Escape(to), RegexOptions.Multiline | RegexOptions.IgnoreCase));
@@ -242,113 +230,100 @@ namespace ThreeDLabManager.Tests
 
         // ---- helpers ----
 
-        private class NewSiteData { public string Key, Lab, Room, Course; public string[] Crns; }
+        private class Site { public string Key, Lab, Room, Course; public string[] Crns; }
 
-        /// <summary>A site of its own (default hours for the current term), one lab, one lab course with sections L1..Ln.</summary>
-        private static NewSiteData NewSite(int sections)
+        /// <summary>A site of its own (default hours for the current term) with one lab and a lab course with sections L1..Ln.</summary>
+        private static Site NewSite(int sections)
         {
             string n = Guid.NewGuid().ToString("N").Substring(0, 5).ToUpper();
-            var s = new NewSiteData { Key = "S" + n, Room = "R" + n, Course = "C" + n };
-            TestData.Scalar("INSERT INTO site (siteKeyId, siteName, shortSiteName) VALUES (@0, @1, @1)", s.Key, "Test site " + n);
-            TestData.Scalar("EXEC GenerateSiteHours @0, @1", s.Key, int.Parse(Term));
-            TestData.Scalar("INSERT INTO Lab (siteKeyId, RoomNum) VALUES (@0, @1)", s.Key, s.Room);
-            s.Lab = Convert.ToString(TestData.Scalar("SELECT LabKeyId FROM Lab WHERE siteKeyId = @0", s.Key));
-            TestData.Scalar("INSERT INTO course (course, courseDescription, isLabCourse) VALUES (@0, 'Test lab', 1)", s.Course);
+            var s = new Site { Key = "S" + n, Room = "R" + n, Course = "C" + n };
+            S("INSERT INTO site (siteKeyId, siteName, shortSiteName) VALUES (@0, @1, @1)", s.Key, "Test site " + n);
+            S("EXEC GenerateSiteHours @0, @1", s.Key, int.Parse(Term));
+            S("INSERT INTO Lab (siteKeyId, RoomNum) VALUES (@0, @1)", s.Key, s.Room);
+            s.Lab = S("SELECT LabKeyId FROM Lab WHERE siteKeyId = @0", s.Key);
+            S("INSERT INTO course (course, courseDescription, isLabCourse) VALUES (@0, 'Test lab', 1)", s.Course);
             s.Crns = Enumerable.Range(1, sections).Select(i => new Random(Guid.NewGuid().GetHashCode()).Next(100000, 999999).ToString()).ToArray();
             for (int i = 0; i < sections; i++)
-                TestData.Scalar("INSERT INTO crn (crn, courseKeyId, courseSection, termKeyId, LabKeyId) SELECT @0, courseKeyId, @1, @2, @3 FROM course WHERE course = @4",
+                S("INSERT INTO crn (crn, courseKeyId, courseSection, termKeyId, LabKeyId) SELECT @0, courseKeyId, @1, @2, @3 FROM course WHERE course = @4",
                     s.Crns[i], "L" + (i + 1), int.Parse(Term), int.Parse(s.Lab), s.Course);
             return s;
         }
 
-        /// <summary>An admin on the site admin page with the term and course chosen as the page's script does; the feed is loaded unless told not to.</summary>
-        private static SiteClient AdminSession(string crn, bool fetch, out string page)
+        /// <summary>A new admin on the site admin page with term and course chosen as the page and its script do; the calendar feed loaded if asked.</summary>
+        private static SiteClient AdminSession(string crn, bool feed, out string page)
         {
             var site = new SiteClient();
             site.Login(TestData.CreateUser("admin"), TestData.Password);
-            site.Get(AdminPage);
-            site.PostBack(new Dictionary<string, string> { { "ddlTerm", Term } }, eventTarget: "ddlTerm");
-            page = site.PostBack(new Dictionary<string, string> { { "ddlCrn", crn } }, eventTarget: "ddlCrn");
-            Assert.Equal("1", D(site.PageMethod(AdminPage, "Crn_SelectedIndexChanged", "{\"sels\":{\"HoursType\":\"0\",\"Comments\":\"" + crn + "\",\"TermKeyId\":" + Term + "}}")));
-            if (fetch) site.Get(Feed(WeekStart()));
+            site.Get(Admin);
+            site.PostBack(Dict("ddlTerm", Term), eventTarget: "ddlTerm");
+            page = site.PostBack(Dict("ddlCrn", crn), eventTarget: "ddlCrn");
+            Assert.Equal("1", D(site.PageMethod(Admin, "Crn_SelectedIndexChanged", Json("sels", "HoursType", "0", "Comments", crn, "TermKeyId", int.Parse(Term)))));
+            if (feed) site.Get(Feed(WeekStart()));
             return site;
         }
 
+        private static string S(string sql, params object[] args) { return Convert.ToString(TestData.Scalar(sql, args)); }
+        private static int N(string sql, params object[] args) { return Convert.ToInt32(TestData.Scalar(sql, args)); }
+        private static string Row(int id, string expr) { return S("SELECT " + expr + " FROM RoomHours WHERE roomHoursKeyId = @0", id); }
+        private static Dictionary<string, string> Dict(string key, string value) { return new Dictionary<string, string> { { key, value } }; }
         private static DateTime WeekStart() { DateTime t = DateTime.Today.AddDays(14); return t.AddDays(-(int)t.DayOfWeek); }
-        private static string Feed(DateTime sunday) { return "SiteAdmin/HoursJson.ashx?start=" + sunday.ToString("yyyy-MM-dd") + "&end=" + sunday.AddDays(7).ToString("yyyy-MM-dd"); }
+        private static string Feed(DateTime sun) { return "SiteAdmin/HoursJson.ashx?start=" + sun.ToString("yyyy-MM-dd") + "&end=" + sun.AddDays(7).ToString("yyyy-MM-dd"); }
         private static string At(DateTime day, string hm) { return day.ToString("yyyy-MM-dd") + "T" + hm + ":00"; }
-        private static string At(DateTime day, int plusDays) { return At(day.AddDays(plusDays), "00:00"); }
-        private static string Hours(DateTime day, string open, string close, string comment, int days)
+        /// <summary>{"outer":{"k":v,...}}; strings and dates quoted, times as HH:mm:00.</summary>
+        private static string Json(string outer, params object[] kv)
         {
-            return "{\"improperEvent\":{\"Dates\":\"" + day.ToString("yyyy-MM-dd") + "\",\"OpenTime\":\"" + open + "\",\"CloseTime\":\"" + close + "\",\"Comments\":\"" + comment + "\",\"Days\":" + days + "}}";
+            var sb = new StringBuilder("{\"" + outer + "\":{");
+            for (int i = 0; i < kv.Length; i += 2)
+                sb.Append((i > 0 ? "," : "") + "\"" + kv[i] + "\":" + (kv[i + 1] is int ? kv[i + 1].ToString() : "\"" + (kv[i + 1] is DateTime ? ((DateTime)kv[i + 1]).ToString("yyyy-MM-dd") : kv[i + 1]) + "\""));
+            return sb + "}}";
         }
-        private static string Booking(DateTime day, string from, string to, string equipment)
-        {
-            return "{\"improperEvent\":{\"equipmentKeyId\":" + equipment + ",\"description\":\"Test booking\",\"start\":\"" + At(day, from) + "\",\"end\":\"" + At(day, to) + "\"}}";
-        }
+        private static string Hours(DateTime day, string open, string close, string comment, int days) { return Json("improperEvent", "Dates", day, "OpenTime", open + ":00", "CloseTime", close + ":00", "Comments", comment, "Days", days); }
+        private static string Move(int id, DateTime day, string open, string close) { return Json("chours", "RoomHoursKeyId", id, "Dates", day, "OpenTime", open + ":00", "CloseTime", close + ":00"); }
+        private static string Booking(DateTime day, string from, string to, string eq) { return Json("improperEvent", "equipmentKeyId", int.Parse(eq), "description", "Test booking", "start", At(day, from), "end", At(day, to)); }
         private static string D(string json) { return Regex.Match(json, "\"d\":\\s*\"?([^\"}]*)").Groups[1].Value; }
         private static string Field(string obj, string name) { var m = Regex.Match(obj, "\"" + name + "\":\\s*\"([^\"]*)\""); return m.Success ? m.Groups[1].Value : null; }
-        private static string Row(int id, string expr) { return Convert.ToString(TestData.Scalar("SELECT " + expr + " FROM RoomHours WHERE roomHoursKeyId = @0", id)); }
 
-        private static List<string> Options(string html, string list)
+        private static List<string> Options(SiteClient site, string list)
         {
-            string select = Regex.Match(html, "<select[^>]*name=\"[^\"]*" + list + "\"[^>]*>(.*?)</select>", RegexOptions.Singleline).Groups[1].Value;
+            string select = Regex.Match(site.Html, "<select[^>]*name=\"[^\"]*" + list + "\"[^>]*>(.*?)</select>", RegexOptions.Singleline).Groups[1].Value;
             return Regex.Matches(select, "value=\"([^\"]*)\"").Cast<Match>().Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
         }
 
         /// <summary>
-        /// Posts the form as a browser does (multipart, as the page has a file input): multi-select lists send only the
-        /// options chosen in <paramref name="values"/>, plus the button and an optional file for fupBanner.
+        /// Posts the form as a browser does (multipart, as the page has a file input): the button, name/value pairs
+        /// (a name may repeat; multi-select lists send only the options given here) and an optional file for fupBanner.
         /// </summary>
-        private static string Submit(SiteClient site, string button, Dictionary<string, string[]> values = null, Tuple<string, byte[]> file = null)
+        private static void Submit(SiteClient site, string button, params string[] nameValues) { Submit(site, button, null, nameValues); }
+
+        private static void Submit(SiteClient site, string button, Tuple<string, byte[]> file, params string[] nameValues)
         {
             var names = Regex.Matches(site.Html, "name=\"([^\"]*)\"").Cast<Match>().Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
             Func<string, string> full = k => names.FirstOrDefault(x => x == k || x.EndsWith("$" + k)) ?? k;
             var fields = site.FormFields();
-            foreach (Match m in Regex.Matches(site.Html, "<select[^>]*multiple[^>]*name=\"([^\"]*)\"|<select[^>]*name=\"([^\"]*)\"[^>]*multiple"))
-                fields.Remove(WebUtility.HtmlDecode(m.Groups[1].Value + m.Groups[2].Value));
+            foreach (Match m in Regex.Matches(site.Html, "<select[^>]*name=\"([^\"]*)\"[^>]*multiple"))
+                fields.Remove(WebUtility.HtmlDecode(m.Groups[1].Value));
+            for (int i = 0; i < nameValues.Length; i += 2) fields.Remove(full(nameValues[i]));
             var pairs = fields.Select(f => Tuple.Create(f.Key, f.Value)).ToList();
-            foreach (var v in values ?? new Dictionary<string, string[]>())
-            {
-                pairs.RemoveAll(p => p.Item1 == full(v.Key));
-                pairs.AddRange(v.Value.Select(x => Tuple.Create(full(v.Key), x)));
-            }
+            for (int i = 0; i < nameValues.Length; i += 2) pairs.Add(Tuple.Create(full(nameValues[i]), nameValues[i + 1]));
             pairs.Add(Tuple.Create(full(button), "submit"));
             var content = new MultipartFormDataContent();
             foreach (var p in pairs) content.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(p.Item2)), "\"" + p.Item1 + "\"");
-            if (file != null)
-            {
-                var part = new ByteArrayContent(file.Item2);
-                part.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
-                content.Add(part, "\"" + full("fupBanner") + "\"", "\"" + file.Item1 + "\"");
-            }
+            if (file != null) content.Add(new ByteArrayContent(file.Item2), "\"" + full("fupBanner") + "\"", "\"" + file.Item1 + "\"");
             string action = WebUtility.HtmlDecode(Regex.Match(Regex.Match(site.Html, "<form[^>]*>").Value, "action=\"([^\"]*)\"").Groups[1].Value);
-            var http = (HttpClient)typeof(SiteClient).GetField("http", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(site);
-            var send = typeof(SiteClient).GetMethod("Send", BindingFlags.NonPublic | BindingFlags.Instance);
-            return (string)send.Invoke(site, new object[] { http.PostAsync(new Uri(site.Url, action), content).Result });
+            site.Post(action, content);
         }
 
-        /// <summary>A minimal one-sheet .xlsx (inline strings) written with ZipArchive.</summary>
+        /// <summary>A minimal one-sheet .xlsx (workbook, its rels, the sheet with inline strings), written with ZipArchive.</summary>
         private static byte[] Xlsx(List<string[]> rows)
         {
-            const string rel = "http://schemas.openxmlformats.org/", ct = "application/vnd.openxmlformats-";
-            var sheet = new StringBuilder("<worksheet xmlns=\"" + rel + "spreadsheetml/2006/main\"><sheetData>");
-            for (int r = 0; r < rows.Count; r++)
-            {
-                sheet.Append("<row r=\"" + (r + 1) + "\">");
-                for (int c = 0; c < rows[r].Length; c++)
-                    sheet.Append("<c r=\"" + (char)('A' + c) + (r + 1) + "\" t=\"inlineStr\"><is><t>" + WebUtility.HtmlEncode(rows[r][c]) + "</t></is></c>");
-                sheet.Append("</row>");
-            }
-            sheet.Append("</sheetData></worksheet>");
+            const string ns = "http://schemas.openxmlformats.org/";
+            string sheet = string.Concat(rows.Select((row, r) => "<row r=\"" + (r + 1) + "\">" + string.Concat(row.Select((v, c) =>
+                "<c r=\"" + (char)('A' + c) + (r + 1) + "\" t=\"inlineStr\"><is><t>" + WebUtility.HtmlEncode(v) + "</t></is></c>")) + "</row>"));
             var parts = new Dictionary<string, string>
             {
-                { "[Content_Types].xml", "<Types xmlns=\"" + rel + "package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"" + ct + "package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/>"
-                    + "<Override PartName=\"/xl/workbook.xml\" ContentType=\"" + ct + "officedocument.spreadsheetml.sheet.main+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"" + ct + "officedocument.spreadsheetml.worksheet+xml\"/></Types>" },
-                { "_rels/.rels", "<Relationships xmlns=\"" + rel + "package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + rel + "officeDocument/2006/relationships/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>" },
-                { "xl/workbook.xml", "<workbook xmlns=\"" + rel + "spreadsheetml/2006/main\" xmlns:r=\"" + rel + "officeDocument/2006/relationships\"><sheets><sheet name=\"Sheet1\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>" },
-                { "xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"" + rel + "package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + rel + "officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>" },
-                { "xl/worksheets/sheet1.xml", sheet.ToString() }
+                { "xl/workbook.xml", "<workbook xmlns=\"" + ns + "spreadsheetml/2006/main\" xmlns:r=\"" + ns + "officeDocument/2006/relationships\"><sheets><sheet name=\"Sheet1\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>" },
+                { "xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"" + ns + "package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + ns + "officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>" },
+                { "xl/worksheets/sheet1.xml", "<worksheet xmlns=\"" + ns + "spreadsheetml/2006/main\"><sheetData>" + sheet + "</sheetData></worksheet>" }
             };
             using (var ms = new MemoryStream())
             {

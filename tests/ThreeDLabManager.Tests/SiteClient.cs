@@ -35,6 +35,12 @@ namespace ThreeDLabManager.Tests
             return Send(http.GetAsync(path).Result);
         }
 
+        /// <summary>Posts any content (e.g. a multipart form) to a URL relative to the current page.</summary>
+        public string Post(string url, HttpContent content)
+        {
+            return Send(http.PostAsync(new Uri(Url, url), content).Result);
+        }
+
         private string Send(HttpResponseMessage response)
         {
             Url = response.RequestMessage.RequestUri;
@@ -92,7 +98,9 @@ namespace ThreeDLabManager.Tests
             }
             string action = WebUtility.HtmlDecode(Attr(Regex.Match(Html, "<form[^>]*>", RegexOptions.IgnoreCase).Value, "action") ?? "");
             var url = new Uri(Url, action);
-            return Send(http.PostAsync(url, new FormUrlEncodedContent(fields)).Result);
+            // FormUrlEncodedContent refuses values over 64K characters, which a big view state passes.
+            string body = string.Join("&", fields.Select(f => WebUtility.UrlEncode(f.Key) + "=" + WebUtility.UrlEncode(f.Value)));
+            return Send(http.PostAsync(url, new StringContent(body, Encoding.UTF8, "application/x-www-form-urlencoded")).Result);
         }
 
         /// <summary>Calls a [WebMethod] of a page the way the page's script does, and returns the "d" JSON value.</summary>
