@@ -1,7 +1,8 @@
 // Part of the SQL Server stand-in for ThreeDLabManager (SQL Server cannot be had here).
 // The TDS 7.4 server side as Mono's managed System.Data.SqlClient uses it: PRELOGIN (no
 // encryption), LOGIN7, SQL batch, RPC (sp_executesql and procedure calls), transaction-manager
-// requests and attention; results as COLMETADATA/ROW/DONE* tokens, failures as ERROR tokens.
+// requests (begin, commit, rollback) and attention; results as COLMETADATA/ROW/DONE* tokens,
+// failures as ERROR tokens.
 using System.Net.Sockets;
 using System.Numerics;
 using System.Text;
@@ -16,7 +17,6 @@ sealed class TokenWriter : ISink
     int lastDone = -1; byte lastToken; public bool Error; public long TxId;
     public List<string> Errors = new();
     public TokenWriter() { b = new BinaryWriter(ms, Encoding.Unicode); }
-    public bool Empty => ms.Length == 0;
     public bool EndsWithDone => lastDone >= 0 && lastDone + 13 == ms.Length && lastToken == 0xFD;
 
     void BVar(string s) { s ??= ""; b.Write((byte)s.Length); b.Write(Encoding.Unicode.GetBytes(s)); }
@@ -41,7 +41,7 @@ sealed class TokenWriter : ISink
         b.Write((byte)0xAD); b.Write((ushort)(1 + 4 + 1 + 2 * prog.Length + 4));
         b.Write((byte)1); b.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 }); BVar(prog); b.Write(new byte[] { 12, 0, 0x07, 0xD0 });
         EnvChange(4, packetSize.ToString(), packetSize.ToString());
-        Done(false, false, "", 0);
+        Done(0xFD, 0, 0, 0);
     }
 
     public void Done(byte token, ushort status, ushort cmd, long count)
@@ -49,20 +49,16 @@ sealed class TokenWriter : ISink
         lastDone = (int)ms.Position; lastToken = token;
         b.Write(token); b.Write((ushort)(status | 1)); b.Write(cmd); b.Write(count);
     }
-    public void Done(bool inProc, bool count, string verb, long rows)
+    // DONE / DONEINPROC with the row count.
+    public void Done(bool inProc, string verb, long rows)
     {
         ushort cmd = verb switch { "SELECT" => 0xC1, "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
-        Done(inProc ? (byte)0xFF : (byte)0xFD, (ushort)(count ? 0x10 : 0), cmd, count ? rows : 0);
+        Done(inProc ? (byte)0xFF : (byte)0xFD, 0x10, cmd, rows);
     }
-    public void ProcEnd(int status, List<(int ord, string name, Val v)> outs)
+    // RETURNSTATUS 0 and DONEPROC.
+    public void ProcEnd()
     {
-        b.Write((byte)0x79); b.Write(status);
-        foreach (var (ord, name, v) in outs ?? new())
-        {
-            var val = Conv.To(v.V, v.T ?? "nvarchar"); var m = Meta(v.T ?? "nvarchar", new[] { val });
-            b.Write((byte)0xAC); b.Write((ushort)ord); BVar(name); b.Write((byte)1); b.Write(0); b.Write((ushort)0x0009);
-            TypeInfo(m); Value(m, val);
-        }
+        b.Write((byte)0x79); b.Write(0);
         Done(0xFE, (ushort)(Error ? 2 : 0), 0xE0, 0);
     }
     public void TranChange(int kind)
@@ -110,33 +106,24 @@ sealed class TokenWriter : ISink
         b.Write(m.type);
         switch (m.type)
         {
-            case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x24: b.Write(m.len); break;
-            case 0x6A: b.Write((byte)17); b.Write(m.prec); b.Write(m.scale); break;
-            case 0x29: b.Write((byte)7); break;
+            case 0x26: case 0x68: case 0x6D: case 0x6F: b.Write(m.len); break;
+            case 0x6A: b.Write((byte)17); b.Write((byte)38); b.Write(m.scale); break;
             case 0xE7: b.Write(m.plp ? (ushort)0xFFFF : (ushort)8000); b.Write(Collation); break;
-            case 0xA5: b.Write(m.plp ? (ushort)0xFFFF : (ushort)8000); break;
         }
     }
 
-    sealed class M { public byte type, len, prec, scale; public bool plp; }
+    // int, bit, float, decimal(38,s), datetime, and nvarchar (PLP as nvarchar(max) past 4000 chars).
+    sealed class M { public byte type, len, scale; public bool plp; }
     static M Meta(string t, IEnumerable<object> values)
     {
         var m = new M();
         switch (Translator.Base(t))
         {
             case "int": m.type = 0x26; m.len = 4; break;
-            case "bigint": m.type = 0x26; m.len = 8; break;
-            case "smallint": m.type = 0x26; m.len = 2; break;
-            case "tinyint": m.type = 0x26; m.len = 1; break;
             case "bit": m.type = 0x68; m.len = 1; break;
-            case "float": case "real": m.type = 0x6D; m.len = 8; break;
-            case "decimal": case "numeric": case "money": case "smallmoney":
-                var p = t.Split('(', ',', ')'); m.type = 0x6A; m.prec = 38;
-                m.scale = Translator.Base(t).Contains("money") ? (byte)4 : p.Length > 2 && byte.TryParse(p[2], out var sc) ? sc : (byte)0; break;
-            case "datetime": case "smalldatetime": case "datetime2": case "date": case "datetimeoffset": m.type = 0x6F; m.len = 8; break;
-            case "time": m.type = 0x29; break;
-            case "uniqueidentifier": m.type = 0x24; m.len = 16; break;
-            case "varbinary": case "binary": case "image": m.type = 0xA5; m.plp = values.Any(v => v is byte[] x && x.Length > 8000); break;
+            case "float": m.type = 0x6D; m.len = 8; break;
+            case "decimal": m.type = 0x6A; m.scale = byte.Parse(t.Split('(', ',', ')')[2]); break;
+            case "datetime": m.type = 0x6F; m.len = 8; break;
             default: m.type = 0xE7; m.plp = values.Any(v => v is string s && s.Length > 4000); break;
         }
         return m;
@@ -146,11 +133,7 @@ sealed class TokenWriter : ISink
     {
         switch (m.type)
         {
-            case 0x26:
-                if (v == null) { b.Write((byte)0); break; }
-                b.Write(m.len);
-                switch (m.len) { case 1: b.Write(Convert.ToByte(v)); break; case 2: b.Write(Convert.ToInt16(v)); break; case 4: b.Write(Convert.ToInt32(v)); break; default: b.Write(Convert.ToInt64(v)); break; }
-                break;
+            case 0x26: if (v == null) b.Write((byte)0); else { b.Write((byte)4); b.Write((int)v); } break;
             case 0x68: if (v == null) b.Write((byte)0); else { b.Write((byte)1); b.Write((bool)v ? (byte)1 : (byte)0); } break;
             case 0x6D: if (v == null) b.Write((byte)0); else { b.Write((byte)8); b.Write(Convert.ToDouble(v)); } break;
             case 0x6A:
@@ -163,12 +146,8 @@ sealed class TokenWriter : ISink
                 if (v == null) { b.Write((byte)0); break; }
                 var d = (DateTime)v; var days = (d.Date - Dates.Base).Days;
                 b.Write((byte)8); b.Write(days); b.Write((uint)Math.Round((d - d.Date).Ticks * 300.0 / TimeSpan.TicksPerSecond)); break;
-            case 0x29:
-                if (v == null) { b.Write((byte)0); break; }
-                var tk = ((TimeSpan)v).Ticks; b.Write((byte)5); for (int i = 0; i < 5; i++) b.Write((byte)(tk >> (8 * i))); break;
-            case 0x24: if (v == null) b.Write((byte)0); else { b.Write((byte)16); b.Write(((Guid)v).ToByteArray()); } break;
             default:
-                byte[] data = v == null ? null : v is byte[] bb ? bb : Encoding.Unicode.GetBytes((string)v);
+                byte[] data = v == null ? null : Encoding.Unicode.GetBytes((string)v);
                 if (m.plp)
                 {
                     if (data == null) { b.Write(ulong.MaxValue); break; }
@@ -184,7 +163,6 @@ sealed class TokenWriter : ISink
 sealed class TdsSession
 {
     readonly NetworkStream s; int packetSize = 4096; Engine eng; long txCounter;
-    readonly Dictionary<long, string> prepared = new(); long handles;
     public TdsSession(TcpClient c) { s = c.GetStream(); c.NoDelay = true; }
 
     public void Run()
@@ -280,14 +258,8 @@ sealed class TdsSession
     {
         try { a(); }
         catch (SqlError e) { w.Fail(e.Number, e.Message, inProc); }
-        catch (SqliteException e) { w.Fail(Number(e), Clean(e.Message), inProc); }
+        catch (SqliteException e) { w.Fail(50000, Clean(e.Message), inProc); }
         catch (Exception e) when (e is not IOException) { w.Fail(50000, e.Message, inProc); Console.Error.WriteLine(e); }
-    }
-    static int Number(SqliteException e)
-    {
-        string m = e.Message;
-        if (m.Contains("Conversion failed")) return 241;
-        return e.SqliteExtendedErrorCode switch { 2067 or 1555 => 2627, 1299 => 515, 787 => 547, _ => m.Contains("no such") ? 208 : m.Contains("syntax") ? 102 : 50000 };
     }
     static string Clean(string m)
     {
@@ -304,6 +276,7 @@ sealed class TdsSession
 
     void Tx(TokenWriter w) { if (!eng.InTx) w.TxId = ++txCounter; else w.TxId = txCounter; }
 
+    // Transaction-manager request: 5 begin, 7 commit, 8 rollback (SqlConnection.BeginTransaction etc.).
     void Tm(TokenWriter w, BinaryReader r)
     {
         ushort req = r.ReadUInt16();
@@ -312,95 +285,56 @@ sealed class TdsSession
             switch (req)
             {
                 case 5: Tx(w); eng.Begin(w); break;
-                case 7: w.TxId = txCounter; eng.Commit(w); if (Flags(r)) { Tx(w); eng.Begin(w); } break;
-                case 8: w.TxId = txCounter; eng.Rollback(w); if (Flags(r)) { Tx(w); eng.Begin(w); } break;
+                case 7: w.TxId = txCounter; eng.Commit(w); break;
+                case 8: w.TxId = txCounter; eng.Rollback(w); break;
+                default: throw new SqlError(50000, $"Unsupported transaction manager request {req}.");
             }
         });
         w.Done(0xFD, 0, 0, 0);
     }
-    static bool Flags(BinaryReader r)
-    {
-        try { int n = r.ReadByte(); r.ReadBytes(n * 2); return (r.ReadByte() & 1) != 0; } catch (EndOfStreamException) { return false; }
-    }
 
+    // One RPC: sp_executesql (sent by id 10: statement, declarations, values) or a stored procedure by name.
     void Rpc(TokenWriter w, BinaryReader r)
     {
         Tx(w);
+        ushort nl = r.ReadUInt16(); string name = null; int procId = 0;
+        if (nl == 0xFFFF) procId = r.ReadUInt16(); else name = Encoding.Unicode.GetString(r.ReadBytes(nl * 2));
+        r.ReadUInt16(); // option flags
+        var args = new List<(string name, Val v)>();
         while (r.BaseStream.Position < r.BaseStream.Length)
         {
-            ushort nl = r.ReadUInt16(); string name; int procId = 0;
-            if (nl == 0xFFFF) { procId = r.ReadUInt16(); name = ""; } else name = Encoding.Unicode.GetString(r.ReadBytes(nl * 2));
-            r.ReadUInt16(); // option flags
-            var args = new List<(string name, Val v)>(); var outs = new List<int>();
-            while (r.BaseStream.Position < r.BaseStream.Length)
-            {
-                if (msgByte(r) is 0x80 or 0xFF) { r.ReadByte(); break; }
-                int pl = r.ReadByte(); string pn = Encoding.Unicode.GetString(r.ReadBytes(pl * 2));
-                if ((r.ReadByte() & 1) != 0) outs.Add(args.Count);
-                try { args.Add((pn, ReadValue(r))); }
-                catch (SqlError e) { w.Fail(e.Number, e.Message, false); return; }
-            }
-            if (procId == 0) procId = name.ToLowerInvariant().Split('.')[^1].Trim('[', ']') switch { "sp_executesql" => 10, "sp_prepare" => 11, "sp_execute" => 12, "sp_prepexec" => 13, "sp_unprepare" => 15, _ => 0 };
-            Guard(w, true, () =>
-            {
-                Dictionary<string, Val> Named(int skip) => args.Skip(skip).Where(a => a.name.Length > 0).ToDictionary(a => a.name.ToLowerInvariant(), a => a.v);
-                Dictionary<string, Val> vars = null; int status = 0;
-                switch (procId)
-                {
-                    case 0: (status, vars) = eng.CallProc(name, args, w); break;
-                    case 10: eng.Batch(Conv.Str(args[0].v.V), vars = Named(2), w, true); break;
-                    case 11: case 13:
-                        prepared[++handles] = Conv.Str(args[2].v.V); args[0].v.V = handles; args[0].v.T = "int";
-                        if (procId == 13) eng.Batch(prepared[handles], vars = Named(3), w, true);
-                        break;
-                    case 12:
-                        if (!prepared.TryGetValue(Convert.ToInt64(args[0].v.V), out var sql)) throw new SqlError(8179, "Could not find prepared statement with handle " + args[0].v.V + ".");
-                        eng.Batch(sql, vars = Named(1), w, true); break;
-                    case 15: prepared.Remove(Convert.ToInt64(args[0].v.V)); break;
-                    default: throw new SqlError(2812, $"Unsupported system procedure id {procId}.");
-                }
-                w.ProcEnd(status, outs.Select(i => (i, args[i].name, vars != null && args[i].name.Length > 0 && vars.TryGetValue(args[i].name.ToLowerInvariant(), out var v) ? v : args[i].v)).ToList());
-            });
-            if (w.Error) { w.Done(0xFE, 2, 0xE0, 0); break; }
+            int pl = r.ReadByte(); string pn = Encoding.Unicode.GetString(r.ReadBytes(pl * 2));
+            r.ReadByte(); // status flags (no output parameters are used)
+            try { args.Add((pn, ReadValue(r))); }
+            catch (SqlError e) { w.Fail(e.Number, e.Message, false); return; }
         }
+        Guard(w, true, () =>
+        {
+            if (name != null) eng.CallProc(name, args, w);
+            else if (procId == 10) eng.Batch(Conv.Str(args[0].v.V), args.Skip(2).ToDictionary(a => a.name.ToLowerInvariant(), a => a.v), w, true);
+            else throw new SqlError(2812, $"Unsupported system procedure id {procId}.");
+            w.ProcEnd();
+        });
+        if (w.Error) w.Done(0xFE, 2, 0xE0, 0);
     }
-    static int msgByte(BinaryReader r) { var st = r.BaseStream; int v = st.ReadByte(); st.Position--; return v; }
 
-    // One RPC parameter value (TYPE_INFO + data) -> storage value and T-SQL type.
+    // One RPC parameter value (TYPE_INFO + data) -> storage value and T-SQL type. Mono's SqlClient
+    // sends int, bool, DateTime and string values as intn, bitn, datetimen and nvarchar.
     static Val ReadValue(BinaryReader r)
     {
         byte t = r.ReadByte();
-        int fixedLen = t switch { 0x1F => 0, 0x30 or 0x32 => 1, 0x34 => 2, 0x38 or 0x3A or 0x3B or 0x7A => 4, 0x3C or 0x3D or 0x3E or 0x7F => 8, _ => -1 };
-        if (fixedLen >= 0) return Decode(t, fixedLen == 0 ? null : r.ReadBytes(fixedLen), 0);
         switch (t)
         {
-            case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F:
-                { r.ReadByte(); int n = r.ReadByte(); return Decode(t, n == 0 ? null : r.ReadBytes(n), 0); }
-            case 0x6A: case 0x6C:
-                { r.ReadByte(); r.ReadByte(); byte scale = r.ReadByte(); int n = r.ReadByte(); return Decode(t, n == 0 ? null : r.ReadBytes(n), scale); }
-            case 0x28: { int n = r.ReadByte(); return Decode(t, n == 0 ? null : r.ReadBytes(n), 0); }
-            case 0x29: case 0x2A: case 0x2B: { byte scale = r.ReadByte(); int n = r.ReadByte(); return Decode(t, n == 0 ? null : r.ReadBytes(n), scale); }
-            case 0xA5: case 0xA7: case 0xAD: case 0xAF: case 0xE7: case 0xEF:
+            case 0x26: case 0x68: case 0x6F:
+                { r.ReadByte(); int n = r.ReadByte(); return Decode(t, n == 0 ? null : r.ReadBytes(n)); }
+            case 0xE7:
                 {
-                    ushort max = r.ReadUInt16(); if (t is 0xA7 or 0xAF or 0xE7 or 0xEF) r.ReadBytes(5);
+                    ushort max = r.ReadUInt16(); r.ReadBytes(5); // collation
                     byte[] data;
                     if (max == 0xFFFF) data = Plp(r);
                     else { ushort n = r.ReadUInt16(); data = n == 0xFFFF ? null : r.ReadBytes(n); }
-                    return Decode(t, data, 0);
+                    return Decode(t, data);
                 }
-            case 0x22: case 0x23: case 0x63:
-                {
-                    r.ReadInt32(); if (t != 0x22) r.ReadBytes(5);
-                    int n = r.ReadInt32(); return Decode(t, n < 0 ? null : r.ReadBytes(n), 0);
-                }
-            case 0x62:
-                {
-                    r.ReadInt32(); int n = r.ReadInt32(); if (n == 0) return new Val(null, null);
-                    byte bt = r.ReadByte(); var props = r.ReadBytes(r.ReadByte());
-                    byte sc = bt is 0x6A or 0x6C ? props[1] : bt is 0x29 or 0x2A or 0x2B ? props[0] : (byte)0;
-                    return Decode(bt, r.ReadBytes(n - 2 - props.Length), sc);
-                }
-            case 0xF1: { if (r.ReadByte() != 0) { r.ReadBytes(r.ReadByte() * 2); r.ReadBytes(r.ReadByte() * 2); r.ReadBytes(r.ReadUInt16() * 2); } return Decode(0xE7, Plp(r), 0); }
         }
         throw new SqlError(8009, $"Unsupported parameter type 0x{t:X2}.");
     }
@@ -411,51 +345,17 @@ sealed class TdsSession
         for (uint n; (n = r.ReadUInt32()) != 0;) ms.Write(r.ReadBytes((int)n));
         return ms.ToArray();
     }
-    static Val Decode(byte t, byte[] d, byte scale)
+    static Val Decode(byte t, byte[] d)
     {
-        string type = t switch
-        {
-            0x30 => "tinyint", 0x34 => "smallint", 0x38 => "int", 0x7F => "bigint", 0x26 => d?.Length == 8 ? "bigint" : "int",
-            0x32 or 0x68 => "bit", 0x3B or 0x3E or 0x6D => "float", 0x3C or 0x7A or 0x6E => "money", 0x6A or 0x6C => $"decimal(38,{scale})",
-            0x3A or 0x3D or 0x6F or 0x2A or 0x2B => "datetime", 0x28 => "date", 0x29 => "time", 0x24 => "uniqueidentifier",
-            0xA5 or 0xAD or 0x22 => "varbinary", _ => "nvarchar"
-        };
+        string type = t switch { 0x26 => "int", 0x68 => "bit", 0x6F => "datetime", _ => "nvarchar" };
         if (d == null) return new Val(null, type);
-        object v;
-        switch (t)
+        object v = t switch
         {
-            case 0x30: v = (long)d[0]; break;
-            case 0x32: case 0x68: v = d[0] != 0 ? 1L : 0L; break;
-            case 0x34: case 0x38: case 0x7F: case 0x26:
-                v = d.Length switch { 1 => (long)d[0], 2 => (long)BitConverter.ToInt16(d), 4 => (long)BitConverter.ToInt32(d), _ => BitConverter.ToInt64(d) }; break;
-            case 0x3B: case 0x3E: case 0x6D: v = d.Length == 4 ? BitConverter.ToSingle(d) : BitConverter.ToDouble(d); break;
-            case 0x3C: case 0x7A: case 0x6E:
-                v = (d.Length == 4 ? BitConverter.ToInt32(d) : ((long)BitConverter.ToInt32(d, 0) << 32 | BitConverter.ToUInt32(d, 4))) / 10000.0; break;
-            case 0x6A: case 0x6C: v = (double)new BigInteger(d.AsSpan(1), true) / Math.Pow(10, scale) * (d[0] == 1 ? 1 : -1); break;
-            case 0x3A: v = Dates.ToDays(Dates.Base.AddDays(BitConverter.ToUInt16(d, 0)).AddMinutes(BitConverter.ToUInt16(d, 2))); break;
-            case 0x3D: case 0x6F:
-                if (d.Length == 4) goto case 0x3A;
-                v = Dates.ToDays(Dates.Base.AddDays(BitConverter.ToInt32(d, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(d, 4) * 10 / 3.0))); break;
-            case 0x28: v = Dates.ToDays(DateTime.MinValue.AddDays(d[0] | d[1] << 8 | d[2] << 16)); break;
-            case 0x29: v = Conv.ToSqlite(new TimeSpan(TimeTicks(d, d.Length, scale))); break;
-            case 0x2A: case 0x2B:
-                {
-                    int tl = d.Length - 3 - (t == 0x2B ? 2 : 0);
-                    var dt = DateTime.MinValue.AddDays(d[tl] | d[tl + 1] << 8 | d[tl + 2] << 16).AddTicks(TimeTicks(d, tl, scale));
-                    if (t == 0x2B) dt = dt.AddMinutes(BitConverter.ToInt16(d, tl + 3));
-                    v = Dates.ToDays(dt); break;
-                }
-            case 0x24: v = new Guid(d).ToString().ToUpperInvariant(); break;
-            case 0xA5: case 0xAD: case 0x22: v = d; break;
-            case 0xA7: case 0xAF: case 0x23: v = Encoding.Latin1.GetString(d); break;
-            default: v = Encoding.Unicode.GetString(d); break;
-        }
+            0x26 => d.Length == 8 ? BitConverter.ToInt64(d) : (long)BitConverter.ToInt32(d),
+            0x68 => d[0] != 0 ? 1L : 0L,
+            0x6F => Dates.ToDays(Dates.Base.AddDays(BitConverter.ToInt32(d, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(d, 4) * 10 / 3.0))),
+            _ => Encoding.Unicode.GetString(d)
+        };
         return new Val(v, type);
-    }
-    static long TimeTicks(byte[] d, int n, byte scale)
-    {
-        long x = 0; for (int i = 0; i < n; i++) x |= (long)d[i] << (8 * i);
-        for (int i = scale; i < 7; i++) x *= 10;
-        return x;
     }
 }

@@ -38,9 +38,11 @@ namespace ThreeDLabManager.Tests
                 Assert.Contains("Invalid login attempt", site.Html);
                 Assert.Equal(1, Attempts(email, 0));
 
-                site.Login("nobody" + Guid.NewGuid().ToString("N") + "@example.edu", TestData.Password);
+                string unknown = "nobody" + Guid.NewGuid().ToString("N") + "@example.edu";
+                site.Login(unknown, TestData.Password);
                 Assert.Contains("Invalid login attempt", site.Html);
                 Assert.EndsWith("/Account/Login", site.Url.AbsolutePath);
+                Assert.Equal(1, Attempts(unknown, 0));
             }
         }
 
@@ -70,6 +72,7 @@ namespace ThreeDLabManager.Tests
                 site.Login(email, TestData.Password);
                 Assert.Contains("You must have a confirmed email address", site.Html);
                 Assert.Contains("Resend Confirmation", site.Html);
+                Assert.Equal(1, Attempts(email, 0));
 
                 site.PostBack(new Dictionary<string, string> { { "Email", email }, { "Password", TestData.Password } }, button: "ResendConfirm");
                 Assert.Contains("Confirmation email sent", site.Html);
