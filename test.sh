@@ -8,7 +8,8 @@ cd "$(dirname "$0")"
 ./start.sh
 trap './start.sh stop' EXIT
 dotnet build tests/ThreeDLabManager.Tests/ThreeDLabManager.Tests.csproj -nologo -v q -clp:NoSummary
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')
+runner=$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 set +e
 MONO_IOMAP=all mono "$runner" tests/ThreeDLabManager.Tests/bin/ThreeDLabManager.Tests.dll -parallel none "$@" | tee run/xunit.log
 rc=${PIPESTATUS[0]}
