@@ -21,10 +21,9 @@ stop() {
   sleep 1
 }
 
-wait_for() { # url-or-port, what
+wait_for() { # port, what
   for _ in $(seq 1 120); do
-    if [ "$1" -eq "$1" ] 2>/dev/null; then (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
-    fi
+    (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
     sleep 0.5
   done
   echo "start.sh: $2 did not start; see $RUN" >&2; exit 1

@@ -7,9 +7,6 @@ CREATE TABLE dbo.AspNetUsers (
     EmailConfirmed BIT NOT NULL DEFAULT 0,
     PasswordHash NVARCHAR(MAX) NULL,
     SecurityStamp NVARCHAR(MAX) NULL,
-    PhoneNumber NVARCHAR(MAX) NULL,
-    PhoneNumberConfirmed BIT NOT NULL DEFAULT 0,
-    TwoFactorEnabled BIT NOT NULL DEFAULT 0,
     LockoutEndDateUtc DATETIME NULL,
     LockoutEnabled BIT NOT NULL DEFAULT 0,
     AccessFailedCount INT NOT NULL DEFAULT 0,
@@ -24,18 +21,6 @@ CREATE TABLE dbo.AspNetUserRoles (
     UserId NVARCHAR(128) NOT NULL,
     RoleId NVARCHAR(128) NOT NULL,
     PRIMARY KEY (UserId, RoleId)
-);
-CREATE TABLE dbo.AspNetUserClaims (
-    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    UserId NVARCHAR(128) NOT NULL,
-    ClaimType NVARCHAR(MAX) NULL,
-    ClaimValue NVARCHAR(MAX) NULL
-);
-CREATE TABLE dbo.AspNetUserLogins (
-    LoginProvider NVARCHAR(128) NOT NULL,
-    ProviderKey NVARCHAR(128) NOT NULL,
-    UserId NVARCHAR(128) NOT NULL,
-    PRIMARY KEY (LoginProvider, ProviderKey, UserId)
 );
 CREATE TABLE dbo.userLogins (
     userLoginsKeyId INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
@@ -243,33 +228,16 @@ CREATE PROCEDURE dbo.GenerateSiteHours @site NVARCHAR(10), @term INT
 AS
 BEGIN
     INSERT INTO dbo.SiteHours (hoursType, days, dates, openTime, closeTime, comments, siteKeyId, termKeyId, lastUpdated)
-    SELECT 'Normal', 0, NULL, '00:00:00', '00:00:00', 'Sunday closed', @site, @term, GETDATE()
+    SELECT 'Normal', d.days, NULL, d.openTime, d.closeTime, d.comments, @site, @term, GETDATE()
+    FROM (SELECT 0 AS days, '00:00:00' AS openTime, '00:00:00' AS closeTime, 'Sunday closed' AS comments
+          UNION ALL SELECT 1, '08:00:00', '21:00:00', 'Monday'
+          UNION ALL SELECT 2, '08:00:00', '21:00:00', 'Tuesday'
+          UNION ALL SELECT 3, '08:00:00', '21:00:00', 'Wednesday'
+          UNION ALL SELECT 4, '08:00:00', '21:00:00', 'Thursday'
+          UNION ALL SELECT 5, '08:00:00', '21:00:00', 'Friday'
+          UNION ALL SELECT 6, '09:00:00', '17:00:00', 'Saturday') d
     WHERE EXISTS (SELECT 1 FROM dbo.site WHERE siteKeyId = @site) AND EXISTS (SELECT 1 FROM dbo.term WHERE termKeyId = @term)
-      AND NOT EXISTS (SELECT 1 FROM dbo.SiteHours WHERE siteKeyId = @site AND termKeyId = @term AND days = 0);
-    INSERT INTO dbo.SiteHours (hoursType, days, dates, openTime, closeTime, comments, siteKeyId, termKeyId, lastUpdated)
-    SELECT 'Normal', 1, NULL, '08:00:00', '21:00:00', 'Monday', @site, @term, GETDATE()
-    WHERE EXISTS (SELECT 1 FROM dbo.site WHERE siteKeyId = @site) AND EXISTS (SELECT 1 FROM dbo.term WHERE termKeyId = @term)
-      AND NOT EXISTS (SELECT 1 FROM dbo.SiteHours WHERE siteKeyId = @site AND termKeyId = @term AND days = 1);
-    INSERT INTO dbo.SiteHours (hoursType, days, dates, openTime, closeTime, comments, siteKeyId, termKeyId, lastUpdated)
-    SELECT 'Normal', 2, NULL, '08:00:00', '21:00:00', 'Tuesday', @site, @term, GETDATE()
-    WHERE EXISTS (SELECT 1 FROM dbo.site WHERE siteKeyId = @site) AND EXISTS (SELECT 1 FROM dbo.term WHERE termKeyId = @term)
-      AND NOT EXISTS (SELECT 1 FROM dbo.SiteHours WHERE siteKeyId = @site AND termKeyId = @term AND days = 2);
-    INSERT INTO dbo.SiteHours (hoursType, days, dates, openTime, closeTime, comments, siteKeyId, termKeyId, lastUpdated)
-    SELECT 'Normal', 3, NULL, '08:00:00', '21:00:00', 'Wednesday', @site, @term, GETDATE()
-    WHERE EXISTS (SELECT 1 FROM dbo.site WHERE siteKeyId = @site) AND EXISTS (SELECT 1 FROM dbo.term WHERE termKeyId = @term)
-      AND NOT EXISTS (SELECT 1 FROM dbo.SiteHours WHERE siteKeyId = @site AND termKeyId = @term AND days = 3);
-    INSERT INTO dbo.SiteHours (hoursType, days, dates, openTime, closeTime, comments, siteKeyId, termKeyId, lastUpdated)
-    SELECT 'Normal', 4, NULL, '08:00:00', '21:00:00', 'Thursday', @site, @term, GETDATE()
-    WHERE EXISTS (SELECT 1 FROM dbo.site WHERE siteKeyId = @site) AND EXISTS (SELECT 1 FROM dbo.term WHERE termKeyId = @term)
-      AND NOT EXISTS (SELECT 1 FROM dbo.SiteHours WHERE siteKeyId = @site AND termKeyId = @term AND days = 4);
-    INSERT INTO dbo.SiteHours (hoursType, days, dates, openTime, closeTime, comments, siteKeyId, termKeyId, lastUpdated)
-    SELECT 'Normal', 5, NULL, '08:00:00', '21:00:00', 'Friday', @site, @term, GETDATE()
-    WHERE EXISTS (SELECT 1 FROM dbo.site WHERE siteKeyId = @site) AND EXISTS (SELECT 1 FROM dbo.term WHERE termKeyId = @term)
-      AND NOT EXISTS (SELECT 1 FROM dbo.SiteHours WHERE siteKeyId = @site AND termKeyId = @term AND days = 5);
-    INSERT INTO dbo.SiteHours (hoursType, days, dates, openTime, closeTime, comments, siteKeyId, termKeyId, lastUpdated)
-    SELECT 'Normal', 6, NULL, '09:00:00', '17:00:00', 'Saturday', @site, @term, GETDATE()
-    WHERE EXISTS (SELECT 1 FROM dbo.site WHERE siteKeyId = @site) AND EXISTS (SELECT 1 FROM dbo.term WHERE termKeyId = @term)
-      AND NOT EXISTS (SELECT 1 FROM dbo.SiteHours WHERE siteKeyId = @site AND termKeyId = @term AND days = 6);
+      AND NOT EXISTS (SELECT 1 FROM dbo.SiteHours h WHERE h.siteKeyId = @site AND h.termKeyId = @term AND h.days = d.days);
 END
 GO
 
@@ -318,11 +286,11 @@ INSERT INTO dbo.AspNetRoles (Id, Name, RoleValue) VALUES ('10000000-0000-0000-00
 INSERT INTO dbo.AspNetRoles (Id, Name, RoleValue) VALUES ('10000000-0000-0000-0000-000000000003', 'helpDesk', 3);
 INSERT INTO dbo.AspNetRoles (Id, Name, RoleValue) VALUES ('10000000-0000-0000-0000-000000000001', 'authenticatedUser', 1);
 
-INSERT INTO dbo.AspNetUsers (Id, Email, EmailConfirmed, PasswordHash, SecurityStamp, PhoneNumber, PhoneNumberConfirmed,
-    TwoFactorEnabled, LockoutEndDateUtc, LockoutEnabled, AccessFailedCount, UserName)
+INSERT INTO dbo.AspNetUsers (Id, Email, EmailConfirmed, PasswordHash, SecurityStamp, LockoutEndDateUtc, LockoutEnabled,
+    AccessFailedCount, UserName)
 VALUES ('00000000-0000-0000-0000-000000000001', 'appadmin@example.edu', 1,
     'PBKDF2$10000$WhwP/uDduhHA/+5aHKvN7w==$mauQdD4Jw/4Poo+KLvdZI4lSkIyn/eOMkHHvjR3PDQ4=',
-    '6f1c2d3e-4a5b-4c6d-8e7f-9a0b1c2d3e4f', NULL, 0, 0, NULL, 1, 0, 'appadmin@example.edu');
+    '6f1c2d3e-4a5b-4c6d-8e7f-9a0b1c2d3e4f', NULL, 1, 0, 'appadmin@example.edu');
 INSERT INTO dbo.AspNetUserRoles (UserId, RoleId) VALUES ('00000000-0000-0000-0000-000000000001', '10000000-0000-0000-0000-000000000100');
 
 INSERT INTO dbo.menuItems (menuText, menuTarget, menuItemOrder, menuItemDescription, menuItemParentId, userMinimumRole, userMaximumRole, inActive)

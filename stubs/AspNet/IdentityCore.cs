@@ -1,14 +1,13 @@
 // Stand-in replacing Microsoft.AspNet.Identity (Microsoft.AspNet.Identity.Core, not served by any
 // registry here), with only the members this app calls: IdentityResult, the mail service
-// interface, the password hasher and UserManager<TUser> (look-ups, password check, create, roles,
+// interface and UserManager<TUser> (look-ups, password check, create, roles,
 // lockout counting, email confirmation tokens, SendEmail). The real library's async methods and
 // their sync extension methods are plain instance methods here.
 //
 // Password hashes: "PBKDF2$<iterations>$" + base64(16-byte random salt) + "$" +
 // base64(32-byte PBKDF2-HMAC-SHA256); new hashes use 10000 iterations.
 // Email confirmation tokens: base64url(8-byte UTC ticks + HMAC-SHA256 over purpose, user id and
-// ticks, keyed by the user's security stamp and password hash); valid for one day, and no longer
-// once the stamp or the password changes. Nothing extra is stored.
+// ticks, keyed by the user's security stamp and password hash). Nothing extra is stored.
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
@@ -58,77 +57,38 @@ namespace Microsoft.AspNet.Identity
         Task SendAsync(IdentityMessage message);
     }
 
-    public enum PasswordVerificationResult
-    {
-        Failed = 0,
-        Success = 1,
-        SuccessRehashNeeded = 2
-    }
-
-    public interface IPasswordHasher
-    {
-        string HashPassword(string password);
-        PasswordVerificationResult VerifyHashedPassword(string hashedPassword, string providedPassword);
-    }
-
     /// <summary>PBKDF2-HMAC-SHA256 in the format "PBKDF2$iterations$salt$hash" (base64 parts).</summary>
-    public class PasswordHasher : IPasswordHasher
+    internal static class PasswordHasher
     {
         private const int Iterations = 10000;
-        private const int SaltBytes = 16;
-        private const int HashBytes = 32;
 
-        public virtual string HashPassword(string password)
+        internal static string HashPassword(string password)
         {
-            if (password == null)
-                throw new ArgumentNullException("password");
-            byte[] salt = new byte[SaltBytes];
+            byte[] salt = new byte[16];
             using (RandomNumberGenerator random = RandomNumberGenerator.Create())
                 random.GetBytes(salt);
             return "PBKDF2$" + Iterations + "$" + Convert.ToBase64String(salt) + "$"
-                + Convert.ToBase64String(Derive(password, salt, Iterations, HashBytes));
+                + Convert.ToBase64String(Derive(password, salt, Iterations, 32));
         }
 
-        public virtual PasswordVerificationResult VerifyHashedPassword(string hashedPassword, string providedPassword)
+        internal static bool VerifyHashedPassword(string hashedPassword, string providedPassword)
         {
-            if (string.IsNullOrEmpty(hashedPassword) || providedPassword == null)
-                return PasswordVerificationResult.Failed;
-            string[] parts = hashedPassword.Split('$');
+            string[] parts = (hashedPassword ?? "").Split('$');
             int iterations;
             if (parts.Length != 4 || parts[0] != "PBKDF2" || !int.TryParse(parts[1], out iterations) || iterations < 1)
-                return PasswordVerificationResult.Failed;
-            byte[] salt, expected;
-            try
-            {
-                salt = Convert.FromBase64String(parts[2]);
-                expected = Convert.FromBase64String(parts[3]);
-            }
-            catch (FormatException)
-            {
-                return PasswordVerificationResult.Failed;
-            }
-            if (salt.Length == 0 || expected.Length == 0)
-                return PasswordVerificationResult.Failed;
-            byte[] actual = Derive(providedPassword, salt, iterations, expected.Length);
-            if (!FixedTimeEquals(actual, expected))
-                return PasswordVerificationResult.Failed;
-            return iterations < Iterations ? PasswordVerificationResult.SuccessRehashNeeded : PasswordVerificationResult.Success;
+                return false;
+            byte[] expected = Convert.FromBase64String(parts[3]);
+            byte[] actual = Derive(providedPassword, Convert.FromBase64String(parts[2]), iterations, expected.Length);
+            int difference = 0;
+            for (int i = 0; i < expected.Length; i++)
+                difference |= actual[i] ^ expected[i];
+            return difference == 0;
         }
 
         private static byte[] Derive(string password, byte[] salt, int iterations, int length)
         {
             using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(password, salt, iterations, HashAlgorithmName.SHA256))
                 return pbkdf2.GetBytes(length);
-        }
-
-        internal static bool FixedTimeEquals(byte[] a, byte[] b)
-        {
-            if (a == null || b == null || a.Length != b.Length)
-                return false;
-            int difference = 0;
-            for (int i = 0; i < a.Length; i++)
-                difference |= a[i] ^ b[i];
-            return difference == 0;
         }
     }
 
@@ -142,7 +102,6 @@ namespace Microsoft.AspNet.Identity
             if (store == null)
                 throw new ArgumentNullException("store");
             Store = store;
-            PasswordHasher = new PasswordHasher();
             // Users made by any manager (the course import uses a plain one) can be locked out;
             // the count and time span that do it are set by ApplicationUserManager.Create.
             UserLockoutEnabledByDefault = true;
@@ -150,7 +109,6 @@ namespace Microsoft.AspNet.Identity
         }
 
         protected internal UserStore<TUser> Store { get; private set; }
-        public IPasswordHasher PasswordHasher { get; set; }
         public IIdentityMessageService EmailService { get; set; }
         public bool UserLockoutEnabledByDefault { get; set; }
         public TimeSpan DefaultAccountLockoutTimeSpan { get; set; }
@@ -198,15 +156,7 @@ namespace Microsoft.AspNet.Identity
 
         public virtual bool CheckPassword(TUser user, string password)
         {
-            if (user == null || password == null)
-                return false;
-            PasswordVerificationResult result = PasswordHasher.VerifyHashedPassword(user.PasswordHash, password);
-            if (result == PasswordVerificationResult.SuccessRehashNeeded)
-            {
-                user.PasswordHash = PasswordHasher.HashPassword(password);
-                Store.Update(user);
-            }
-            return result != PasswordVerificationResult.Failed;
+            return user != null && password != null && PasswordHasher.VerifyHashedPassword(user.PasswordHash, password);
         }
 
         public virtual bool IsLockedOut(string userId)
@@ -300,12 +250,6 @@ namespace Microsoft.AspNet.Identity
         }
 
         public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        protected virtual void Dispose(bool disposing)
         {
         }
 

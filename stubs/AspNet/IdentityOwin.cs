@@ -24,16 +24,10 @@ namespace Microsoft.AspNet.Identity.Owin
     {
     }
 
-    public class SignInManager<TUser, TKey> : IDisposable
-        where TUser : IdentityUser, new()
-        where TKey : IEquatable<TKey>
+    public class SignInManager<TUser, TKey> where TUser : IdentityUser, new()
     {
         public SignInManager(UserManager<TUser> userManager, IAuthenticationManager authenticationManager)
         {
-            if (userManager == null)
-                throw new ArgumentNullException("userManager");
-            if (authenticationManager == null)
-                throw new ArgumentNullException("authenticationManager");
             UserManager = userManager;
             AuthenticationManager = authenticationManager;
         }
@@ -44,7 +38,8 @@ namespace Microsoft.AspNet.Identity.Owin
         /// <summary>
         /// Unknown user or wrong password: Failure (counted toward lockout when shouldLockout, and
         /// LockedOut once the count locks the user out). Locked-out user: LockedOut, whatever the
-        /// password. Right password: the failure count is reset and the user is signed in.
+        /// password. Right password: the failure count is reset and the user is signed in under
+        /// their email, the name the pages look users up by.
         /// </summary>
         public virtual SignInStatus PasswordSignIn(string userName, string password, bool isPersistent, bool shouldLockout)
         {
@@ -56,7 +51,8 @@ namespace Microsoft.AspNet.Identity.Owin
             if (UserManager.CheckPassword(user, password))
             {
                 UserManager.ResetAccessFailedCount(user.Id);
-                SignIn(user, isPersistent, false);
+                ClaimsIdentity identity = new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, user.Email) }, "ApplicationCookie");
+                AuthenticationManager.SignIn(new AuthenticationProperties { IsPersistent = isPersistent }, identity);
                 return SignInStatus.Success;
             }
             if (shouldLockout)
@@ -67,50 +63,14 @@ namespace Microsoft.AspNet.Identity.Owin
             }
             return SignInStatus.Failure;
         }
-
-        /// <summary>Signs the user in under their email (their user name when there is no email).</summary>
-        public virtual void SignIn(TUser user, bool isPersistent, bool rememberBrowser)
-        {
-            string name = string.IsNullOrEmpty(user.Email) ? user.UserName : user.Email;
-            ClaimsIdentity identity = new ClaimsIdentity(new[]
-            {
-                new Claim(ClaimTypes.Name, name),
-                new Claim(ClaimTypes.NameIdentifier, user.Id)
-            }, "ApplicationCookie");
-            AuthenticationManager.SignIn(new AuthenticationProperties { IsPersistent = isPersistent }, identity);
-        }
-
-        public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        protected virtual void Dispose(bool disposing)
-        {
-        }
     }
 
     public static class OwinContextExtensions
     {
-        private static string Key<T>()
-        {
-            return typeof(T).AssemblyQualifiedName;
-        }
-
         /// <summary>The request's T, made by the factory registered with CreatePerOwinContext.</summary>
         public static T Get<T>(this IOwinContext context)
         {
-            if (context == null)
-                throw new ArgumentNullException("context");
-            return context.Get<T>(Key<T>());
-        }
-
-        public static IOwinContext Set<T>(this IOwinContext context, T value)
-        {
-            if (context == null)
-                throw new ArgumentNullException("context");
-            return context.Set(Key<T>(), value);
+            return context.Get<T>(typeof(T).AssemblyQualifiedName);
         }
 
         public static TManager GetUserManager<TManager>(this IOwinContext context)
@@ -129,8 +89,6 @@ namespace Owin
         /// <summary>Registers a factory for one T per request.</summary>
         public static IAppBuilder CreatePerOwinContext<T>(this IAppBuilder app, Func<T> createCallback) where T : class
         {
-            if (createCallback == null)
-                throw new ArgumentNullException("createCallback");
             return app.CreatePerOwinContext<T>((options, context) => createCallback());
         }
 
@@ -138,10 +96,6 @@ namespace Owin
         public static IAppBuilder CreatePerOwinContext<T>(this IAppBuilder app,
             Func<IdentityFactoryOptions<T>, IOwinContext, T> createCallback) where T : class
         {
-            if (app == null)
-                throw new ArgumentNullException("app");
-            if (createCallback == null)
-                throw new ArgumentNullException("createCallback");
             IdentityFactoryOptions<T> options = new IdentityFactoryOptions<T>();
             OwinContext.Register(typeof(T).AssemblyQualifiedName, context => createCallback(options, context));
             return app;

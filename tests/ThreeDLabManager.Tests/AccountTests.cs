@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -66,7 +65,6 @@ namespace ThreeDLabManager.Tests
         public void UnconfirmedUserGetsTheResendPromptAndTheButtonMailsALink()
         {
             string email = TestData.CreateUser("authenticatedUser", confirmed: false);
-            string mailDir = "/tmp/ThreeDLabManager/mail";
             using (var site = new SiteClient())
             {
                 site.Login(email, TestData.Password);
@@ -76,7 +74,7 @@ namespace ThreeDLabManager.Tests
 
                 site.PostBack(new Dictionary<string, string> { { "Email", email }, { "Password", TestData.Password } }, button: "ResendConfirm");
                 Assert.Contains("Confirmation email sent", site.Html);
-                string mail = Directory.GetFiles(mailDir, "*.eml").Select(File.ReadAllText).Single(m => m.Contains("To: " + email));
+                string mail = TestData.Mails(email).Single();
                 Assert.Contains("Account/Confirm?code=", mail);
             }
         }

@@ -14,11 +14,6 @@ namespace ThreeDLabManager.Tests
     {
         private const string AdminPage = "ApplicationAdmin/AppAdminPage";
 
-        private static string Unique(string prefix, int length = 6)
-        {
-            return prefix + Guid.NewGuid().ToString("N").Substring(0, length).ToUpperInvariant();
-        }
-
         private static int Count(string sql, params object[] args)
         {
             return Convert.ToInt32(TestData.Scalar(sql, args));
@@ -32,25 +27,6 @@ namespace ThreeDLabManager.Tests
             return site;
         }
 
-        /// <summary>Follows the link a grid renders for the Update command of its row in edit mode.</summary>
-        private static string UpdateLinkTarget(SiteClient site)
-        {
-            return Regex.Match(site.Html, @"__doPostBack\(&#39;([^&]*)&#39;,&#39;&#39;\)"">Update").Groups[1].Value;
-        }
-
-        /// <summary>Posts the form with a file, as a browser does for an asp:FileUpload.</summary>
-        private static string PostWithFile(SiteClient site, string button, string fileField, string fileName, byte[] content)
-        {
-            var form = new MultipartFormDataContent();
-            foreach (var f in site.FormFields())
-                form.Add(new StringContent(f.Value), f.Key);
-            string buttonName = Regex.Match(site.Html, "name=\"([^\"]*\\$" + button + ")\"").Groups[1].Value;
-            form.Add(new StringContent("Upload"), buttonName);
-            string fileName2 = Regex.Match(site.Html, "<input[^>]*type=\"file\"[^>]*name=\"([^\"]*\\$" + fileField + ")\"").Groups[1].Value;
-            form.Add(new ByteArrayContent(content), fileName2, fileName);
-            return site.Post(site.Url.AbsolutePath, form);
-        }
-
         private static readonly byte[] BlankPng = Convert.FromBase64String(
             "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR4nGNgAAIAAAUAAXpeqz8AAAAASUVORK5CYII=");
 
@@ -59,7 +35,7 @@ namespace ThreeDLabManager.Tests
         {
             using (var site = Admin(AdminPage))
             {
-                string key = Unique("T", 5);
+                string key = TestData.Unique("T", 5);
                 string answer = site.PageMethod(AdminPage + ".aspx", "AddSite",
                     "{\"newSite\":{\"SiteKeyId\":\"" + key + "\",\"SiteName\":\"Site " + key + "\",\"ShortSiteName\":\"" + key + "\"}}");
                 Assert.Equal("{\"d\":1}", answer);
@@ -68,7 +44,7 @@ namespace ThreeDLabManager.Tests
                 site.PostBack(new Dictionary<string, string> { { "ddlSite", key } }, eventTarget: "ddlSite");
                 site.PostBack(new Dictionary<string, string> { { "ddlTerm", "1" } }, eventTarget: "ddlTerm");
                 site.PostBack(new Dictionary<string, string> { { "ddlTerm", "0" } }, eventTarget: "ddlTerm");
-                string code = Unique("TC");
+                string code = TestData.Unique("TC", 6);
                 site.PostBack(new Dictionary<string, string> { { "txtTermCode", code }, { "txtTermDescription", "Term " + code },
                     { "txtTermStart", "1/4/2027" }, { "txtTermEnd", "4/30/2027" } }, button: "btnSaveTerm");
                 string termId = Convert.ToString(TestData.Scalar("SELECT termKeyId FROM term WHERE calvevanTermCode = @0", code));
@@ -82,7 +58,7 @@ namespace ThreeDLabManager.Tests
                 Assert.Contains("Saturday", site.Html);
                 site.PostBack(eventTarget: "gvDefaultHours", eventArgument: "Edit$1");
                 var cells = site.FormFields().Keys.Where(k => k.Contains("$gvDefaultHours$")).ToList();
-                site.PostBack(new Dictionary<string, string> { { cells[1], "07:30:00" } }, eventTarget: UpdateLinkTarget(site));
+                site.PostBack(new Dictionary<string, string> { { cells[1], "07:30:00" } }, eventTarget: site.UpdateLinkTarget());
                 Assert.Equal("07:30:00", TestData.Scalar("SELECT openTime FROM SiteHours WHERE siteKeyId = @0 AND termKeyId = @1 AND days = 1", key, termId));
 
                 // Special hours: a date outside the term is refused, one inside is added.
@@ -103,7 +79,7 @@ namespace ThreeDLabManager.Tests
                 Assert.Equal(1, Count("SELECT COUNT(*) FROM Lab WHERE siteKeyId = @0 AND RoomNum = @1", key, "R-" + key));
                 Assert.Contains("R-" + key, site.Html);
 
-                string page = PostWithFile(site, "btnUploadLogo", "fluLogo", "logo.jpg", BlankPng);
+                string page = site.PostMultipart("btnUploadLogo", new string[0], "fluLogo", "logo.jpg", BlankPng);
                 Assert.Contains("/Images/siteMainLogo.jpg?v=", page);
                 using (var web = new System.Net.WebClient())
                     Assert.Equal(BlankPng, web.DownloadData(SiteClient.BaseUrl + "Images/siteMainLogo.jpg"));
@@ -114,7 +90,7 @@ namespace ThreeDLabManager.Tests
         public void LabSiteAddSite_RefusesDuplicateKeyAndMissingName()
         {
             Assert.Equal(-1, new LabSite { SiteKeyId = "0001", SiteName = "Another main site", ShortSiteName = "Dup" }.AddSite());
-            string key = Unique("N", 5);
+            string key = TestData.Unique("N", 5);
             Assert.Equal(-2, new LabSite { SiteKeyId = key, SiteName = "", ShortSiteName = key }.AddSite());
             Assert.Equal(1, Count("SELECT COUNT(*) FROM site WHERE siteKeyId = '0001'"));
             Assert.Equal(0, Count("SELECT COUNT(*) FROM site WHERE siteKeyId = @0", key));
@@ -128,7 +104,7 @@ namespace ThreeDLabManager.Tests
                 site.PostBack(button: "btnAdd");
                 Assert.Contains("Select a group above to add the equipment to.", site.Html);
 
-                string group = Unique("Group "), renamed = group + " renamed";
+                string group = TestData.Unique("Group ", 6), renamed = group + " renamed";
                 site.PostBack(button: "btnAddGroup");
                 site.PostBack(new Dictionary<string, string> { { "txtAddGroup", group } }, button: "btnSaveGroup");
                 string groupId = Convert.ToString(TestData.Scalar("SELECT resourceGroupsKeyId FROM resourceGroups WHERE resourceGroupName = @0", group));
@@ -137,7 +113,7 @@ namespace ThreeDLabManager.Tests
                 site.PostBack(new Dictionary<string, string> { { "txtAddGroup", renamed } }, button: "btnSaveGroup");
                 Assert.Equal(renamed, TestData.Scalar("SELECT resourceGroupName FROM resourceGroups WHERE resourceGroupsKeyId = @0", groupId));
 
-                string item = Unique("Scanner ");
+                string item = TestData.Unique("Scanner ", 6);
                 site.PostBack(new Dictionary<string, string> { { "ddlEqGroupSel", groupId } }, eventTarget: "ddlEqGroupSel");
                 site.PostBack(button: "btnAdd");
                 site.PostBack(new Dictionary<string, string> { { "txtDescription", item }, { "txtModelNumber", "SC-1" },
@@ -151,7 +127,7 @@ namespace ThreeDLabManager.Tests
                 site.PostBack(new Dictionary<string, string> { { "txtModelNumber", "SC-2" } }, button: "btnAdd");
                 Assert.Equal("SC-2", TestData.Scalar("SELECT equipmentModelNumber FROM equipmentCatalog WHERE equipmentCatalogKeyId = @0", itemId));
 
-                string serial = Unique("SN-");
+                string serial = TestData.Unique("SN-", 6);
                 site.PostBack(eventTarget: "gvEquipmentInfo", eventArgument: "Select$0");
                 site.PostBack(button: "btnAssignEq");
                 site.PostBack(new Dictionary<string, string> { { "txtSerialNum", serial } }, button: "btnAssignEq");
@@ -165,9 +141,9 @@ namespace ThreeDLabManager.Tests
                 site.PostBack(eventTarget: "gvAssignedEquipment", eventArgument: "Select$0");
                 Assert.Equal(1, Count("SELECT COUNT(*) FROM siteEquipment WHERE equipmentSerialNumber = @0 AND inActive = 1", serial));
 
-                string image = Unique("img") + ".png", sheet = Unique("ds") + ".pdf";
-                PostWithFile(site, "btnUploadImage", "fluEquipmentImage", image, BlankPng);
-                PostWithFile(site, "btnUploadDatasheet", "fluEquipmentDatasheet", sheet, BlankPng);
+                string image = TestData.Unique("img", 6) + ".png", sheet = TestData.Unique("ds", 6) + ".pdf";
+                site.PostMultipart("btnUploadImage", new string[0], "fluEquipmentImage", image, BlankPng);
+                site.PostMultipart("btnUploadDatasheet", new string[0], "fluEquipmentDatasheet", sheet, BlankPng);
                 string webRoot = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../src/");
                 Assert.True(System.IO.File.Exists(webRoot + "EquipmentImages/" + image) && System.IO.File.Exists(webRoot + "Datasheets/" + sheet));
             }
@@ -179,7 +155,7 @@ namespace ThreeDLabManager.Tests
             string email = TestData.CreateUser("authenticatedUser");
             using (var user = new SiteClient())
                 user.Login(email, "Wrong#Password1");
-            string logger = Unique("ThreeDLabManager.Tests.Log");
+            string logger = TestData.Unique("ThreeDLabManager.Tests.Log", 6);
             TestData.Scalar("INSERT INTO Log ([Date], [Thread], [Level], [Logger], [Message], [Exception]) VALUES (GETDATE(), 'test', 'ERROR', @0, 'Probe failure', @1)",
                 logger, "System.InvalidOperationException: probe " + logger);
 
@@ -205,7 +181,7 @@ namespace ThreeDLabManager.Tests
         [Fact]
         public void AppUserAdminPage_AddsRoleAndRefusesValueThatIsNotANumber()
         {
-            string role = Unique("role");
+            string role = TestData.Unique("role", 6);
             try
             {
                 using (var site = Admin("ApplicationAdmin/AppUserAdminPage"))

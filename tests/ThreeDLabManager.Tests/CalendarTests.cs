@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -11,7 +10,6 @@ namespace ThreeDLabManager.Tests
     public class CalendarTests
     {
         private const string Page = "ReservationCalendar.aspx";
-        private const string MailDir = "/tmp/ThreeDLabManager/mail";
 
         /// <summary>A course section of its own: a new room open 08:00-17:00 on Day and the day after, two units of one new equipment.</summary>
         private class Lab
@@ -29,7 +27,7 @@ namespace ThreeDLabManager.Tests
 
         private static Lab NewLab(params string[] students)
         {
-            var lab = new Lab { Crn = new Random(Guid.NewGuid().GetHashCode()).Next(10000000, 99999999).ToString(), Room = "R" + Guid.NewGuid().ToString("N").Substring(0, 6) };
+            var lab = new Lab { Crn = new Random(Guid.NewGuid().GetHashCode()).Next(10000000, 99999999).ToString(), Room = TestData.Unique("R", 6) };
             lab.Equipment = "Printer " + lab.Crn;
             // The term sign-in puts in the session.
             lab.Term = Convert.ToInt32(TestData.Scalar("SELECT TOP 1 termKeyId FROM term WHERE termEnd > GETDATE() ORDER BY termEnd"));
@@ -107,8 +105,7 @@ namespace ThreeDLabManager.Tests
 
         private static List<string> Mails(string to)
         {
-            return Directory.GetFiles(MailDir, "*.eml").Select(File.ReadAllText)
-                .Where(t => t.Contains("To: " + to) && t.Contains("CALVEVAN Lab Site Schedule Change")).ToList();
+            return TestData.Mails(to).Where(t => t.Contains("CALVEVAN Lab Site Schedule Change")).ToList();
         }
 
         [Fact]

@@ -10,15 +10,10 @@ namespace ThreeDLabManager.Tests
     /// <summary>The project's data classes against the SQL Server stand-in.</summary>
     public class DataTests
     {
-        private static string Unique(string prefix)
-        {
-            return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
-        }
-
         [Fact]
         public void TermSaveInsertsThenUpdatesAndTheCurrentTermEndsFirstInTheFuture()
         {
-            var term = new Term { CalvevanTermCode = Unique("T"), TermDescription = "Test term", TermStart = DateTime.Today.AddDays(-1), TermEnd = DateTime.Today.AddYears(5) };
+            var term = new Term { CalvevanTermCode = TestData.Unique("T"), TermDescription = "Test term", TermStart = DateTime.Today.AddDays(-1), TermEnd = DateTime.Today.AddYears(5) };
             int id = term.Save();
             Assert.True(id > 0);
             term.TermDescription = "Renamed";
@@ -33,7 +28,7 @@ namespace ThreeDLabManager.Tests
         [Fact]
         public void RoomHoursSavedForADayAreFoundByAyyyyMMddRange()
         {
-            string crn = Unique("C");
+            string crn = TestData.Unique("C");
             var day = DateTime.Today.AddDays(3);
             var rh = new RoomHours { HoursType = "Open", Days = 0, Dates = day, OpenTime = "09:00:00", CloseTime = "12:00:00", Comments = "", Crn = crn, TermKeyId = 1, RoomKeyId = 1 };
             int id = rh.Save();
@@ -55,9 +50,9 @@ namespace ThreeDLabManager.Tests
 
         private static int NewEquipment(int units)
         {
-            int catalog = Convert.ToInt32(TestData.Scalar("INSERT INTO equipmentCatalog (equipmentDescription, equipmentModelNumber, resourceGroupsKeyId, inActive) VALUES (@0, 'M', 1, 0); SELECT SCOPE_IDENTITY()", Unique("E")));
+            int catalog = Convert.ToInt32(TestData.Scalar("INSERT INTO equipmentCatalog (equipmentDescription, equipmentModelNumber, resourceGroupsKeyId, inActive) VALUES (@0, 'M', 1, 0); SELECT SCOPE_IDENTITY()", TestData.Unique("E")));
             for (int i = 0; i < units; i++)
-                TestData.Scalar("INSERT INTO siteEquipment (equipmentSerialNumber, description, equipmentCatalogKeyId, LabKeyId, inActive) VALUES (@0, 'unit', @1, 1, 0)", Unique("S"), catalog);
+                TestData.Scalar("INSERT INTO siteEquipment (equipmentSerialNumber, description, equipmentCatalogKeyId, LabKeyId, inActive) VALUES (@0, 'unit', @1, 1, 0)", TestData.Unique("S"), catalog);
             return catalog;
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using ThreeDLabManager.Entity;
@@ -12,13 +11,12 @@ namespace ThreeDLabManager.Tests
     /// <summary>Dashboard, Manage Reservations, Usage Recorder and Site Equipment, and ResourceUsageDB.Save.</summary>
     public class ReservationPagesTests
     {
-        private const string MailDir = "/tmp/ThreeDLabManager/mail";
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         // Equipment of its own (catalog item and site unit in room 101), so grids can be read by its name.
         private static int NewEquipment(out string name)
         {
-            name = "Eq" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            name = TestData.Unique("Eq");
             int catalog = Convert.ToInt32(TestData.Scalar("INSERT INTO equipmentCatalog (equipmentDescription, equipmentModelNumber) VALUES (@0, 'RP-1'); SELECT SCOPE_IDENTITY()", name));
             return Convert.ToInt32(TestData.Scalar("INSERT INTO siteEquipment (equipmentSerialNumber, description, equipmentCatalogKeyId, localName, LabKeyId) " +
                 "VALUES (@0, @1, @2, @3, (SELECT MIN(LabKeyId) FROM Lab WHERE siteKeyId = '0001' AND RoomNum = '101')); SELECT SCOPE_IDENTITY()",
@@ -29,7 +27,7 @@ namespace ThreeDLabManager.Tests
         {
             return Convert.ToInt32(TestData.Scalar("INSERT INTO event (title, description, event_start, event_end, user_id, equipmentKeyId, crn) " +
                 "VALUES ('Reservation', @0, @1, @2, @3, @4, @5); SELECT SCOPE_IDENTITY()",
-                "R" + Guid.NewGuid().ToString("N").Substring(0, 8), start, start.AddHours(hours), userId, equipment, crn));
+                TestData.Unique("R"), start, start.AddHours(hours), userId, equipment, crn));
         }
 
         private static DateTime Minutes(DateTime t) { return new DateTime(t.Year, t.Month, t.Day, t.Hour, t.Minute, 0); }
@@ -54,15 +52,6 @@ namespace ThreeDLabManager.Tests
             return Regex.Match(html, "<input[^>]*name=\"([^\"]*)\"[^>]*title=\"" + title + "\"").Groups[1].Value;
         }
 
-        private static string UpdateLinkTarget(string html)
-        {
-            return Regex.Match(html, @"__doPostBack\(&#39;([^&]*)&#39;,&#39;&#39;\)"">Update").Groups[1].Value;
-        }
-
-        private static int MailsTo(string email)
-        {
-            return Directory.GetFiles(MailDir, "*.eml").Count(f => File.ReadAllText(f).Contains("To: " + email));
-        }
 
         [Fact]
         public void DashboardShowsTodayPastAndFutureReservationsLifetimeHoursAndSavesEditedUsage()
@@ -93,7 +82,7 @@ namespace ThreeDLabManager.Tests
                 site.PostBack(new Dictionary<string, string> {
                     { InputNameByTitle(site.Html, "Usage start"), start.ToString("MM/dd/yyyy h:mm tt", Inv) },
                     { InputNameByTitle(site.Html, "Usage end"), start.AddMinutes(75).ToString("MM/dd/yyyy h:mm tt", Inv) },
-                    { InputNameByTitle(site.Html, "Comments"), "ran fine" } }, eventTarget: UpdateLinkTarget(site.Html));
+                    { InputNameByTitle(site.Html, "Comments"), "ran fine" } }, eventTarget: site.UpdateLinkTarget());
 
                 Assert.Equal(start, Usage(today, "usageStart"));
                 Assert.Equal(start.AddMinutes(75), Usage(today, "usageEnd"));
@@ -107,7 +96,7 @@ namespace ThreeDLabManager.Tests
         public void ManageReservationsSavesUsageAndCommentsAndMailsTheInstructorOnce()
         {
             string instructor = TestData.CreateUser("instructor", prefix: "instr");
-            string crn = "T" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string crn = TestData.Unique("T");
             TestData.Scalar("INSERT INTO crn (crn, courseKeyId, courseSection, termKeyId, instructorKeyId, LabKeyId) VALUES (@0, 1, 'L09', 1, @1, 1)", crn, TestData.UserId(instructor));
             string email = TestData.CreateUser("authenticatedUser");
             string eq;
@@ -137,16 +126,16 @@ namespace ThreeDLabManager.Tests
                         values["txtUsageEnd"] = "10:40 AM";
                         values["cbxMaintReq"] = "on";
                     }
-                    site.PostBack(values, eventTarget: UpdateLinkTarget(site.Html));
+                    site.PostBack(values, eventTarget: site.UpdateLinkTarget());
 
                     Assert.Equal(day.AddHours(9).AddMinutes(10), Usage(ev, "usageStart"));
                     Assert.Equal(day.AddHours(10).AddMinutes(40), Usage(ev, "usageEnd"));
                     Assert.Equal("nozzle clogged " + i, Usage(ev, "comments"));
                     Assert.Equal(true, Usage(ev, "maintenanceRequested"));
                     Assert.Contains("Maintenance requested", Table(site.Html, "gvUsage"));
-                    Assert.Equal(1, MailsTo(instructor));
+                    Assert.Equal(1, TestData.Mails(instructor).Count);
                 }
-                string mail = Directory.GetFiles(MailDir, "*.eml").Select(File.ReadAllText).Single(m => m.Contains("To: " + instructor));
+                string mail = TestData.Mails(instructor).Single();
                 Assert.Contains("Lab Equipment Maintenance Request", mail);
                 Assert.Contains(email + " has requested maintenance for the " + eq, mail);
                 Assert.Contains("nozzle clogged 0", mail);

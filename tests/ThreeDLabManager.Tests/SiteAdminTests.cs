@@ -139,7 +139,7 @@ namespace ThreeDLabManager.Tests
         public void CourseAdminAssignsAndUnassignsEquipmentInstructorsStudents_FiltersAndMovesTheRoom()
         {
             var s = NewSite(2);
-            string a = s.Crns[0], b = s.Crns[1], tag = "ca" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string a = s.Crns[0], b = s.Crns[1], tag = TestData.Unique("ca", 6);
             string i1 = TestData.UserId(TestData.CreateUser("instructor", prefix: tag + "i")), i2 = TestData.UserId(TestData.CreateUser("instructor", prefix: tag + "j"));
             var st = Enumerable.Range(0, 3).Select(n => TestData.UserId(TestData.CreateUser("authenticatedUser", prefix: tag + "s"))).OrderBy(x => x).ToArray();
             string eq = S("SELECT MIN(equipmentCatalogKeyId) FROM equipmentCatalog WHERE inActive = 0");
@@ -210,11 +210,11 @@ namespace ThreeDLabManager.Tests
             {
                 site.Login();
                 site.Get("SiteAdmin/CourseAdminPage");
-                Submit(site, "btnImportBanner", file: Tuple.Create("students.xlsx", xlsx));
+                site.PostMultipart("btnImportBanner", new string[0], "fupBanner", "students.xlsx", xlsx);
                 Assert.Contains("This can only import Argos files", site.Html);
                 Assert.Equal(0, users(students[0]));
 
-                Submit(site, "btnImportBanner", file: Tuple.Create("Argos_Lab_Roster.xlsx", xlsx));
+                site.PostMultipart("btnImportBanner", new string[0], "fupBanner", "Argos_Lab_Roster.xlsx", xlsx);
                 Assert.Contains("2 new students and 1 new instructors were added.", site.Html);
             }
             string uid = TestData.UserId(instructor);
@@ -223,9 +223,8 @@ namespace ThreeDLabManager.Tests
             Assert.Equal(uid, S("SELECT AspNetUsersId FROM courseInstructor WHERE crn = @0", crn));
             Assert.Equal(course + " L07 " + Term + " " + uid, S("SELECT c.course + ' ' + crn.courseSection + ' ' + CONVERT(varchar(10), crn.termKeyId) + ' ' + crn.instructorKeyId"
                 + " FROM crn INNER JOIN course c ON c.courseKeyId = crn.courseKeyId WHERE crn.crn = @0", crn));
-            var mails = Directory.GetFiles("/tmp/ThreeDLabManager/mail", "*.eml").Select(File.ReadAllText).Where(m => m.Contains("Welcome to the CALVEVAN")).ToList();
             foreach (string to in new[] { students[0], students[1], instructor })
-                Assert.Single(mails, m => Regex.IsMatch(m, "^To: .*" + Regex.Escape(to), RegexOptions.Multiline | RegexOptions.IgnoreCase));
+                Assert.Single(TestData.Mails(to), m => m.Contains("Welcome to the CALVEVAN"));
         }
 
         // ---- helpers ----
@@ -235,7 +234,7 @@ namespace ThreeDLabManager.Tests
         /// <summary>A site of its own (default hours for the current term) with one lab and a lab course with sections L1..Ln.</summary>
         private static Site NewSite(int sections)
         {
-            string n = Guid.NewGuid().ToString("N").Substring(0, 5).ToUpper();
+            string n = TestData.Unique("", 5);
             var s = new Site { Key = "S" + n, Room = "R" + n, Course = "C" + n };
             S("INSERT INTO site (siteKeyId, siteName, shortSiteName) VALUES (@0, @1, @1)", s.Key, "Test site " + n);
             S("EXEC GenerateSiteHours @0, @1", s.Key, int.Parse(Term));
@@ -289,29 +288,8 @@ namespace ThreeDLabManager.Tests
             return Regex.Matches(select, "value=\"([^\"]*)\"").Cast<Match>().Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
         }
 
-        /// <summary>
-        /// Posts the form as a browser does (multipart, as the page has a file input): the button, name/value pairs
-        /// (a name may repeat; multi-select lists send only the options given here) and an optional file for fupBanner.
-        /// </summary>
-        private static void Submit(SiteClient site, string button, params string[] nameValues) { Submit(site, button, null, nameValues); }
-
-        private static void Submit(SiteClient site, string button, Tuple<string, byte[]> file, params string[] nameValues)
-        {
-            var names = Regex.Matches(site.Html, "name=\"([^\"]*)\"").Cast<Match>().Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
-            Func<string, string> full = k => names.FirstOrDefault(x => x == k || x.EndsWith("$" + k)) ?? k;
-            var fields = site.FormFields();
-            foreach (Match m in Regex.Matches(site.Html, "<select[^>]*name=\"([^\"]*)\"[^>]*multiple"))
-                fields.Remove(WebUtility.HtmlDecode(m.Groups[1].Value));
-            for (int i = 0; i < nameValues.Length; i += 2) fields.Remove(full(nameValues[i]));
-            var pairs = fields.Select(f => Tuple.Create(f.Key, f.Value)).ToList();
-            for (int i = 0; i < nameValues.Length; i += 2) pairs.Add(Tuple.Create(full(nameValues[i]), nameValues[i + 1]));
-            pairs.Add(Tuple.Create(full(button), "submit"));
-            var content = new MultipartFormDataContent();
-            foreach (var p in pairs) content.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(p.Item2)), "\"" + p.Item1 + "\"");
-            if (file != null) content.Add(new ByteArrayContent(file.Item2), "\"" + full("fupBanner") + "\"", "\"" + file.Item1 + "\"");
-            string action = WebUtility.HtmlDecode(Regex.Match(Regex.Match(site.Html, "<form[^>]*>").Value, "action=\"([^\"]*)\"").Groups[1].Value);
-            site.Post(action, content);
-        }
+        /// <summary>Posts the form multipart, as a browser does for this page with its file input.</summary>
+        private static void Submit(SiteClient site, string button, params string[] nameValues) { site.PostMultipart(button, nameValues); }
 
         /// <summary>A minimal one-sheet .xlsx (workbook, its rels, the sheet with inline strings), written with ZipArchive.</summary>
         private static byte[] Xlsx(List<string[]> rows)

@@ -35,10 +35,30 @@ namespace ThreeDLabManager.Tests
             return Send(http.GetAsync(path).Result);
         }
 
-        /// <summary>Posts any content (e.g. a multipart form) to a URL relative to the current page.</summary>
-        public string Post(string url, HttpContent content)
+        /// <summary>
+        /// Posts the form as a browser does when it has a file input (multipart): the current fields,
+        /// where multi-select lists send only the options named here, the name/value pairs (a name
+        /// may repeat; names matched by suffix), the button, and one file if given.
+        /// </summary>
+        public string PostMultipart(string button, string[] nameValues, string fileField = null, string fileName = null, byte[] file = null)
         {
-            return Send(http.PostAsync(new Uri(Url, url), content).Result);
+            var names = InputNames().ToList();
+            var fields = FormFields();
+            foreach (Match m in Regex.Matches(Html, "<select[^>]*name=\"([^\"]*)\"[^>]*multiple"))
+                fields.Remove(WebUtility.HtmlDecode(m.Groups[1].Value));
+            for (int i = 0; i < nameValues.Length; i += 2)
+                fields.Remove(FieldName(nameValues[i], names));
+            var pairs = fields.Select(f => Tuple.Create(f.Key, f.Value)).ToList();
+            for (int i = 0; i < nameValues.Length; i += 2)
+                pairs.Add(Tuple.Create(FieldName(nameValues[i], names), nameValues[i + 1]));
+            pairs.Add(Tuple.Create(FieldName(button, names), "submit"));
+            var content = new MultipartFormDataContent();
+            foreach (var p in pairs)
+                content.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(p.Item2)), "\"" + p.Item1 + "\"");
+            if (file != null)
+                content.Add(new ByteArrayContent(file), "\"" + FieldName(fileField, names) + "\"", "\"" + fileName + "\"");
+            string action = WebUtility.HtmlDecode(Attr(Regex.Match(Html, "<form[^>]*>", RegexOptions.IgnoreCase).Value, "action") ?? "");
+            return Send(http.PostAsync(new Uri(Url, action), content).Result);
         }
 
         private string Send(HttpResponseMessage response)
@@ -111,6 +131,12 @@ namespace ThreeDLabManager.Tests
             if (response.StatusCode != HttpStatusCode.OK)
                 throw new InvalidOperationException((int)response.StatusCode + " from " + method + "\n" + body);
             return body;
+        }
+
+        /// <summary>The __doPostBack target of the Update link a grid shows for its row in edit mode.</summary>
+        public string UpdateLinkTarget()
+        {
+            return Regex.Match(Html, @"__doPostBack\(&#39;([^&]*)&#39;,&#39;&#39;\)"">Update").Groups[1].Value;
         }
 
         public void Login(string email = AdminEmail, string password = AdminPassword, string returnUrl = null)

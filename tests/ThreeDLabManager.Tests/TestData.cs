@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
+using System.IO;
+using System.Linq;
 using System.Data.SqlClient;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.EntityFramework;
@@ -11,17 +14,30 @@ namespace ThreeDLabManager.Tests
     public static class TestData
     {
         public const string Password = "Student#2026";
+        public const string MailDir = "/tmp/ThreeDLabManager/mail";
         public static readonly string ConnectionString = ConfigurationManager.ConnectionStrings["MainConnectionString"].ConnectionString;
 
         /// <summary>A new user with a unique email in the given role; returns the email.</summary>
         public static string CreateUser(string role, bool confirmed = true, string prefix = "user")
         {
-            string email = prefix + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.edu";
+            string email = Unique(prefix) + "@example.edu";
             var manager = new UserManager<ApplicationUser>(new UserStore<ApplicationUser>(new ApplicationDbContext()));
             var user = new ApplicationUser { UserName = email, Email = email, EmailConfirmed = confirmed };
             if (!manager.Create(user, Password).Succeeded || !manager.AddToRole(user.Id, role).Succeeded)
                 throw new InvalidOperationException("could not create " + email);
             return email;
+        }
+
+        /// <summary>The prefix followed by random hex digits.</summary>
+        public static string Unique(string prefix, int length = 8)
+        {
+            return prefix + Guid.NewGuid().ToString("N").Substring(0, length).ToUpperInvariant();
+        }
+
+        /// <summary>The texts of the mails written to the pickup folder for this address.</summary>
+        public static List<string> Mails(string to)
+        {
+            return Directory.GetFiles(MailDir, "*.eml").Select(File.ReadAllText).Where(m => m.Contains("To: " + to)).ToList();
         }
 
         public static string UserId(string email)
