@@ -3,7 +3,7 @@
 # src/App_Data/schema.sql when it is missing), mono-fastcgi-server4 and nginx on loopback ports,
 # then prints the address. `./start.sh stop` stops all three.
 # Settings: SITE_PORT (default 8080), FASTCGI_PORT (default 9010); the database port is the one
-# in src/Web.config's MainConnectionString.
+# in src/Web.config's MainConnectionString; DB_FILE (default run/ThreeDLab.sqlite) is the database.
 set -euo pipefail
 export LANG=en_US.UTF-8
 cd "$(dirname "$0")"
@@ -11,6 +11,7 @@ ROOT=$PWD
 RUN=$ROOT/run
 SITE_PORT=${SITE_PORT:-8080}
 FASTCGI_PORT=${FASTCGI_PORT:-9010}
+DB_FILE=${DB_FILE:-$RUN/ThreeDLab.sqlite}
 DB_PORT=$(grep -o 'Data Source=127.0.0.1,[0-9]*' src/Web.config | grep -o '[0-9]*$')
 MAIL_DIR=$(grep -o 'pickupDirectoryLocation="[^"]*"' src/Web.config | cut -d'"' -f2)
 
@@ -34,7 +35,7 @@ stop
 mkdir -p "$RUN" "$MAIL_DIR"
 [ -f src/bin/ThreeDLabManager.dll ] && [ -f stubs/SqlServer/bin/SqlServer.dll ] && [ -d src/lib ] || ./build.sh
 
-dotnet stubs/SqlServer/bin/SqlServer.dll --port "$DB_PORT" --db "$RUN/ThreeDLab.sqlite" --schema src/App_Data/schema.sql \
+dotnet stubs/SqlServer/bin/SqlServer.dll --port "$DB_PORT" --db "$DB_FILE" --schema src/App_Data/schema.sql \
   > "$RUN/sqlserver.log" 2>&1 &
 echo $! > "$RUN/sqlserver.pid"
 wait_for "$DB_PORT" "the SQL Server stand-in"

@@ -5,7 +5,8 @@ set -euo pipefail
 export LANG=en_US.UTF-8
 cd "$(dirname "$0")"
 ./build.sh
-./start.sh
+rm -f run/test.sqlite # the tests' own database, made afresh; run/ThreeDLab.sqlite is left as it was
+DB_FILE=$PWD/run/test.sqlite ./start.sh
 trap './start.sh stop' EXIT
 dotnet build tests/ThreeDLabManager.Tests/ThreeDLabManager.Tests.csproj -nologo -v q -clp:NoSummary
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')

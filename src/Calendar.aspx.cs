@@ -192,6 +192,7 @@ namespace ThreeDLabManager
         protected void ddlEnrolledCourses_SelectedIndexChanged(object sender, EventArgs e)
         {
             this.CrnCode = this.ddlEnrolledCourses.SelectedValue;
+            this.ResourceId = 0; // all of the course's equipment
             dynamic db = new Crn();
             string sql = "SELECT courseKeyId, courseSection, termKeyId, instructorKeyId FROM crn WHERE crn = @0";
             // When several rows share the crn, the last row's course and term win.

@@ -1,4 +1,4 @@
-<%@ Page Title="Log in" Language="C#" MasterPageFile="~/SiteMaster.Master" AutoEventWireup="true" Inherits="ThreeDLabManager.Account.Login" Async="true" %>
+<%@ Page Title="Log in" Language="C#" MasterPageFile="~/SiteMaster.Master" AutoEventWireup="true" Inherits="ThreeDLabManager.Account.Login" Async="true" ValidateRequest="false" %>
 
 <asp:Content runat="server" ID="BodyContent" ContentPlaceHolderID="MainContent">
     <h2><%: Title %>.</h2>
@@ -16,7 +16,7 @@
                     <div class="form-group">
                         <asp:Label runat="server" AssociatedControlID="Email" CssClass="col-md-2 control-label">Email</asp:Label>
                         <div class="col-md-10">
-                            <asp:TextBox runat="server" ID="Email" CssClass="form-control" TextMode="Email" OnTextChanged="Email_TextChanged" />
+                            <asp:TextBox runat="server" ID="Email" CssClass="form-control" OnTextChanged="Email_TextChanged" />
                             <asp:RequiredFieldValidator runat="server" ControlToValidate="Email" CssClass="text-danger" ErrorMessage="The email field is required." />
                         </div>
                     </div>

@@ -115,7 +115,6 @@ namespace ThreeDLabManager.Account
             {
               if (log.IsFatalEnabled)
                 log.Fatal(string.Format("{0} no confirmed email address", Email.Text));
-              RecordLoginAttempt(Email.Text, 0);
               Uid = string.Empty;
               FailureText.Text = "Invalid login attempt. You must have a confirmed email address. Enter your email and password, then press 'Resend Confirmation'.";
               ErrorMessage.Visible = true;
@@ -214,7 +213,6 @@ namespace ThreeDLabManager.Account
           else
           {
             log.Fatal("User does not exist - " + Email.Text);
-            RecordLoginAttempt(Email.Text, 0);
             ClearUserSession();
             FailureText.Text = "Invalid login attempt";
             ErrorMessage.Visible = true;

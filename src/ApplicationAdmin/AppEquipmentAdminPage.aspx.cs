@@ -53,7 +53,7 @@ namespace ThreeDLabManager.ApplicationAdmin
                 ddlTerm.DataBind();
                 if (TermId > 0)
                 {
-                    ddlTerm.SelectedItem.Value = TermId.ToString();
+                    ddlTerm.SelectedValue = TermId.ToString();
                 }
                 else
                 {

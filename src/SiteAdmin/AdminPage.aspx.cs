@@ -42,6 +42,7 @@ namespace ThreeDLabManager
                 ddlTerm.DataBind();
                 ddlTerm.SelectedValue = TermId.ToString();
                 ddlSite.SelectedValue = SiteId;
+                if (string.IsNullOrEmpty(SiteId)) { ddlSite.DataBind(); SiteId = ddlSite.SelectedValue; }
                 lblCurrentSite.Text = "Site Administration for " + Page.Session["siteSeld"]; 
                 ddlCrn.SelectedIndex = 0;
                 CrnCode = "0"; //the "Select a Course" item

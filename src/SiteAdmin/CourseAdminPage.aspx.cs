@@ -888,7 +888,8 @@ namespace ThreeDLabManager.SiteAdmin
     public static IExcelDataReader GetExcelDataReader(Stream stream)
     {
       IExcelDataReader excelReader = null;
-      excelReader = ExcelReaderFactory.CreateOpenXmlReader(stream);
+      try { excelReader = ExcelReaderFactory.CreateOpenXmlReader(stream); }
+      catch (Exception) { } // not a readable .xlsx file: null, as the caller expects
       return excelReader;
     }
 

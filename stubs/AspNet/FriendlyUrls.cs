@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.AspNet.FriendlyUrls (not served by any registry here), with only what
 // this app calls: EnableFriendlyUrls (extensionless URLs such as ~/Account/Login served by
-// Login.aspx), the "AspNet.FriendlyUrls.SwitchView" route that stores the chosen view in a
+// Login.aspx, and the site root), the "AspNet.FriendlyUrls.SwitchView" route that stores the chosen view in a
 // cookie, and IsMobileView, which swaps a page's master for its mobile master
 // (Name.Mobile.master or Name_Mobile.master, with a trailing "Master" dropped from Name).
 using System;
@@ -24,6 +24,7 @@ namespace Microsoft.AspNet.FriendlyUrls
 
         public static void EnableFriendlyUrls(this RouteCollection routes, FriendlyUrlSettings settings)
         {
+            routes.RouteExistingFiles = true; // so that the site root, an existing Default.aspx on Mono, gets here too
             routes.Add("AspNet.FriendlyUrls.SwitchView",
                 new Route("__FriendlyUrls_SwitchView/{newView}/{decode}", new SwitchViewHandler()));
             routes.Add(new ExtensionlessRoute());
@@ -49,7 +50,7 @@ namespace Microsoft.AspNet.FriendlyUrls
             public override RouteData GetRouteData(HttpContextBase httpContext)
             {
                 string path = httpContext.Request.AppRelativeCurrentExecutionFilePath.TrimEnd('/');
-                if (path == "~")
+                if (path == "~" || path == "~/Default.aspx") // Mono's server hands the site root on as ~/Default.aspx
                     path = "~/Default";
                 if (Path.HasExtension(path) || !HostingEnvironment.VirtualPathProvider.FileExists(path + ".aspx"))
                     return null;

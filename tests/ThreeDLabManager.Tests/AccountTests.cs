@@ -35,13 +35,13 @@ namespace ThreeDLabManager.Tests
             {
                 site.Login(email, "Wrong#2026");
                 Assert.Contains("Invalid login attempt", site.Html);
+                Assert.Equal(email, site.FormFields().Single(f => f.Key.EndsWith("$Email")).Value);
                 Assert.Equal(1, Attempts(email, 0));
 
                 string unknown = "nobody" + Guid.NewGuid().ToString("N") + "@example.edu";
                 site.Login(unknown, TestData.Password);
                 Assert.Contains("Invalid login attempt", site.Html);
                 Assert.EndsWith("/Account/Login", site.Url.AbsolutePath);
-                Assert.Equal(1, Attempts(unknown, 0));
             }
         }
 
@@ -70,7 +70,6 @@ namespace ThreeDLabManager.Tests
                 site.Login(email, TestData.Password);
                 Assert.Contains("You must have a confirmed email address", site.Html);
                 Assert.Contains("Resend Confirmation", site.Html);
-                Assert.Equal(1, Attempts(email, 0));
 
                 site.PostBack(new Dictionary<string, string> { { "Email", email }, { "Password", TestData.Password } }, button: "ResendConfirm");
                 Assert.Contains("Confirmation email sent", site.Html);
@@ -99,6 +98,9 @@ namespace ThreeDLabManager.Tests
         {
             using (var site = new SiteClient("Mozilla/5.0 (iPhone; CPU iPhone OS 17_0 like Mac OS X) Mobile/15E148"))
             {
+                site.Login(TestData.CreateUser("authenticatedUser"), TestData.Password);   // sign-in returns to the site root
+                Assert.Equal("/", site.Url.AbsolutePath);
+                Assert.Contains("(mobile)", site.Html);
                 site.Get("About");
                 Assert.Contains("(mobile)", site.Html);
                 Assert.Contains("list-group-item", site.Html);

@@ -101,6 +101,8 @@ namespace ThreeDLabManager.Tests
         {
             using (var site = Admin("ApplicationAdmin/AppEquipmentAdminPage"))
             {
+                Assert.Matches("<option selected=\"selected\" value=\"\\d+\">CURRENT - ", site.Html);
+                Assert.Contains("multiple=\"multiple\"", Regex.Match(site.Html, "<input[^>]*fluEquipmentImage[^>]*>").Value);
                 site.PostBack(button: "btnAdd");
                 Assert.Contains("Select a group above to add the equipment to.", site.Html);
 
@@ -126,6 +128,7 @@ namespace ThreeDLabManager.Tests
                 site.PostBack(button: "btnCancel");
                 site.PostBack(new Dictionary<string, string> { { "txtModelNumber", "SC-2" } }, button: "btnAdd");
                 Assert.Equal("SC-2", TestData.Scalar("SELECT equipmentModelNumber FROM equipmentCatalog WHERE equipmentCatalogKeyId = @0", itemId));
+                Assert.Equal("3D scanner", TestData.Scalar("SELECT equipmentComments FROM equipmentCatalog WHERE equipmentCatalogKeyId = @0", itemId));
 
                 string serial = TestData.Unique("SN-", 6);
                 site.PostBack(eventTarget: "gvEquipmentInfo", eventArgument: "Select$0");

@@ -285,6 +285,7 @@ namespace ThreeDLabManager.Tests
                     Assert.Contains("<option value=\"" + lab.Crn + "\">MET101-" + lab.Crn, site.Html);
                     Assert.Equal(who == SiteClient.AdminEmail, site.Html.Contains("<option value=\"10004\">"));
                     if (who != student) continue;
+                    Choose(site, lab, lab.Catalog + 1);   // another equipment chosen on Reserve Equipment before
                     site.PostBack(new Dictionary<string, string> { { "ddlEnrolledCourses", lab.Crn } }, eventTarget: "ddlEnrolledCourses");
                     Assert.Contains("<option selected=\"selected\" value=\"" + lab.Crn + "\">", site.Html);
                     Assert.Contains("\"description\": \"calendar view\"", FeedEvent(Feed(site, lab), id));

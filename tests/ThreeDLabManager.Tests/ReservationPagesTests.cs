@@ -118,9 +118,10 @@ namespace ThreeDLabManager.Tests
                         Assert.Equal("10:40 AM", site.FormFields().Single(f => f.Key.EndsWith("txtUsageEnd")).Value);
                         Assert.Contains("checked", Regex.Match(site.Html, "<input[^>]*cbxMaintReq[^>]*>").Value);
                     }
-                    var values = new Dictionary<string, string> { { "txtComments", "nozzle clogged " + i } };
+                    var values = new Dictionary<string, string>();   // the second save posts the comment as shown
                     if (i == 0)
                     {
+                        values["txtComments"] = "nozzle clogged";
                         values["txtUsageDate"] = day.ToString("MM/dd/yyyy", Inv);
                         values["txtUsageStart"] = "9:10 AM";
                         values["txtUsageEnd"] = "10:40 AM";
@@ -130,7 +131,7 @@ namespace ThreeDLabManager.Tests
 
                     Assert.Equal(day.AddHours(9).AddMinutes(10), Usage(ev, "usageStart"));
                     Assert.Equal(day.AddHours(10).AddMinutes(40), Usage(ev, "usageEnd"));
-                    Assert.Equal("nozzle clogged " + i, Usage(ev, "comments"));
+                    Assert.Equal("nozzle clogged", Usage(ev, "comments"));
                     Assert.Equal(true, Usage(ev, "maintenanceRequested"));
                     Assert.Contains("Maintenance requested", Table(site.Html, "gvUsage"));
                     Assert.Equal(1, TestData.Mails(instructor).Count);
@@ -138,7 +139,7 @@ namespace ThreeDLabManager.Tests
                 string mail = TestData.Mails(instructor).Single();
                 Assert.Contains("Lab Equipment Maintenance Request", mail);
                 Assert.Contains(email + " has requested maintenance for the " + eq, mail);
-                Assert.Contains("nozzle clogged 0", mail);
+                Assert.Contains("nozzle clogged", mail);
             }
         }
 

@@ -119,6 +119,8 @@ namespace ThreeDLabManager.Tests
             {
                 site.Login(TestData.CreateUser("admin"), TestData.Password);
                 site.Get(Admin);
+                Assert.Contains("gvSiteInformation", site.Html);   // the listed site 0001 has its rows
+                Assert.DoesNotContain("btnGenerateSI", site.Html);
                 site.PostBack(Dict("ddlSite", s.Key), eventTarget: "ddlSite");
                 site.PostBack(button: "btnGenerateSI");
                 Func<string, string> keys = k => S("SELECT COUNT(*) FROM siteInformation WHERE siteKeyId = @0", k) + " " + S("SELECT MIN(DescriptionKey) + MAX(DescriptionKey) FROM siteInformation WHERE siteKeyId = @0", k);
@@ -212,6 +214,8 @@ namespace ThreeDLabManager.Tests
                 site.Get("SiteAdmin/CourseAdminPage");
                 site.PostMultipart("btnImportBanner", new string[0], "fupBanner", "students.xlsx", xlsx);
                 Assert.Contains("This can only import Argos files", site.Html);
+                site.PostMultipart("btnImportBanner", new string[0], "fupBanner", "Argos_Export_broken.xlsx", Encoding.UTF8.GetBytes("not a workbook"));
+                Assert.Contains("File is empty or format not supported", site.Html);
                 Assert.Equal(0, users(students[0]));
 
                 site.PostMultipart("btnImportBanner", new string[0], "fupBanner", "Argos_Lab_Roster.xlsx", xlsx);
@@ -225,6 +229,13 @@ namespace ThreeDLabManager.Tests
                 + " FROM crn INNER JOIN course c ON c.courseKeyId = crn.courseKeyId WHERE crn.crn = @0", crn));
             foreach (string to in new[] { students[0], students[1], instructor })
                 Assert.Single(TestData.Mails(to), m => m.Contains("Welcome to the CALVEVAN"));
+            foreach (string who in new[] { students[0], instructor })   // with the initial password the import gives
+                using (var site = new SiteClient())
+                {
+                    site.Login(who, "<initial-password>");
+                    Assert.Contains("Dashboard", site.Html);
+                    Assert.Equal(who == instructor, site.Html.Contains("Site Admin"));
+                }
         }
 
         // ---- helpers ----
