@@ -279,12 +279,13 @@ BEGIN
 END
 GO
 
-INSERT INTO dbo.AspNetRoles (Id, Name, RoleValue) VALUES ('10000000-0000-0000-0000-000000000100', 'appAdmin', 100);
-INSERT INTO dbo.AspNetRoles (Id, Name, RoleValue) VALUES ('10000000-0000-0000-0000-000000000050', 'admin', 50);
-INSERT INTO dbo.AspNetRoles (Id, Name, RoleValue) VALUES ('10000000-0000-0000-0000-000000000010', 'maintenance', 10);
-INSERT INTO dbo.AspNetRoles (Id, Name, RoleValue) VALUES ('10000000-0000-0000-0000-000000000005', 'instructor', 5);
-INSERT INTO dbo.AspNetRoles (Id, Name, RoleValue) VALUES ('10000000-0000-0000-0000-000000000003', 'helpDesk', 3);
-INSERT INTO dbo.AspNetRoles (Id, Name, RoleValue) VALUES ('10000000-0000-0000-0000-000000000001', 'authenticatedUser', 1);
+INSERT INTO dbo.AspNetRoles (Id, Name, RoleValue)
+VALUES ('10000000-0000-0000-0000-000000000100', 'appAdmin', 100),
+       ('10000000-0000-0000-0000-000000000050', 'admin', 50),
+       ('10000000-0000-0000-0000-000000000010', 'maintenance', 10),
+       ('10000000-0000-0000-0000-000000000005', 'instructor', 5),
+       ('10000000-0000-0000-0000-000000000003', 'helpDesk', 3),
+       ('10000000-0000-0000-0000-000000000001', 'authenticatedUser', 1);
 
 INSERT INTO dbo.AspNetUsers (Id, Email, EmailConfirmed, PasswordHash, SecurityStamp, LockoutEndDateUtc, LockoutEnabled,
     AccessFailedCount, UserName)
@@ -294,25 +295,16 @@ VALUES ('00000000-0000-0000-0000-000000000001', 'appadmin@example.edu', 1,
 INSERT INTO dbo.AspNetUserRoles (UserId, RoleId) VALUES ('00000000-0000-0000-0000-000000000001', '10000000-0000-0000-0000-000000000100');
 
 INSERT INTO dbo.menuItems (menuText, menuTarget, menuItemOrder, menuItemDescription, menuItemParentId, userMinimumRole, userMaximumRole, inActive)
-VALUES ('Dashboard', '~/Dashboard', 10, 'Your reservations and equipment usage', 0, 1, 100, 0);
-INSERT INTO dbo.menuItems (menuText, menuTarget, menuItemOrder, menuItemDescription, menuItemParentId, userMinimumRole, userMaximumRole, inActive)
-VALUES ('Reserve Equipment', '~/ReservationCalendar', 20, 'Book lab equipment on the calendar', 0, 1, 100, 0);
-INSERT INTO dbo.menuItems (menuText, menuTarget, menuItemOrder, menuItemDescription, menuItemParentId, userMinimumRole, userMaximumRole, inActive)
-VALUES ('Calendar', '~/Calendar', 30, 'Course calendar of reservations', 0, 1, 100, 0);
-INSERT INTO dbo.menuItems (menuText, menuTarget, menuItemOrder, menuItemDescription, menuItemParentId, userMinimumRole, userMaximumRole, inActive)
-VALUES ('Manage Reservations', '~/ManageReservations', 40, 'Record usage, comments and maintenance requests', 0, 1, 100, 0);
-INSERT INTO dbo.menuItems (menuText, menuTarget, menuItemOrder, menuItemDescription, menuItemParentId, userMinimumRole, userMaximumRole, inActive)
-VALUES ('Usage Recorder', '~/UsageRecorder', 50, 'Record start and end of equipment use', 0, 1, 100, 0);
-INSERT INTO dbo.menuItems (menuText, menuTarget, menuItemOrder, menuItemDescription, menuItemParentId, userMinimumRole, userMaximumRole, inActive)
-VALUES ('Site Equipment', '~/SiteEquipment', 60, 'Equipment available at the site', 0, 1, 100, 0);
-INSERT INTO dbo.menuItems (menuText, menuTarget, menuItemOrder, menuItemDescription, menuItemParentId, userMinimumRole, userMaximumRole, inActive)
-VALUES ('Site Admin', '~/SiteAdmin/AdminPage', 70, 'Site administration', 0, 3, 100, 0);
-INSERT INTO dbo.menuItems (menuText, menuTarget, menuItemOrder, menuItemDescription, menuItemParentId, userMinimumRole, userMaximumRole, inActive)
-VALUES ('App Admin', '~/ApplicationAdmin/AppAdminPage', 80, 'Application administration', 0, 10, 100, 0);
-INSERT INTO dbo.menuItems (menuText, menuTarget, menuItemOrder, menuItemDescription, menuItemParentId, userMinimumRole, userMaximumRole, inActive)
-VALUES ('About', '~/About', 90, 'About this site', 0, 0, 100, 0);
-INSERT INTO dbo.menuItems (menuText, menuTarget, menuItemOrder, menuItemDescription, menuItemParentId, userMinimumRole, userMaximumRole, inActive)
-VALUES ('Log in', '~/Account/Login', 100, 'Sign in to the lab site', 0, 0, 0, 0);
+VALUES ('Dashboard', '~/Dashboard', 10, 'Your reservations and equipment usage', 0, 1, 100, 0),
+       ('Reserve Equipment', '~/ReservationCalendar', 20, 'Book lab equipment on the calendar', 0, 1, 100, 0),
+       ('Calendar', '~/Calendar', 30, 'Course calendar of reservations', 0, 1, 100, 0),
+       ('Manage Reservations', '~/ManageReservations', 40, 'Record usage, comments and maintenance requests', 0, 1, 100, 0),
+       ('Usage Recorder', '~/UsageRecorder', 50, 'Record start and end of equipment use', 0, 1, 100, 0),
+       ('Site Equipment', '~/SiteEquipment', 60, 'Equipment available at the site', 0, 1, 100, 0),
+       ('Site Admin', '~/SiteAdmin/AdminPage', 70, 'Site administration', 0, 3, 100, 0),
+       ('App Admin', '~/ApplicationAdmin/AppAdminPage', 80, 'Application administration', 0, 10, 100, 0),
+       ('About', '~/About', 90, 'About this site', 0, 0, 100, 0),
+       ('Log in', '~/Account/Login', 100, 'Sign in to the lab site', 0, 0, 0, 0);
 
 INSERT INTO dbo.menuItems (menuText, menuTarget, menuItemOrder, menuItemDescription, menuItemParentId, userMinimumRole, userMaximumRole, inActive)
 SELECT 'Room Hours', '~/SiteAdmin/AdminPage', 10, 'Room open hours and site information', menuItemsKeyId, 3, 5, 0 FROM dbo.menuItems WHERE menuText = 'Site Admin' AND menuItemParentId = 0;
@@ -333,24 +325,23 @@ INSERT INTO dbo.site (siteKeyId, siteName, shortSiteName, siteAddress, siteCity,
 VALUES ('0001', 'CALVEVAN Main Campus Lab', 'Main', '100 College Way', 'Riverbend', 'NS', 'B0B 1B0', 'Lab Coordinator', 'labsupport@example.edu', '555-0100', GETDATE());
 
 INSERT INTO dbo.siteInformation (DescriptionKey, Value, ApplicationLocationInfo, siteKeyId, lastUpdated)
-VALUES ('QAOApplicationUrl', 'https://qao.example.edu/', 'Quality assurance application link', '0001', GETDATE());
-INSERT INTO dbo.siteInformation (DescriptionKey, Value, ApplicationLocationInfo, siteKeyId, lastUpdated)
-VALUES ('LabContactEmail', 'labsupport@example.edu', 'Contact address shown to lab users', '0001', GETDATE());
-INSERT INTO dbo.siteInformation (DescriptionKey, Value, ApplicationLocationInfo, siteKeyId, lastUpdated)
-VALUES ('LabContactPhone', '555-0100', 'Contact telephone shown to lab users', '0001', GETDATE());
-INSERT INTO dbo.siteInformation (DescriptionKey, Value, ApplicationLocationInfo, siteKeyId, lastUpdated)
-VALUES ('WelcomeMessage', 'Welcome to the CALVEVAN Lab Site.', 'Home page', '0001', GETDATE());
+VALUES ('QAOApplicationUrl', 'https://qao.example.edu/', 'Quality assurance application link', '0001', GETDATE()),
+       ('LabContactEmail', 'labsupport@example.edu', 'Contact address shown to lab users', '0001', GETDATE()),
+       ('LabContactPhone', '555-0100', 'Contact telephone shown to lab users', '0001', GETDATE()),
+       ('WelcomeMessage', 'Welcome to the CALVEVAN Lab Site.', 'Home page', '0001', GETDATE());
 
-INSERT INTO dbo.Lab (siteKeyId, RoomNum, lastUpdated) VALUES ('0001', '101', GETDATE());
-INSERT INTO dbo.Lab (siteKeyId, RoomNum, lastUpdated) VALUES ('0001', '102', GETDATE());
+INSERT INTO dbo.Lab (siteKeyId, RoomNum, lastUpdated)
+VALUES ('0001', '101', GETDATE()),
+       ('0001', '102', GETDATE());
 
 INSERT INTO dbo.term (calvevanTermCode, termDescription, termStart, termEnd)
 VALUES ('CURRENT', 'Current Term', DATEADD(day, -30, GETDATE()), DATEADD(day, 90, GETDATE()));
 
-INSERT INTO dbo.course (course, courseDescription, isLabCourse, lastUpdated) VALUES ('MET101', 'Introduction to 3D Printing Lab', 1, GETDATE());
-INSERT INTO dbo.course (course, courseDescription, isLabCourse, lastUpdated) VALUES ('CAD210', 'Computer Aided Design Lab', 1, GETDATE());
-INSERT INTO dbo.course (course, courseDescription, isLabCourse, lastUpdated) VALUES ('ROB150', 'Robotics Fabrication Lab', 1, GETDATE());
-INSERT INTO dbo.course (course, courseDescription, isLabCourse, lastUpdated) VALUES ('ENG100', 'Technical Communication', 0, GETDATE());
+INSERT INTO dbo.course (course, courseDescription, isLabCourse, lastUpdated)
+VALUES ('MET101', 'Introduction to 3D Printing Lab', 1, GETDATE()),
+       ('CAD210', 'Computer Aided Design Lab', 1, GETDATE()),
+       ('ROB150', 'Robotics Fabrication Lab', 1, GETDATE()),
+       ('ENG100', 'Technical Communication', 0, GETDATE());
 
 INSERT INTO dbo.crn (crn, courseKeyId, courseSection, termKeyId, instructorKeyId, LabKeyId, lastUpdated)
 SELECT '10001', c.courseKeyId, 'L01', t.termKeyId, '00000000-0000-0000-0000-000000000001', l.LabKeyId, GETDATE()
@@ -367,8 +358,9 @@ FROM dbo.course c, dbo.term t, dbo.Lab l WHERE c.course = 'ROB150' AND t.calveva
 
 INSERT INTO dbo.courseInstructor (AspNetUsersId, crn) SELECT '00000000-0000-0000-0000-000000000001', crn FROM dbo.crn;
 
-INSERT INTO dbo.resourceGroups (resourceGroupName) VALUES ('3D Printers');
-INSERT INTO dbo.resourceGroups (resourceGroupName) VALUES ('Laser Cutters');
+INSERT INTO dbo.resourceGroups (resourceGroupName)
+VALUES ('3D Printers'),
+       ('Laser Cutters');
 
 INSERT INTO dbo.equipmentCatalog (equipmentDescription, equipmentModelNumber, equipmentComments, equipmentWebPage, resourceGroupsKeyId, equipmentImageLink, equipmentDatasheetLink, lastUpdated, inActive)
 SELECT 'FDM 3D Printer', 'FDM-220', 'PLA and PETG filament', '', resourceGroupsKeyId, '', '', GETDATE(), 0 FROM dbo.resourceGroups WHERE resourceGroupName = '3D Printers';
