@@ -15,7 +15,7 @@ namespace ThreeDLabManager
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            if (!Context.User.Identity.IsAuthenticated)
+            if (!Context.User.Identity.IsAuthenticated || Page.Session["uid"] == null)
             {
                 Response.Redirect("~/Account/Login?ReturnUrl=~/Dashboard.aspx");
             }

@@ -179,14 +179,14 @@ namespace ThreeDLabManager
 
             string strEnd;
 
-            // The end time is placed on the start's date, so a usage that passes midnight ends
-            // before it starts; a start of 3/4 22:00 with end "1:00 AM" gives 3/4 01:00.
+            // The end time is placed on the start's date, or the next day when it is earlier than
+            // the start; a start of 3/4 22:00 with end "1:00 AM" gives 3/5 01:00.
             if (ru.UsageStart > new DateTime(10) && txtEnd != null && !string.IsNullOrWhiteSpace(txtEnd.Text))
             {
                 strEnd = ru.UsageStart.ToShortDateString() + " " + txtEnd.Text;
                 if (DateTime.TryParse(strEnd, out dt))
                 {
-                    ru.UsageEnd = dt;
+                    ru.UsageEnd = dt < ru.UsageStart ? dt.AddDays(1) : dt;
                 }
             }
 
@@ -257,9 +257,7 @@ namespace ThreeDLabManager
 
                 if (dr.Read())
                 {
-                    // The serial is read as a number, so a missing value shows as "-1" in the
-                    // mail.
-                    serialNumber = dr.SafeGetInt32("equipmentSerialNumber", -1).ToString();
+                    serialNumber = dr.SafeGetString("equipmentSerialNumber", "");
                     equipmentDesc = dr.SafeGetString("equipmentDescription", "");
                     instructorEmail = dr.SafeGetString("Email", "");
                 }

@@ -23,7 +23,7 @@ namespace ThreeDLabManager
         protected void Page_Load(object sender, EventArgs e)
         {
             log.Error("Entering ReservationCalendar.");
-            if( !Context.User.Identity.IsAuthenticated)
+            if( !Context.User.Identity.IsAuthenticated || Uid == null)
                 {
                 log.Error("Not authenticated. " + Context.User.Identity.Name);
                 Response.Redirect("~/Account/Login?ReturnUrl=~/ReservationCalendar.aspx");
@@ -183,9 +183,9 @@ namespace ThreeDLabManager
                     sql += "WHERE y.termKeyId = " + calendarState.TermId + " GROUP BY courseEquipment.equipmentCatalogKeyId;";
                 }
             }
+            SqlCommand cmd = Utility.GetSqlCommand(sql);
             try
             {
-                SqlCommand cmd = Utility.GetSqlCommand(sql);
                 cmd.Parameters.AddWithValue("@crn", (object)calendarState.CrnCode ?? DBNull.Value);
                 cmd.Parameters.AddWithValue("@uid", (object)calendarState.Uid ?? DBNull.Value);
                 Utility.OpenSqlCommand(cmd);
@@ -217,6 +217,11 @@ namespace ThreeDLabManager
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                // Closing the connection closes the reader and gives the connection back to the pool.
+                Utility.CloseSqlCommand(cmd);
             }
             return legend;
         }
@@ -311,7 +316,7 @@ namespace ThreeDLabManager
             return returnString;
         }
         // Add a new calendar event / reservation with title, description, start time, end time 
-        [WebMethod]
+        [WebMethod(true)]
         public static int addEvent(ImproperCalendarEvent improperEvent)
         {
             int returnVal = -1;

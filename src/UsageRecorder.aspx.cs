@@ -15,7 +15,7 @@ namespace ThreeDLabManager
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            if (!Context.User.Identity.IsAuthenticated) { Response.Redirect("~/Account/Login?ReturnUrl=~/UsageRecorder.aspx"); }
+            if (!Context.User.Identity.IsAuthenticated || Session["uid"] == null) { Response.Redirect("~/Account/Login?ReturnUrl=~/UsageRecorder.aspx"); }
 
             if (!Page.IsPostBack)
             {
@@ -55,7 +55,7 @@ namespace ThreeDLabManager
                 if (DateTime.TryParse(lblDate.Text + " " + txtStart.Text, out dateTime) && DateTime.TryParse(lblDate.Text + " " + txtEnd.Text, out dateTime2))
                 {
                     ur.UsageStart = dateTime;
-                    ur.UsageEnd = dateTime2;
+                    ur.UsageEnd = dateTime2 < dateTime ? dateTime2.AddDays(1) : dateTime2;
                     ur.Save();
                 }
             }

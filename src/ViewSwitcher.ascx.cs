@@ -28,7 +28,7 @@ namespace ThreeDLabManager
                 this.Visible = false;
                 return;
             }
-            var switchUrl = GetRouteUrl(routeName, new { newView = AlternateView, decode = true });
+            var switchUrl = GetRouteUrl(routeName, new { view = AlternateView, __FriendlyUrls_SwitchViews = true });
 
             //Set the return URL to the user's current URL
             switchUrl = switchUrl + "?ReturnUrl=" + HttpUtility.UrlEncode(Request.RawUrl);

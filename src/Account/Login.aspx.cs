@@ -194,10 +194,10 @@ namespace ThreeDLabManager.Account
                 RecordLoginAttempt(Email.Text, 1);
                 ClearUserSession();
                 log.Debug(string.Format("{0}  was sent for verification", Email.Text));
-                // The ReturnUrl taken from the query string is passed on without being encoded
-                // again.
+                // The ReturnUrl taken from the query string is encoded again, so it stays a single
+                // query value.
                 Response.Redirect(string.Format("/Account/TwoFactorAuthenticationSignIn?ReturnUrl={0}&RememberMe={1}",
-                                                Request.QueryString["ReturnUrl"],
+                                                HttpUtility.UrlEncode(Request.QueryString["ReturnUrl"]),
                                                 RememberMe.Checked), true);
                 break;
               case SignInStatus.Failure:
@@ -327,8 +327,8 @@ namespace ThreeDLabManager.Account
     {
       if (Email != null && !String.IsNullOrWhiteSpace(Email.Text))
       {
-        // Email.Text is added to the link without encoding.
-        ForgotPasswordHyperLink.NavigateUrl = "Forgot?Username=" + Email.Text;
+        // Email.Text is encoded, so a plus sign or other reserved character reaches the link as typed.
+        ForgotPasswordHyperLink.NavigateUrl = "Forgot?Username=" + HttpUtility.UrlEncode(Email.Text);
       }
       else
       {

@@ -243,15 +243,15 @@ namespace ThreeDLabManager.AppCode
 
             string sql = "SELECT siteEquipmentKeyId FROM siteEquipment WHERE equipmentCatalogKeyId = @equipmentKeyId AND inActive = 0 ";
             sql += " AND siteEquipmentKeyId NOT IN (SELECT equipmentKeyId FROM event WHERE ";
-            sql += "(event_start BETWEEN @start AND @end) OR ";
-            sql += "(event_end BETWEEN @start AND @end) OR ";
+            sql += "(event_start >= @start AND event_start < @end) OR ";
+            sql += "(event_end > @start AND event_end <= @end) OR ";
             sql += "(event_start < @start AND event_end > @end))";
 
             SqlDataReader dr = null;
             SqlCommand command = Entity.Utility.GetSqlCommand(sql);
             try
             {
-                command.Parameters.AddWithValue("@equipmentKeyId", equipmentKeyId);
+                command.Parameters.AddWithValue("@equipmentKeyId", eqCatId);
                 // Times are sent as minute-precision strings, so seconds are dropped before the
                 // comparison.
                 command.Parameters.AddWithValue("@start", start.ToString("yyyy-MM-dd HH:mm"));

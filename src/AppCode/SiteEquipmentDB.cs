@@ -87,7 +87,6 @@ namespace ThreeDLabManager.AppCode
                 SqlDataReader rdr = cmd.ExecuteReader();
                 if (rdr.Read())
                 {
-                    equip.SiteEquipmentKeyId  = kid;
                     equip.EquipmentSerialNumber = rdr.GetString(0);
                     // The rate is parsed from its text form first, so any numeric column type
                     // yields a double; GetDouble is tried only when parsing fails.
@@ -113,18 +112,23 @@ namespace ThreeDLabManager.AppCode
                     }
 
                     // GetString throws on DB NULL, which the outer catch logs, leaving the rest of
-                    // the fields at defaults.
+                    // the fields at defaults and SiteEquipmentKeyId at 0.
                     equip.Description = rdr.GetString(2);
                     equip.EquipmentCatalogKeyId = rdr.GetInt32(3);
                     equip.Comments = rdr.GetString(4);
                     equip.LocalName = rdr.GetString(5);
                     equip.LastUpdated = rdr.GetDateTime(6);
                     equip.InActive = rdr.GetBoolean(7);
+                    equip.SiteEquipmentKeyId  = kid;
                 }
             }
             catch (Exception ex)
             {
                 log.Fatal("SQL read error ", ex);
+            }
+            finally
+            {
+                conn.Close();
             }
 
             return equip;

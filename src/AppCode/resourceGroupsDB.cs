@@ -26,8 +26,8 @@ namespace ThreeDLabManager.AppCode
 
 
         /// <summary>
-        /// Returns the catalog id of one site equipment row, or -1 when the stored value does not
-        /// parse as an integer.
+        /// Returns the catalog id of one site equipment row, or -1 when no row matches or the stored
+        /// value does not parse as an integer.
         /// </summary>
         internal static int GetCatalogIdByEquipmentId(int equipmentKeyId)
         {
@@ -39,9 +39,9 @@ namespace ThreeDLabManager.AppCode
             using (conn)
             {
                 conn.Open();
-                // ExecuteScalar gives null when no row matches, and ToString on null throws here
-                // instead of falling back to -1.
-                if (!int.TryParse(cmd.ExecuteScalar().ToString(), out catId))
+                // ExecuteScalar gives null when no row matches, which Convert.ToString turns into
+                // "", so the call falls back to -1.
+                if (!int.TryParse(Convert.ToString(cmd.ExecuteScalar()), out catId))
                 {
                     catId = -1;
                 }
@@ -51,15 +51,14 @@ namespace ThreeDLabManager.AppCode
         }
 
         /// <summary>
-        /// The connectionString parameter hides the static field, so its default "currentSite" is
-        /// handed to SqlConnection as the text itself.
+        /// Without a connectionString the class's own MainConnectionString is used.
         /// </summary>
-        internal static resourceGroupsDB GetByKeyId(int groupId, string connectionString = "currentSite")
+        internal static resourceGroupsDB GetByKeyId(int groupId, string connectionString = null)
         {
             resourceGroupsDB grp = new resourceGroupsDB();
             SqlCommand cmd = null;
             SqlConnection conn = null;
-            conn = new SqlConnection(connectionString);
+            conn = new SqlConnection(connectionString ?? resourceGroupsDB.connectionString);
             cmd = new SqlCommand("SELECT resourceGroupName FROM dbo.resourceGroups WHERE resourceGroupsKeyId = @resourceGroupsKeyId", conn);
             cmd.Parameters.AddWithValue("@resourceGroupsKeyId", groupId);
 
@@ -82,22 +81,27 @@ namespace ThreeDLabManager.AppCode
                 // exception.
                 log.Fatal("SQL read error " , ex);
             }
+            finally
+            {
+                conn.Close();
+            }
 
             return grp;
         }
 
         /// <summary>
-        /// Returns the new key, or -1 when the insert affects no rows or any step throws.
+        /// Returns the new key, or -1 when any step throws. Without a connectionString the class's
+        /// own MainConnectionString is used.
         /// </summary>
-        internal static int InsertIntoResourceGroupsDB(resourceGroupsDB grp, string connectionString = "currentSite")
+        internal static int InsertIntoResourceGroupsDB(resourceGroupsDB grp, string connectionString = null)
         {
             int kid = -1;
 
             SqlConnection conn = null;
             SqlCommand cmd = null;
 
-            conn = new SqlConnection(connectionString);
-            cmd = new SqlCommand("INSERT INTO dbo.resourceGroups (resourceGroupName) VALUES (@resourceGroupName)", conn);
+            conn = new SqlConnection(connectionString ?? resourceGroupsDB.connectionString);
+            cmd = new SqlCommand("INSERT INTO dbo.resourceGroups (resourceGroupName) VALUES (@resourceGroupName); SELECT SCOPE_IDENTITY()", conn);
             // This parameter is not referenced by the INSERT text; the key comes from the table.
             cmd.Parameters.AddWithValue("@resourceGroupsKeyId", grp.resourceGroupsKeyId);            
             cmd.Parameters.AddWithValue("@resourceGroupName", grp.resourceGroupName);
@@ -105,20 +109,17 @@ namespace ThreeDLabManager.AppCode
             try
             {
                 conn.Open();
-                int num = cmd.ExecuteNonQuery();
-                if (num > 0)
-                {
-                    // The new key is looked up by name, so with duplicate names this can return an
-                    // older group's id.
-                    cmd = new SqlCommand("SELECT resourceGroupsKeyId FROM dbo.resourceGroups WHERE resourceGroupName = @resourceGroupName", conn);
-                    cmd.Parameters.AddWithValue("@resourceGroupName", grp.resourceGroupName);
-                    object obj = cmd.ExecuteScalar();
-                    int.TryParse(obj.ToString(), out kid);
-                }
+                // The batch returns the new row's key from SCOPE_IDENTITY().
+                object obj = cmd.ExecuteScalar();
+                int.TryParse(obj.ToString(), out kid);
             }
             catch (Exception ex)
             {
                 log.Fatal("SQL write error ", ex);
+            }
+            finally
+            {
+                conn.Close();
             }
 
             return kid;

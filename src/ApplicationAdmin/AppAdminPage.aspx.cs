@@ -49,13 +49,25 @@ namespace ThreeDLabManager.ApplicationAdmin
         public static int AddSite(LabSite newSite)
         {
             int siteKeyId = -1;
+            //Page_Load's login and role checks do not run for page methods
+            HttpContext context = HttpContext.Current;
+            if (!context.User.Identity.IsAuthenticated)
+            {
+                return siteKeyId;
+            }
+            var userManager = new UserManager<ApplicationUser>(new UserStore<ApplicationUser>(new ApplicationDbContext()));
+            var UserId = userManager.FindByEmail(context.User.Identity.Name).Id;
+            if (!userManager.IsInRole(UserId, "appAdmin") && !userManager.IsInRole(UserId, "admin"))
+            {
+                return siteKeyId;
+            }
             try
             {
                 siteKeyId = newSite.AddSite();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                LogManager.GetLogger(typeof(AppAdminPage)).Error("Adding site " + newSite.SiteKeyId + " failed.", ex);
             }
 
             return siteKeyId;

@@ -165,6 +165,8 @@ namespace ThreeDLabManager.ApplicationAdmin
                 txtModelNumber.Text = "";
                 txtComments.Text = "";
                 txtWebPage.Text = "";
+                txtImageLink.Text = "";
+                txtDatasheetLink.Text = "";
                 ddlGroupsKeyId.SelectedValue = ddlEqGroupSel.SelectedValue;
                 chbInActive.Checked = false;
 
@@ -271,8 +273,7 @@ namespace ThreeDLabManager.ApplicationAdmin
                 if (separatorPos > -1)
                 {
                     string fileName = img.Substring(separatorPos + 1);
-                    String[] pieces = fileName.Split('.');
-                    if (pieces.Length > 1 && (pieces[1].Equals("jpg") || pieces[1].Equals("png")))
+                    if (HasExtension(fileName, ".jpg", ".png"))
                     {
                         webSiteImages.Add("http://demo.labsite.example/EquipmentImages/" + fileName);
                     }
@@ -319,8 +320,7 @@ namespace ThreeDLabManager.ApplicationAdmin
                 if (separatorPos > -1)
                 {
                     string fileName = sheet.Substring(separatorPos + 1);
-                    String[] pieces = fileName.Split('.');
-                    if (pieces.Length > 1 && pieces[1].Equals("pdf"))
+                    if (HasExtension(fileName, ".pdf"))
                     {
                         dataSheets.Add("http://demo.labsite.example/Datasheets/" + fileName);
                     }
@@ -693,7 +693,7 @@ namespace ThreeDLabManager.ApplicationAdmin
             foreach (ConnectionStringSettings cs in ConfigurationManager.ConnectionStrings)
             {
                 string tst = cs.Name;
-                retValue.Add(tst, connectionString);
+                retValue.Add(tst, cs.ConnectionString);
             }
             return retValue;
         }

@@ -108,13 +108,13 @@ namespace ThreeDLabManager.Entity
                 sqlCmd.Parameters.AddWithValue("@siteKeyId", newSite.SiteKeyId);
                 sqlCmd.Parameters.AddWithValue("@siteName", newSite.SiteName);
                 sqlCmd.Parameters.AddWithValue("@shortSiteName", newSite.ShortSiteName);
-                sqlCmd.Parameters.AddWithValue("@siteAddress", newSite.SiteAddress);
-                sqlCmd.Parameters.AddWithValue("@siteCity", newSite.SiteCity);
-                sqlCmd.Parameters.AddWithValue("@siteStateProv", newSite.SiteStateProv);
-                sqlCmd.Parameters.AddWithValue("@sitePostalCode", newSite.SitePostalCode);
-                sqlCmd.Parameters.AddWithValue("@siteContact", newSite.SiteContact);
-                sqlCmd.Parameters.AddWithValue("@siteContactEmail", newSite.SiteContactEmail);
-                sqlCmd.Parameters.AddWithValue("@siteContactTelephone", newSite.SiteContactTelephone);
+                sqlCmd.Parameters.AddWithValue("@siteAddress", (object)newSite.SiteAddress ?? DBNull.Value);
+                sqlCmd.Parameters.AddWithValue("@siteCity", (object)newSite.SiteCity ?? DBNull.Value);
+                sqlCmd.Parameters.AddWithValue("@siteStateProv", (object)newSite.SiteStateProv ?? DBNull.Value);
+                sqlCmd.Parameters.AddWithValue("@sitePostalCode", (object)newSite.SitePostalCode ?? DBNull.Value);
+                sqlCmd.Parameters.AddWithValue("@siteContact", (object)newSite.SiteContact ?? DBNull.Value);
+                sqlCmd.Parameters.AddWithValue("@siteContactEmail", (object)newSite.SiteContactEmail ?? DBNull.Value);
+                sqlCmd.Parameters.AddWithValue("@siteContactTelephone", (object)newSite.SiteContactTelephone ?? DBNull.Value);
 
                 retVal = sqlCmd.ExecuteNonQuery();
             }

@@ -63,9 +63,9 @@ namespace ThreeDLabManager.Entity
             string sql = "UPDATE resourceUsage SET event_id = " + EventKeyId + ", usageStart = " + us;
             sql += ", usageEnd = " + ue + ", comments = @comments, commentsReviewed = " + (CommentsReviewed ? 1 : 0);
             sql += ", maintenanceRequested = " + (MaintenanceRequested ? 1 : 0) + ", lastUpdated = GETDATE() WHERE resourceUsageKeyId = " + ResourceUsageKeyId;
+            SqlCommand cmd = Utility.GetSqlCommand(sql);
             try
             {
-                SqlCommand cmd = Utility.GetSqlCommand(sql);
                 cmd.Parameters.AddWithValue("@comments", Comments ?? "");
                 Utility.OpenSqlCommand(cmd);
                 cmd.ExecuteNonQuery();
@@ -75,6 +75,10 @@ namespace ThreeDLabManager.Entity
             catch (Exception ex)
             {
                 log.Error("UPDATE error " + sql, ex);
+            }
+            finally
+            {
+                Utility.CloseSqlCommand(cmd);
             }
             return rtnVal;
         }
@@ -87,9 +91,9 @@ namespace ThreeDLabManager.Entity
             string sql = "INSERT INTO resourceUsage (event_id, usageStart, usageEnd, comments, commentsReviewed, maintenanceRequested, lastUpdated) ";
             sql += " VALUES (" + EventKeyId + ", " + us + ", " + ue + ", @comments, " + (CommentsReviewed?1:0);
             sql += ", " + (MaintenanceRequested?1:0) + ", GETDATE())";
+            SqlCommand cmd = Utility.GetSqlCommand(sql);
             try
             {
-                SqlCommand cmd = Utility.GetSqlCommand(sql);
                 cmd.Parameters.AddWithValue("@comments", Comments ?? "");
                 Utility.OpenSqlCommand(cmd);
                 cmd.ExecuteNonQuery();
@@ -99,6 +103,10 @@ namespace ThreeDLabManager.Entity
             catch (Exception ex)
             {
                 log.Error("INSERT error " + sql, ex);
+            }
+            finally
+            {
+                Utility.CloseSqlCommand(cmd);
             }
             return rtnVal;
         }
@@ -142,9 +150,9 @@ namespace ThreeDLabManager.Entity
         {
             ResourceUsageDB ru = new ResourceUsageDB();
             string sql = "SELECT * FROM resourceUsage WHERE resourceUsageKeyId = " + kid.ToString();
+            SqlCommand cmd = Utility.GetSqlCommand(sql);
             try
             {
-                SqlCommand cmd = Utility.GetSqlCommand(sql);
                 Utility.OpenSqlCommand(cmd);
                 SqlDataReader reader = cmd.ExecuteReader();
                 if (reader.Read())
@@ -162,6 +170,10 @@ namespace ThreeDLabManager.Entity
             catch (Exception ex)
             {
                 log.Error("SQL Error " + sql, ex);
+            }
+            finally
+            {
+                Utility.CloseSqlCommand(cmd);
             }
 
             return ru;

@@ -92,32 +92,19 @@ namespace ThreeDLabManager.Entity
             string sql = "INSERT INTO RoomHours (hoursType, days, dates, openTime, closeTime, comments, ";
             sql += "crn, termKeyId, roomKeyId, lastUpdated) VALUES (@hoursType, " + Days + ", ";
             sql += tmpDates + ", @openTime, @closeTime, @comments";
-            sql += ", @crn, " + TermKeyId + ", " + RoomKeyId + ", GETDATE());";
+            sql += ", @crn, " + TermKeyId + ", " + RoomKeyId + ", GETDATE()); SELECT SCOPE_IDENTITY();";
 
             try
             {
                 SqlCommand cmd = Utility.GetSqlCommand(sql);
                 AddTextParameters(cmd);
                 Utility.OpenSqlCommand(cmd);
-                rtnValue = cmd.ExecuteNonQuery();
+                object retVal = cmd.ExecuteScalar();
                 Utility.CloseSqlCommand(cmd);
-                if (rtnValue > 0)
+
+                if (retVal != null)
                 {
-                    sql = "SELECT roomHoursKeyId FROM RoomHours WHERE hoursType = @hoursType AND days = " + Days;
-                    sql += " AND dates = '" + Dates.ToString("yyyy-MM-dd") + "' AND openTime = @openTime"
-                        + " AND closeTime = @closeTime AND comments = @comments AND crn = @crn AND termKeyId = " + TermKeyId;
-                    sql += " AND roomKeyId = " + RoomKeyId + ";";
-                    cmd = Utility.GetSqlCommand(sql);
-                    AddTextParameters(cmd);
-                    Utility.OpenSqlCommand(cmd);
-                    object retVal = cmd.ExecuteScalar();
-                    Utility.CloseSqlCommand(cmd);
-
-                    if (retVal != null)
-                    {
-                        Int32.TryParse(retVal.ToString(), out rtnValue);
-                    }
-
+                    Int32.TryParse(retVal.ToString(), out rtnValue);
                 }
 
             }
@@ -353,7 +340,7 @@ namespace ThreeDLabManager.Entity
                 log.Error(sql);
             }
 
-            return rhl[0];
+            return (rhl != null && rhl.Count > 0) ? rhl[0] : null;
         }
 
         public static List<RoomHours> GetRoomHoursByStartEndDateRoom(DateTime start, DateTime end, int room, int term)
@@ -391,7 +378,7 @@ namespace ThreeDLabManager.Entity
             int currentClose = RoomHours.GetSeconds(rhl[0].CloseTime);
             RoomHours currentRoomHour = rhl[0].DeepClone();
 
-            foreach (RoomHours rh in rhl)
+            foreach (RoomHours rh in rhl.Skip(1))
             {
                 if (rh.Dates.Ticks > currentDate.Ticks)
                 {
@@ -498,11 +485,11 @@ namespace ThreeDLabManager.Entity
 
             rtnValue = "{";
             rtnValue += "\"id\": " + RoomHoursKeyId;
-            rtnValue += ",\"title\": \"" + System.Web.HttpContext.Current.Server.HtmlEncode(Comments) + "\"";
+            rtnValue += ",\"title\": \"" + System.Web.HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Server.HtmlEncode(Comments)) + "\"";
             rtnValue += ",\"start\":  \"" + Dates.ToString("yyyy-MM-dd") + "T" + OpenTime + "\"";
             rtnValue += ",\"end\": \"" + Dates.ToString("yyyy-MM-dd") + "T" + CloseTime + "\"";
             rtnValue += ",\"allDay\": " + a_day;
-            rtnValue += ",\"description\": \"" + System.Web.HttpContext.Current.Server.HtmlEncode(t_a) + "\"";
+            rtnValue += ",\"description\": \"" + System.Web.HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Server.HtmlEncode(t_a)) + "\"";
             rtnValue += scho;
             rtnValue += ",\"eventKeyId\": " + RoomHoursKeyId;
             rtnValue += ",\"editable\": true";

@@ -47,8 +47,7 @@ namespace ThreeDLabManager.Entity
         }
         private static SqlParameter Param(string name, string value)
         {
-            // A null text value is stored as an empty string. This lets the lookup after an insert
-            // compare with "=" and still find the row.
+            // A null text value is stored as an empty string.
             return new SqlParameter(name, (object)value ?? "");
         }
         private SqlParameter[] GetTextParameters()
@@ -95,33 +94,10 @@ namespace ThreeDLabManager.Entity
             sql = sql + "@siteKeyId, " + TermKeyId + ", GETDATE())";
             try
             {
-                ExecuteNonQuery(sql, GetTextParameters());
-                // In SQL, "= NULL" never matches, so a NULL column has to be tested with IS NULL
-                // when the new row is looked up again.
-                if (days.Equals("NULL"))
-                {
-                    days = " IS NULL";
-                }
-                else
-                {
-                    days = " = " + days;
-                }
-                if (dates.Equals("NULL"))
-                {
-                    dates = " IS NULL";
-                }
-                else
-                {
-                    dates = " = " + dates;
-                }
-                // The new key is found by matching every stored field. If identical rows already
-                // exist, whichever row the server returns first is taken as the id.
-                sql = "SELECT siteHoursKeyId FROM SiteHours WHERE hoursType = @hoursType AND [days]" + days + " AND dates" + dates;
-                sql = sql + " AND openTime = @openTime AND closeTime = @closeTime AND comments = @comments";
-                sql = sql + " AND siteKeyId = @siteKeyId AND termKeyId = " + TermKeyId;
-                object ans = ExecuteScalar(sql, GetTextParameters());
+                // The new key is the identity the insert itself made, read in the same batch.
+                object ans = ExecuteScalar(sql + "; SELECT SCOPE_IDENTITY()", GetTextParameters());
                 int a;
-                // The id stays -1 when the lookup finds nothing or the insert throws. Callers get
+                // The id stays -1 when no key comes back or the insert throws. Callers get
                 // -1 on any failure.
                 if ((ans != null) && Int32.TryParse(ans.ToString(), out a))
                 {
@@ -178,10 +154,9 @@ namespace ThreeDLabManager.Entity
                 //  if so push those in
                 //  else push the normal open hours in
                 SiteHours item = new SiteHours();
-                // DayOfWeek runs from Sunday = 0 to Saturday = 6. It is used directly as an index
-                // into the normal list, which is ordered by days, so that list is expected to hold
-                // one row per weekday in that order.
-                int day = (int) current.DayOfWeek;
+                // DayOfWeek runs from Sunday = 0 to Saturday = 6, as days does. day is the index of
+                // the normal row for this weekday, or -1 when the site has none for it.
+                int day = normal.FindIndex(n => n.Days == (int) current.DayOfWeek);
                 //Use a holiday, the non-term time, so that nothing is displayed
                 if ((current.CompareTo(term.TermStart) < 0) || (current.CompareTo(term.TermEnd) > 0))
                 {
@@ -198,17 +173,22 @@ namespace ThreeDLabManager.Entity
                     {
                         // The schedule is ordered by date and is read one entry per day. A
                         // scheduled entry dated on or before the current day replaces that day's
-                        // normal hours, and the index then moves past it.
+                        // normal hours, and the index then moves past it and past any other entry
+                        // for the same day.
                         if (schedule[schedIndex].Dates.CompareTo(current) <= 0)
                         {
                             // The stored scheduled object itself goes into the result, not a copy,
                             // so its Dates keeps the stored value.
                             item = schedule[schedIndex];
                             schedIndex++;
+                            while ((count > schedIndex) && (schedule[schedIndex].Dates.CompareTo(current) <= 0))
+                            {
+                                schedIndex++;
+                            }
                         }
                         else
                         {
-                            if ((normal.Count == 0) || (normal[day] == null))
+                            if ((day < 0) || (normal[day] == null))
                             {
                                 item.SiteHoursId = 0;
                                 item.HoursType = "Normal";
@@ -227,7 +207,7 @@ namespace ThreeDLabManager.Entity
                     }
                     else
                     {
-                        if ((normal.Count == 0) || (normal[day] == null))
+                        if ((day < 0) || (normal[day] == null))
                         {
                             item.SiteHoursId = 0;
                             item.HoursType = "Normal";
@@ -330,8 +310,7 @@ namespace ThreeDLabManager.Entity
             return GetNormalOpenHours(site, term);
         }
         /// <summary>
-        /// Returns only weekly rows, meaning rows with days set. They are ordered by days so that
-        /// the list position lines up with the weekday number.
+        /// Returns only weekly rows, meaning rows with days set, ordered by days.
         /// </summary>
         private static List<SiteHours> GetNormalOpenHours(string siteKeyId, int termId)
         {

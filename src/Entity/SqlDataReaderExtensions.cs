@@ -27,9 +27,13 @@ namespace ThreeDLabManager.Entity
         {
             if (!reader.IsDBNull(columnIndex))
             {
-                // Parsing the text form lets any numeric column type convert. When TryParse fails
-                // it sets the out value to 0, so a value like "3.5" returns 0, not the default.
-                Int32.TryParse(reader.GetValue(columnIndex).ToString(), out defaultValue);
+                // Parsing the text form lets any numeric column type convert. A fraction is
+                // dropped, so "3.5" returns 3; text that is not a number leaves the default.
+                decimal value;
+                if (Decimal.TryParse(reader.GetValue(columnIndex).ToString(), out value))
+                {
+                    defaultValue = (int)value;
+                }
             }
 
             return defaultValue;
@@ -45,8 +49,7 @@ namespace ThreeDLabManager.Entity
         public static int SafeGetInt32(this System.Data.Common.DbDataReader reader, string columnName, int defaultValue = -1)
         {
             int columnIndex = reader.GetOrdinal(columnName);
-            // The named overload passes -1 as the default.
-            return SafeGetInt32(reader, columnIndex, -1);
+            return SafeGetInt32(reader, columnIndex, defaultValue);
         }
 
         /// <summary>
@@ -92,8 +95,8 @@ namespace ThreeDLabManager.Entity
         public static string SafeGetString(this System.Data.Common.DbDataReader reader, string columnName, string defaultValue = "")
         {
             int ordinal = reader.GetOrdinal(columnName);
-            // The named overload always trims, and returns "" for a NULL.
-            return SafeGetString(reader, ordinal);
+            // The named overload always trims.
+            return SafeGetString(reader, ordinal, defaultValue);
         }
         
         /// <summary>
@@ -117,9 +120,15 @@ namespace ThreeDLabManager.Entity
                     //3/1/2012 5:44:00 PM
                     object val = reader.GetValue(columnIndex);
 
-                    // This expects the "M/d/yyyy h:mm:ss tt" text form, e.g. "3/1/2012 5:44:00 PM"
-                    // gives 17:44:00. If a part is missing, indexing throws and the catch returns
-                    // new DateTime().
+                    // A datetime column comes back as a DateTime, which is returned as it is.
+                    if (val is DateTime)
+                    {
+                        return (DateTime)val;
+                    }
+
+                    // Other values are expected in the "M/d/yyyy h:mm:ss tt" text form, e.g.
+                    // "3/1/2012 5:44:00 PM" gives 17:44:00. If a part is missing, indexing throws
+                    // and the catch returns the default.
                     var timeData = reader.GetValue(columnIndex).ToString().Split(' ');
                     var dateData = timeData[0].Split('/'); //yyyy 0-month 1-day
 
@@ -165,8 +174,7 @@ namespace ThreeDLabManager.Entity
                 catch (Exception e)
                 {
                     //the DateTime ran across a date that it could not convert like 40/01/2012 10:50:45
-                    //This just sets it to the default
-                    defaultValue = new DateTime();
+                    //This just returns the default
                 }
             }
 
@@ -185,8 +193,7 @@ namespace ThreeDLabManager.Entity
                                                DateTime defaultValue = new DateTime())
         {
             int ordinal = reader.GetOrdinal(columnName);
-            // The named overload always uses default(DateTime) for a NULL.
-            return SafeGetDateTime(reader, ordinal);
+            return SafeGetDateTime(reader, ordinal, defaultValue);
         }
 
         /// <summary>
@@ -281,8 +288,7 @@ namespace ThreeDLabManager.Entity
         public static double SafeGetDouble(this System.Data.Common.DbDataReader reader, string columnName, double defaultValue = 0.0)
         {
             int columnIndex = reader.GetOrdinal(columnName);
-            // The named overload always uses 0.0 for a NULL.
-            return SafeGetDouble(reader, columnIndex);
+            return SafeGetDouble(reader, columnIndex, defaultValue);
         }
 
         /// <summary>

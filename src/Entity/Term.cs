@@ -54,7 +54,7 @@ namespace ThreeDLabManager.Entity{
     		if (id > 0)
     		{
     			term.TermKeyId = id;
-    			Update(term);
+    			id = Update(term);
     		}
     		else
     		{

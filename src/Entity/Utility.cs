@@ -7,6 +7,7 @@ using System.Configuration;
 using log4net;
 using System.Data.SqlClient;
 using System.Data;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 
@@ -162,23 +163,24 @@ namespace ThreeDLabManager.Entity{
                 sqlDataReader = cmd.ExecuteReader();
                 DataTable schema = sqlDataReader.GetSchemaTable();
 
-                //chopping the last 2 characters off included CR and charSeparator
+                //chopping the last character off included CR and charSeparator
                 foreach (DataRow myField in schema.AsEnumerable())
                 {
                     // The first item of each schema row is the column name.
-                    myCsvString += myField.ItemArray[0] + ", ";
+                    myCsvString += myField.ItemArray[0] + ",";
                 }
-                // Removes the trailing ", " and ends the line with CR LF.
-                myCsvString = myCsvString.Substring(0,myCsvString.Length - 2) + CR + charSeparator;
+                // Removes the trailing "," and ends the line with CR LF.
+                myCsvString = myCsvString.Substring(0,myCsvString.Length - 1) + CR + charSeparator;
 
                 while (sqlDataReader.Read())
                 {
                     for (int i = 0; i < sqlDataReader.VisibleFieldCount; i++)
                     {
-                        // Each value is written as its ToString form without quoting.
-                        myCsvString += sqlDataReader.GetValue(i) + ", ";
+                        // Each value is written as its ToString form in double quotes, with its own
+                        // double quotes doubled, so commas, quotes and line breaks stay in the value.
+                        myCsvString += "\"" + sqlDataReader.GetValue(i).ToString().Replace("\"", "\"\"") + "\",";
                     }
-                    myCsvString = myCsvString.Substring(0, myCsvString.Length - 2) + CR + charSeparator;
+                    myCsvString = myCsvString.Substring(0, myCsvString.Length - 1) + CR + charSeparator;
                 }
             }
             catch (Exception ex)
@@ -228,7 +230,7 @@ namespace ThreeDLabManager.Entity{
 
 
             //identifing the needed blocks time *and time block block
-            string[] dateElements = hintTime.ToShortDateString().Split(dateSeparators);
+            string[] dateElements = hintTime.ToString("M/d/yyyy", CultureInfo.InvariantCulture).Split(dateSeparators);
             int dsYear;
             Int32.TryParse(dateElements[2], out dsYear);
             int dsMonth;
@@ -252,7 +254,7 @@ namespace ThreeDLabManager.Entity{
 
             // AM/PM comes from the hint, not from the time string. "3:15" with hint "2/3/2012 4:08
             // PM" gives 15:15 on 2/3/2012, and 12 stays 12.
-            if(hintTime.ToShortTimeString().Contains("P"))
+            if(hintTime.ToString("tt", CultureInfo.InvariantCulture).Contains("P"))
             {
                 hours += 12;
                 hours = hours == 24 ? 12 : hours;
@@ -323,8 +325,9 @@ namespace ThreeDLabManager.Entity{
 
             while (reader.Read())
             {
-                // Each value is trimmed and wrapped in single quotes, e.g. 'A', 'B'.
-                returnStr += "'" + reader.SafeGetString(0) + "', ";
+                // Each value is trimmed, its single quotes doubled, and wrapped in single quotes,
+                // e.g. 'A', 'O''Brien'.
+                returnStr += "'" + reader.SafeGetString(0).Replace("'", "''") + "', ";
             }
             
             //trim ", " off the end
@@ -351,7 +354,7 @@ namespace ThreeDLabManager.Entity{
                 //GETDATE() format:
                 //2/3/2012 4:08:31 PM
                 //http://msdn.microsoft.com/en-us/library/ms180878.aspx
-                return "'" + date.ToString("yyyy-MM-dd HH:mm:ss.fff") + "'";
+                return "'" + date.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
             }
             else
             {

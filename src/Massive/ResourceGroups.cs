@@ -1,3 +1,4 @@
+using System;
 using System.Web;
 
 namespace ThreeDLabManager.Massive
@@ -15,14 +16,8 @@ namespace ThreeDLabManager.Massive
             int returnVal = -1;
 
             dynamic resGrp = new ThreeDLabManager.Massive.ResourceGroups();
-            returnVal = (int)resGrp.Execute("INSERT INTO dbo.resourceGroups (resourceGroupName) VALUES (@0)", grpName);
-
-            if (returnVal > 0)
-            {
-                // The key is read back by name, so duplicate group names make the result depend on
-                // which row the query returns.
-                returnVal = (int)resGrp.Scalar("SELECT resourceGroupsKeyId FROM dbo.resourceGroups WHERE resourceGroupName = @0", grpName);
-            }
+            // The batch returns the new row's key from SCOPE_IDENTITY().
+            returnVal = Convert.ToInt32(resGrp.Scalar("INSERT INTO dbo.resourceGroups (resourceGroupName) VALUES (@0); SELECT SCOPE_IDENTITY()", grpName));
 
             return returnVal;
         }

@@ -124,7 +124,9 @@
                         else $('#rhModal').modal('hide');
                     });
                 } else {
-                    pm('UpdateRoomHoursComments', { chours: { RoomHoursKeyId: +hd.val(), Comments: comment } }, function () { $('#rhModal').modal('hide'); });
+                    pm('UpdateRoomHoursComments', { chours: { RoomHoursKeyId: +hd.val(), Comments: comment } }, function (r) {
+                        if (r.indexOf('updated') === 0) $('#rhModal').modal('hide'); else $('#rhMsg').text(r);
+                    });
                 }
             });
             $('#rhDelete').click(function () {

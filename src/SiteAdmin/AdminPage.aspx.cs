@@ -122,9 +122,14 @@ namespace ThreeDLabManager
                    
                  RH.Comments = chours.Comments;
 
-                CheckAndSave(RH);
-
-                result = "updated event with id:" + chours.RoomHoursKeyId + " updated comments to: " + chours.Comments;
+                if (CheckAndSave(RH) > 0)
+                {
+                    result = "updated event with id:" + chours.RoomHoursKeyId + " updated comments to: " + chours.Comments;
+                }
+                else
+                {
+                    result = "unable to update comments for event with id: " + chours.RoomHoursKeyId;
+                }
             }
             else
             {
@@ -180,7 +185,7 @@ namespace ThreeDLabManager
             return result;
         }
 
-        [WebMethod]
+        [WebMethod(true)]
         public static int addHours(RoomHours improperEvent)
         {
             CalendarState myCS = new CalendarState();
@@ -271,7 +276,7 @@ namespace ThreeDLabManager
         {
         }
 
-        [WebMethod]
+        [WebMethod(true)]
         public static int Crn_SelectedIndexChanged(RoomHours sels)
         {
             string sel = sels.HoursType;

@@ -550,7 +550,7 @@ namespace ThreeDLabManager.SiteAdmin
       // Process the work sheet
       // Get the 1st row in the spreadsheet to pull out the term code
       DataRow row = null;
-      if (ds.Rows.Count > 0)
+      if (ds.Rows.Count > 1)
       {
         row = ds.Rows[1];
         AddTerm2Db(row[nameIndex]);
@@ -578,7 +578,7 @@ namespace ThreeDLabManager.SiteAdmin
             log.Info("User add finished");
 
             // Add instructors from the crn sheet - DO THIS DURING THE ADD USER
-            if (dataRow[instIndex] != null)
+            if (dataRow[instIndex] != DBNull.Value)
             {
               instructors.Add(dataRow[instIndex] + "-" + dataRow[courseIndex] + "-" + dataRow[crnIndex]
                 + "-" + dataRow[emailIndex]);
@@ -592,7 +592,7 @@ namespace ThreeDLabManager.SiteAdmin
       }
       midpointUserCount  = GetAspNetUsersCount();
 
-      AddInstructors(instructors, row[nameIndex].ToString()); // All instructors are the same term
+      if (row != null) AddInstructors(instructors, row[nameIndex].ToString()); // All instructors are the same term
       finalUserCount = GetAspNetUsersCount();
 
       lblUploadStatus.Text = string.Format("{0} new students and {1} new instructors were added.", midpointUserCount - initialUserCount, finalUserCount - midpointUserCount);
@@ -665,7 +665,7 @@ namespace ThreeDLabManager.SiteAdmin
         try
         {
           string[] inst_crs_crn_email = crnItem.Split(new[] { "-" }, StringSplitOptions.None);
-          if (inst_crs_crn_email.Length < 5) return;
+          if (inst_crs_crn_email.Length < 5) continue;
           string[] nameFromFile = inst_crs_crn_email[0].Split(new[] { " " }, StringSplitOptions.None);
           string loginEmail = (nameFromFile[1].Substring(0, 1) + nameFromFile[0]).ToLower();
           string email = loginEmail + "@college.example";
@@ -828,7 +828,11 @@ namespace ThreeDLabManager.SiteAdmin
         ApplicationDbContext context = new ApplicationDbContext();
         UserManager<ApplicationUser> manager = new UserManager<ApplicationUser>(new UserStore<ApplicationUser>(context));
         ApplicationUser newUser = new ApplicationUser { UserName = calvevanEmail.ToString(), Email = calvevanEmail.ToString() };
-        var portalResult = manager.Create(newUser, "<initial-password>");
+        // Each new user gets an initial password of their own, given in the welcome mail.
+        byte[] passwordBytes = new byte[9];
+        using (var rng = new System.Security.Cryptography.RNGCryptoServiceProvider()) rng.GetBytes(passwordBytes);
+        string initialPassword = Convert.ToBase64String(passwordBytes);
+        var portalResult = manager.Create(newUser, initialPassword);
         if (portalResult.Succeeded)
         {
           log.Info("User added, set role to " + role);
@@ -862,6 +866,7 @@ namespace ThreeDLabManager.SiteAdmin
           message += "Institute Hybrid Course Reservation System! <br><br> Here you can login to ";
           if(role.Equals("instructor")) message += "manage lab times, lab equipment, and student appointments. ";
           else message += "reserve lab time, lab equipment, and make appointments with your instructors. ";
+          message += "<br><br>Your initial password is <b>" + initialPassword + "</b>";
           message += "<br><br>Get started by clicking ";
           message += "<a href=\"" + resetUrl + "\">here</a> and then click the Email Reset Link.  ";
           message += "You will receive an email with a reset link (check your SPAM folder if you do not get it within 5 ";
@@ -888,8 +893,8 @@ namespace ThreeDLabManager.SiteAdmin
     public static IExcelDataReader GetExcelDataReader(Stream stream)
     {
       IExcelDataReader excelReader = null;
-      try { excelReader = ExcelReaderFactory.CreateOpenXmlReader(stream); }
-      catch (Exception) { } // not a readable .xlsx file: null, as the caller expects
+      try { excelReader = ExcelReaderFactory.CreateReader(stream); }
+      catch (Exception) { } // not a readable .xlsx or .xls file: null, as the caller expects
       return excelReader;
     }
 

@@ -26,7 +26,7 @@ namespace Microsoft.AspNet.FriendlyUrls
         {
             routes.RouteExistingFiles = true; // so that the site root, an existing Default.aspx on Mono, gets here too
             routes.Add("AspNet.FriendlyUrls.SwitchView",
-                new Route("__FriendlyUrls_SwitchView/{newView}/{decode}", new SwitchViewHandler()));
+                new Route("__FriendlyUrls_SwitchView/{view}", new RouteValueDictionary { { "__FriendlyUrls_SwitchViews", true } }, new SwitchViewHandler()));
             routes.Add(new ExtensionlessRoute());
         }
 
@@ -37,7 +37,7 @@ namespace Microsoft.AspNet.FriendlyUrls
 
             public void ProcessRequest(HttpContext context)
             {
-                string view = (string)context.Request.RequestContext.RouteData.Values["newView"];
+                string view = (string)context.Request.RequestContext.RouteData.Values["view"];
                 context.Response.Cookies.Add(new HttpCookie(ViewCookie, view) { HttpOnly = true });
                 string returnUrl = context.Request.QueryString["ReturnUrl"];
                 bool local = !string.IsNullOrEmpty(returnUrl) && returnUrl.StartsWith("/") && !returnUrl.StartsWith("//");

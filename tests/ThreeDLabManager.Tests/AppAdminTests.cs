@@ -213,6 +213,16 @@ namespace ThreeDLabManager.Tests
             Assert.Equal("/SiteAdmin/AdminPage.aspx", FinalPath(TestData.CreateUser("helpDesk"), "ApplicationAdmin/AppEquipmentAdminPage"));
             Assert.Equal("/ApplicationAdmin/AppEquipmentAdminPage", FinalPath(TestData.CreateUser("instructor"), "ApplicationAdmin/AppEquipmentAdminPage"));
             Assert.Equal("/Account/Login", FinalPath(null, AdminPage));
+
+            string key = TestData.Unique("U", 5);   // nor may they add a site through the page method
+            foreach (string email in new[] { null, TestData.CreateUser("instructor") })
+                using (var site = new SiteClient())
+                {
+                    if (email != null)
+                        site.Login(email, TestData.Password);
+                    site.PageMethod(AdminPage + ".aspx", "AddSite", "{\"newSite\":{\"SiteKeyId\":\"" + key + "\",\"SiteName\":\"Site " + key + "\",\"ShortSiteName\":\"" + key + "\"}}");
+                }
+            Assert.Equal(0, Count("SELECT COUNT(*) FROM site WHERE siteKeyId = @0", key));
         }
 
         private static string FinalPath(string email, string page)

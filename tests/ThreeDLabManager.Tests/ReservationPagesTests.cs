@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 using ThreeDLabManager.Entity;
 using Xunit;
@@ -136,10 +137,15 @@ namespace ThreeDLabManager.Tests
                     Assert.Contains("Maintenance requested", Table(site.Html, "gvUsage"));
                     Assert.Equal(1, TestData.Mails(instructor).Count);
                 }
+                // A usage that passes midnight ends on the next day.
+                site.PostBack(eventTarget: "gvUsage", eventArgument: "Edit$0");
+                site.PostBack(new Dictionary<string, string> { { "txtUsageStart", "10:00 PM" }, { "txtUsageEnd", "1:00 AM" } }, eventTarget: site.UpdateLinkTarget());
+                Assert.Equal(day.AddHours(25), Usage(ev, "usageEnd"));
                 string mail = TestData.Mails(instructor).Single();
                 Assert.Contains("Lab Equipment Maintenance Request", mail);
                 Assert.Contains(email + " has requested maintenance for the " + eq, mail);
                 Assert.Contains("nozzle clogged", mail);
+                Assert.Contains("SN-" + eq, mail);
             }
         }
 
@@ -171,6 +177,29 @@ namespace ThreeDLabManager.Tests
                 site.PostBack(new Dictionary<string, string> { { "txtStart", "1:00 PM" }, { "txtEnd", "25:99" } }, button: "btnOK");
                 Assert.Equal(day.AddHours(14).AddMinutes(5), Usage(ev, "usageStart"));
                 Assert.Equal(day.AddHours(14).AddMinutes(50), Usage(ev, "usageEnd"));
+
+                site.PostBack(button: "btnSelect");
+                site.PostBack(new Dictionary<string, string> { { "txtStart", "11:00 PM" }, { "txtEnd", "12:30 AM" } }, button: "btnOK");
+                Assert.Equal(day.AddHours(24.5), Usage(ev, "usageEnd"));   // past midnight: the next day
+            }
+        }
+
+        [Fact]
+        public void SignedInUserWhoseSessionIsGoneIsSentToSignInAgain()
+        {
+            string email = TestData.CreateUser("authenticatedUser");
+            using (var site = new SiteClient())
+            {
+                site.Login(email, TestData.Password);
+                foreach (string page in new[] { "UsageRecorder", "Dashboard", "ReservationCalendar" })
+                {
+                    // A session id the site never gave out, as after the session timed out; the sign-in cookie stays.
+                    site.Cookies.Add(new Uri(SiteClient.BaseUrl), new Cookie("ASP.NET_SessionId", Guid.NewGuid().ToString("N").Substring(0, 24)));
+                    site.Get(page);
+                    Assert.EndsWith("/Account/Login", site.Url.AbsolutePath);
+                }
+                site.Login(email, TestData.Password, "/UsageRecorder");
+                Assert.EndsWith("/UsageRecorder", site.Url.AbsolutePath);
             }
         }
 

@@ -64,7 +64,7 @@ namespace ThreeDLabManager.Tests
                 Assert.Equal("-1", D(site.PageMethod(Admin, "addHours", Hours(mon, "10:00", "12:00", "Open, come in!", 0))));
                 Assert.Equal(0, N("SELECT COUNT(*) FROM RoomHours WHERE crn = @0", crn));
                 id = int.Parse(D(site.PageMethod(Admin, "addHours", Hours(mon, "10:00", "12:00", "Open", 0))));
-                site.PageMethod(Admin, "UpdateRoomHoursComments", Json("chours", "RoomHoursKeyId", id, "Comments", "Open; 9-5"));
+                Assert.Contains("unable", site.PageMethod(Admin, "UpdateRoomHoursComments", Json("chours", "RoomHoursKeyId", id, "Comments", "Open; 9-5")));
                 Assert.Equal("Open", Row(id, "comments"));
             }
             using (var other = AdminSession(crn, false, out _))   // never loaded the calendar
@@ -204,6 +204,7 @@ namespace ThreeDLabManager.Tests
             string[] students = { "argosa" + n + "@example.edu", "argosb" + n + "@example.edu", "argosc" + n + "@example.edu" };
             S("INSERT INTO course (course, courseDescription, isLabCourse) VALUES (@0, 'Argos test lab', 1)", course);
             var rows = new List<string[]> { new[] { "Name", "ID", "Status", "Term", "CRN", "Course", "Instructor", "Credits", "Site", "Campus" } };
+            rows.Add(new[] { "Stu 0", "0", "E", "CURRENT", "8" + n, course + "L08", "Zq" + n + " Alex", "3", "M", students[0] });   // a course with no section: its instructor entry is skipped
             for (int i = 0; i < 3; i++)   // the third is not a lab course
                 rows.Add(new[] { "Stu " + i, "" + i, "E", "CURRENT", i < 2 ? crn : "6" + n, i < 2 ? course + "-L07" : "ENG100-L01", "Zq" + n + " Alex", "3", "M", students[i] });
             byte[] xlsx = Xlsx(rows);
@@ -229,13 +230,21 @@ namespace ThreeDLabManager.Tests
                 + " FROM crn INNER JOIN course c ON c.courseKeyId = crn.courseKeyId WHERE crn.crn = @0", crn));
             foreach (string to in new[] { students[0], students[1], instructor })
                 Assert.Single(TestData.Mails(to), m => m.Contains("Welcome to the CALVEVAN"));
-            foreach (string who in new[] { students[0], instructor })   // with the initial password the import gives
+            foreach (string who in new[] { students[0], instructor })   // with the initial password their welcome mail gives
                 using (var site = new SiteClient())
                 {
-                    site.Login(who, "<initial-password>");
+                    site.Login(who, Regex.Match(TestData.Mails(who).Single(), "initial password is <b>([^<]*)</b>").Groups[1].Value);
                     Assert.Contains("Dashboard", site.Html);
                     Assert.Equal(who == instructor, site.Html.Contains("Site Admin"));
                 }
+            using (var site = new SiteClient())   // a legacy .xls export (BIFF2) imports as well
+            {
+                site.Login();
+                site.Get("SiteAdmin/CourseAdminPage");
+                site.PostMultipart("btnImportBanner", new string[0], "fupBanner", "Argos_Lab_Roster.xls", Xls(new List<string[]> { rows[0],
+                    new[] { "Stu 3", "3", "E", "CURRENT", crn, course + "-L07", "Zq" + n + " Alex", "3", "M", "argosd" + n + "@example.edu" } }));
+                Assert.Contains("1 new students and 0 new instructors were added.", site.Html);
+            }
         }
 
         // ---- helpers ----
@@ -301,6 +310,21 @@ namespace ThreeDLabManager.Tests
 
         /// <summary>Posts the form multipart, as a browser does for this page with its file input.</summary>
         private static void Submit(SiteClient site, string button, params string[] nameValues) { site.PostMultipart(button, nameValues); }
+
+        /// <summary>A one-sheet BIFF2 .xls: BOF, a LABEL record per cell, EOF.</summary>
+        private static byte[] Xls(List<string[]> rows)
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            Action<int, byte[]> rec = (id, data) => { w.Write((ushort)id); w.Write((ushort)data.Length); w.Write(data); };
+            rec(0x0009, new byte[] { 2, 0, 0x10, 0 });
+            for (int r = 0; r < rows.Count; r++)
+                for (int c = 0; c < rows[r].Length; c++)
+                    rec(0x0004, BitConverter.GetBytes((ushort)r).Concat(BitConverter.GetBytes((ushort)c)).Concat(new byte[] { 0, 0, 0, (byte)rows[r][c].Length })
+                        .Concat(Encoding.ASCII.GetBytes(rows[r][c])).ToArray());
+            rec(0x000A, new byte[0]);
+            return ms.ToArray();
+        }
 
         /// <summary>A minimal one-sheet .xlsx (workbook, its rels, the sheet with inline strings), written with ZipArchive.</summary>
         private static byte[] Xlsx(List<string[]> rows)

@@ -20,12 +20,13 @@ namespace ThreeDLabManager.Tests
         public const string AdminPassword = "LabAdmin#2026";
 
         private readonly HttpClient http;
+        public readonly CookieContainer Cookies = new CookieContainer();
         public string Html { get; private set; }
         public Uri Url { get; private set; }
 
         public SiteClient(string userAgent = null)
         {
-            http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(BaseUrl), Timeout = TimeSpan.FromMinutes(5) };
+            http = new HttpClient(new HttpClientHandler { CookieContainer = Cookies }) { BaseAddress = new Uri(BaseUrl), Timeout = TimeSpan.FromMinutes(5) };
             if (userAgent != null)
                 http.DefaultRequestHeaders.UserAgent.ParseAdd(userAgent);
         }
