@@ -92,7 +92,7 @@ namespace ThreeDLabManager.Tests
                 Assert.Equal(key, ResourceUsageDB.GetByEventId(ev).ResourceUsageKeyId);
         }
 
-        private static int NewEquipment(int units)
+        internal static int NewEquipment(int units)
         {
             int catalog = Convert.ToInt32(TestData.Scalar("INSERT INTO equipmentCatalog (equipmentDescription, equipmentModelNumber, resourceGroupsKeyId, inActive) VALUES (@0, 'M', 1, 0); SELECT SCOPE_IDENTITY()", TestData.Unique("E")));
             for (int i = 0; i < units; i++)

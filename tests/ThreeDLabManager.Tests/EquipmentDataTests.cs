@@ -8,14 +8,6 @@ namespace ThreeDLabManager.Tests
     /// <summary>The equipment catalog, group and site equipment data classes against the SQL Server stand-in.</summary>
     public class EquipmentDataTests
     {
-        private static int NewEquipment(int units)
-        {
-            int catalog = Convert.ToInt32(TestData.Scalar("INSERT INTO equipmentCatalog (equipmentDescription, equipmentModelNumber, resourceGroupsKeyId, inActive) VALUES (@0, 'M', 1, 0); SELECT SCOPE_IDENTITY()", TestData.Unique("E")));
-            for (int i = 0; i < units; i++)
-                TestData.Scalar("INSERT INTO siteEquipment (equipmentSerialNumber, description, equipmentCatalogKeyId, LabKeyId, inActive) VALUES (@0, 'unit', @1, 1, 0)", TestData.Unique("S"), catalog);
-            return catalog;
-        }
-
         [Fact]
         public void CatalogItemsAndGroupsWithTheSameNamesGetTheirOwnKeysWithoutAConnectionString()
         {
@@ -37,7 +29,7 @@ namespace ThreeDLabManager.Tests
         [Fact]
         public void FreeUnitsAreTheGivenCatalogItemsBackToBackToo_AMissingUnitHasCatalogMinusOneAndAnUnreadableOneKeyZero()
         {
-            int catalog = NewEquipment(2);
+            int catalog = DataTests.NewEquipment(2);
             var start = DateTime.Today.AddDays(5).AddHours(10);
             var slot = new CalendarEvent { start = start, end = start.AddHours(1) };
             Assert.Equal(2, slot.GetAvailableEquipmentKeyIds(catalog).Count(id => id > 0));
@@ -52,7 +44,7 @@ namespace ThreeDLabManager.Tests
         [Fact]
         public void MoreCatalogAndGroupCallsThanTheirPoolHoldsEachGiveTheirConnectionBack()
         {
-            int catalog = NewEquipment(1);
+            int catalog = DataTests.NewEquipment(1);
             string smallPool = TestData.ConnectionString + ";Max Pool Size=3;Connect Timeout=3";
             for (int i = 0; i < 4; i++) // one more than the pool holds
             {
