@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 
 namespace SqlServerStandIn;
 
-sealed class Val { public object V; public string T; public Val(object v, string t) { V = v; T = t; } }
+sealed class Val { public object Value; public string Type; public Val(object v, string t) { Value = v; Type = t; } }
 
 sealed class ColumnOut { public string Name, Type; }
 sealed class ResultSet { public List<ColumnOut> Cols = new(); public List<object[]> Rows = new(); }
@@ -75,7 +75,7 @@ sealed class Engine : IDisposable
     {
         vars ??= new();
         foreach (var s in Parser.Parse(sql))
-            switch (s.Toks[0].U)
+            switch (s.Toks[0].Upper)
             {
                 case "EXEC": ExecStmt(s.Toks, vars, sink); break;
                 case "CREATE": Ddl(s); break;
@@ -84,7 +84,7 @@ sealed class Engine : IDisposable
     }
 
     // Runs a stored procedure; arguments match its parameters by name, or else by position.
-    public void CallProc(string name, List<(string name, Val v)> args, ISink sink)
+    public void CallProc(string name, List<(string name, Val value)> args, ISink sink)
     {
         name = name.Replace("[", "").Replace("]", ""); name = name.Split('.')[^1];
         var rows = Schema.Query(db, "SELECT params, body FROM __procs WHERE name = '" + name.Replace("'", "''") + "'");
@@ -95,9 +95,9 @@ sealed class Engine : IDisposable
         {
             string pn = decl[i][0], pt = decl[i][1];
             var a = args.FirstOrDefault(x => string.Equals(x.name, pn, StringComparison.OrdinalIgnoreCase));
-            if (a.v == null && i < args.Count && string.IsNullOrEmpty(args[i].name)) a = args[i];
-            if (a.v == null) throw new SqlError(201, $"Procedure or function '{name}' expects parameter '{pn}', which was not supplied.");
-            vars[pn.ToLowerInvariant()] = new Val(ToType(a.v.V, pt), pt);
+            if (a.value == null && i < args.Count && string.IsNullOrEmpty(args[i].name)) a = args[i];
+            if (a.value == null) throw new SqlError(201, $"Procedure or function '{name}' expects parameter '{pn}', which was not supplied.");
+            vars[pn.ToLowerInvariant()] = new Val(ToType(a.value.Value, pt), pt);
         }
         Batch((string)rows[0][1], vars, sink, true);
     }
@@ -118,7 +118,7 @@ sealed class Engine : IDisposable
     SqliteCommand Cmd(string sql, Dictionary<string, Val> vars)
     {
         var cmd = db.CreateCommand(); cmd.CommandText = sql;
-        foreach (var kv in vars) cmd.Parameters.AddWithValue(kv.Key, kv.Value.V ?? DBNull.Value);
+        foreach (var kv in vars) cmd.Parameters.AddWithValue(kv.Key, kv.Value.Value ?? DBNull.Value);
         return cmd;
     }
 
@@ -127,12 +127,12 @@ sealed class Engine : IDisposable
     {
         int i = 1;
         var nameToks = new List<Tok>();
-        while (i < t.Count && (t[i].Kind is K.Ident or K.QIdent || t[i].Is("."))) nameToks.Add(t[i++]);
+        while (i < t.Count && (t[i].Kind is TokenKind.Ident or TokenKind.QIdent || t[i].Is("."))) nameToks.Add(t[i++]);
         var args = new List<(string, Val)>();
         for (; i < t.Count; i++)
         {
             if (t[i].Is(",")) continue;
-            if (t[i].Kind != K.Param) throw new SqlError(102, $"Incorrect syntax near '{t[i].Text}'.");
+            if (t[i].Kind != TokenKind.Param) throw new SqlError(102, $"Incorrect syntax near '{t[i].Text}'.");
             if (!vars.TryGetValue(t[i].Text.ToLowerInvariant(), out var v)) throw new SqlError(137, $"Must declare the scalar variable \"{t[i].Text}\".");
             args.Add((null, v));
         }
@@ -143,7 +143,7 @@ sealed class Engine : IDisposable
     // ---- plain statements ----
     void RunSql(List<Tok> toks, Dictionary<string, Val> vars, ISink sink, bool inProc)
     {
-        var tr = new Translator(Schema.ColType, vars.ToDictionary(kv => kv.Key, kv => kv.Value.T)).Statement(Lexer.Tree(toks));
+        var tr = new Translator(Schema.ColType, vars.ToDictionary(kv => kv.Key, kv => kv.Value.Type)).Statement(Lexer.Tree(toks));
         using var cmd = Cmd(tr.Sql, vars);
         using var r = cmd.ExecuteReader();
         if (r.FieldCount == 0)
@@ -188,14 +188,14 @@ sealed class Engine : IDisposable
     {
         var t = s.Toks; int i = 2;
         string nm = Name(t, ref i);
-        switch (t[1].U)
+        switch (t[1].Upper)
         {
             case "TABLE": CreateTable(nm, t, i); break;
             case "VIEW":
                 {
                     while (i < t.Count && !t[i].Is("AS")) i++;
                     var st = new Translator(Schema.ColType, null).Statement(Lexer.Tree(t.GetRange(i + 1, t.Count - i - 1)));
-                    Exec($"CREATE VIEW {Translator.Q(nm)} AS {st.Sql}");
+                    Exec($"CREATE VIEW {Translator.QuoteIdent(nm)} AS {st.Sql}");
                     foreach (var it in st.Items ?? new()) if (it.Type != null && it.Name != "") Exec($"INSERT INTO __coltypes VALUES ('{nm}', '{it.Name.Replace("'", "''")}', '{it.Type}')");
                     break;
                 }
@@ -203,7 +203,7 @@ sealed class Engine : IDisposable
                 {
                     // @name type, ... AS [BEGIN] statements [END]: the statement list is kept as text.
                     var ps = new StringBuilder();
-                    while (i < t.Count && t[i].Kind == K.Param)
+                    while (i < t.Count && t[i].Kind == TokenKind.Param)
                     {
                         string pn = t[i++].Text; var type = new StringBuilder(); int depth = 0;
                         while (i < t.Count && (depth > 0 || !(t[i].Is(",") || t[i].Is("AS"))))
@@ -212,7 +212,7 @@ sealed class Engine : IDisposable
                         ps.Append(pn).Append('\t').Append(type.ToString().ToLowerInvariant()).Append('\n');
                     }
                     int from = t[i].Pos + 2, to = s.Src.Length; // after AS
-                    if (i + 1 < t.Count && t[i + 1].U == "BEGIN" && t[^1].U == "END") { from = t[i + 1].Pos + 5; to = t[^1].Pos; }
+                    if (i + 1 < t.Count && t[i + 1].Upper == "BEGIN" && t[^1].Upper == "END") { from = t[i + 1].Pos + 5; to = t[^1].Pos; }
                     using var cmd = db.CreateCommand();
                     cmd.CommandText = "INSERT OR REPLACE INTO __procs VALUES ($n, $p, $b)";
                     cmd.Parameters.AddWithValue("$n", nm); cmd.Parameters.AddWithValue("$p", ps.ToString()); cmd.Parameters.AddWithValue("$b", s.Src[from..to]);
@@ -237,7 +237,7 @@ sealed class Engine : IDisposable
     {
         var nodes = Lexer.Tree(t.GetRange(i, t.Count - i));
         var defs = Lexer.Split(((GroupN)nodes[0]).Inner);
-        var cols = new List<string>(); string identity = null; var types = new List<(string, string)>();
+        var cols = new List<string>(); string identity = null; var types = new List<(string name, string type)>();
         var pkCols = new List<string>();
         foreach (var d in defs)
         {
@@ -250,12 +250,12 @@ sealed class Engine : IDisposable
         // IDENTITY -> INTEGER PRIMARY KEY AUTOINCREMENT; another primary key becomes a table constraint.
         for (int c = 0; c < cols.Count; c++)
         {
-            string nm = types[c].Item1;
-            if (nm == identity) cols[c] = Translator.Q(nm) + " INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL";
+            string nm = types[c].name;
+            if (nm == identity) cols[c] = Translator.QuoteIdent(nm) + " INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL";
             else cols[c] = cols[c].Replace(" PRIMARY KEY", "");
         }
-        if (pkCols.Count > 0 && identity == null) cols.Add("PRIMARY KEY (" + string.Join(", ", pkCols.Select(Translator.Q)) + ")");
-        Exec($"CREATE TABLE {Translator.Q(tb)} ({string.Join(", ", cols)})");
+        if (pkCols.Count > 0 && identity == null) cols.Add("PRIMARY KEY (" + string.Join(", ", pkCols.Select(Translator.QuoteIdent)) + ")");
+        Exec($"CREATE TABLE {Translator.QuoteIdent(tb)} ({string.Join(", ", cols)})");
         foreach (var (n, ty) in types) Exec($"INSERT INTO __coltypes VALUES ('{tb}', '{n}', '{ty}')");
         Triggers(tb);
     }
@@ -266,13 +266,13 @@ sealed class Engine : IDisposable
         string name = ((NameN)d[0]).Last;
         string type = d[1] switch { CallN c => c.Fn.Last + "(" + string.Join(",", c.Args.Select(a => Translator.Render(a))) + ")", NameN n => n.Last, _ => "nvarchar" };
         type = type.ToLowerInvariant().Replace(" ", "");
-        var sb = new StringBuilder(Translator.Q(name) + " " + type.ToUpperInvariant().Replace("(MAX)", ""));
+        var sb = new StringBuilder(Translator.QuoteIdent(name) + " " + type.ToUpperInvariant().Replace("(MAX)", ""));
         if (Translator.Fam(type) == "str") sb.Append(" COLLATE NOCASE");
         bool ident = false;
         for (int i = 2; i < d.Count; i++)
         {
             var n = d[i];
-            if (n is CallN ic && ic.U == "IDENTITY") ident = true;
+            if (n is CallN ic && ic.Upper == "IDENTITY") ident = true;
             else if (Lexer.IsKw(n, "NOT") && i + 1 < d.Count && Lexer.IsKw(d[i + 1], "NULL")) { sb.Append(" NOT NULL"); i++; }
             else if (Lexer.IsKw(n, "PRIMARY")) { sb.Append(" PRIMARY KEY"); i++; }
             else if (Lexer.IsKw(n, "DEFAULT") && i + 1 < d.Count)
@@ -285,13 +285,13 @@ sealed class Engine : IDisposable
     void Triggers(string tb)
     {
         var conv = Schema.Query(db, $"SELECT col, type FROM __coltypes WHERE tbl = '{tb}'")
-            .Select(r => ((string)r[0], f: Translator.Fam((string)r[1]) switch { "date" => "ms_dt", "bit" => "ms_bit", _ => null }))
+            .Select(r => (column: (string)r[0], f: Translator.Fam((string)r[1]) switch { "date" => "ms_dt", "bit" => "ms_bit", _ => null }))
             .Where(x => x.f != null).ToList();
         if (conv.Count == 0) return;
-        string q = Translator.Q(tb);
-        string set = string.Join(", ", conv.Select(x => $"{Translator.Q(x.Item1)} = CASE WHEN typeof({Translator.Q(x.Item1)}) = 'text' THEN {x.f}({Translator.Q(x.Item1)}) ELSE {Translator.Q(x.Item1)} END"));
-        string where = string.Join(" OR ", conv.Select(x => $"typeof({Translator.Q(x.Item1)}) = 'text'"));
-        Exec($"CREATE TRIGGER {Translator.Q("__ins_" + tb)} AFTER INSERT ON {q} BEGIN UPDATE {q} SET {set} WHERE rowid = NEW.rowid AND ({where}); END;" +
-             $"CREATE TRIGGER {Translator.Q("__upd_" + tb)} AFTER UPDATE OF {string.Join(", ", conv.Select(x => Translator.Q(x.Item1)))} ON {q} BEGIN UPDATE {q} SET {set} WHERE rowid = NEW.rowid AND ({where}); END;");
+        string q = Translator.QuoteIdent(tb);
+        string set = string.Join(", ", conv.Select(x => $"{Translator.QuoteIdent(x.column)} = CASE WHEN typeof({Translator.QuoteIdent(x.column)}) = 'text' THEN {x.f}({Translator.QuoteIdent(x.column)}) ELSE {Translator.QuoteIdent(x.column)} END"));
+        string where = string.Join(" OR ", conv.Select(x => $"typeof({Translator.QuoteIdent(x.column)}) = 'text'"));
+        Exec($"CREATE TRIGGER {Translator.QuoteIdent("__ins_" + tb)} AFTER INSERT ON {q} BEGIN UPDATE {q} SET {set} WHERE rowid = NEW.rowid AND ({where}); END;" +
+             $"CREATE TRIGGER {Translator.QuoteIdent("__upd_" + tb)} AFTER UPDATE OF {string.Join(", ", conv.Select(x => Translator.QuoteIdent(x.column)))} ON {q} BEGIN UPDATE {q} SET {set} WHERE rowid = NEW.rowid AND ({where}); END;");
     }
 }

@@ -119,29 +119,29 @@ static class Conv
     {
         long l => l, double d => d,
         string s when s.Trim().Length == 0 => 0.0,
-        string s => double.TryParse(s, NumberStyles.Float, Inv, out var d) ? d : throw new SqlError(8114, $"Error converting data type nvarchar to float."),
+        string s => double.TryParse(s, NumberStyles.Float, Inv, out var d) ? d : throw new SqlError(8114, "Error converting data type nvarchar to float."),
         _ => Convert.ToDouble(v)
     };
 }
 
 static class Functions
 {
-    static object N(object v) => v is DBNull ? null : v;
-    static string S(object v) => Conv.Str(N(v));
+    static object NullIfDbNull(object v) => v is DBNull ? null : v;
+    static string ToStringOrNull(object v) => Conv.Str(NullIfDbNull(v));
 
     public static void Register(SqliteConnection c)
     {
         c.CreateFunction("ms_now", () => Dates.ToDays(DateTime.Now));
-        c.CreateFunction("ms_dt", (object v) => Dates.ToDayNumber(N(v)), true);
-        c.CreateFunction("ms_datesub", (object a, object b) => N(a) == null || N(b) == null ? null : (object)(Math.Round((Convert.ToDouble(Dates.ToDayNumber(N(a))) - Convert.ToDouble(Dates.ToDayNumber(N(b)))) * 86400000.0) / 86400000.0), true);
-        c.CreateFunction("ms_date", (object v) => Dates.ToDayNumber(N(v)) is double d ? (object)Math.Floor(d) : null, true);
-        c.CreateFunction("ms_num", (object v) => Conv.Num(N(v)), true);
-        c.CreateFunction("ms_bit", (object v) => Conv.Bit(N(v)), true);
-        c.CreateFunction("ms_str", (object v) => S(v), true);
-        c.CreateFunction("ms_concat", (object[] a) => string.Concat(a.Select(x => S(x) ?? "")), true);
-        c.CreateFunction("ms_datestr", (object v, long style) => N(v) == null ? null : Dates.Str(Dates.ToDate(N(v)), (int)style), true);
-        c.CreateFunction("ms_format", (object v, string fmt) => N(v) == null ? null : Dates.ToDate(N(v)).ToString(fmt, Dates.Inv), true);
-        c.CreateFunction("ms_weekday", (object d) => N(d) == null ? null : (object)((long)Dates.ToDate(N(d)).DayOfWeek + 1), true);
+        c.CreateFunction("ms_dt", (object v) => Dates.ToDayNumber(NullIfDbNull(v)), true);
+        c.CreateFunction("ms_datesub", (object a, object b) => NullIfDbNull(a) == null || NullIfDbNull(b) == null ? null : (object)(Math.Round((Convert.ToDouble(Dates.ToDayNumber(NullIfDbNull(a))) - Convert.ToDouble(Dates.ToDayNumber(NullIfDbNull(b)))) * 86400000.0) / 86400000.0), true);
+        c.CreateFunction("ms_date", (object v) => Dates.ToDayNumber(NullIfDbNull(v)) is double d ? (object)Math.Floor(d) : null, true);
+        c.CreateFunction("ms_num", (object v) => Conv.Num(NullIfDbNull(v)), true);
+        c.CreateFunction("ms_bit", (object v) => Conv.Bit(NullIfDbNull(v)), true);
+        c.CreateFunction("ms_str", (object v) => ToStringOrNull(v), true);
+        c.CreateFunction("ms_concat", (object[] a) => string.Concat(a.Select(x => ToStringOrNull(x) ?? "")), true);
+        c.CreateFunction("ms_datestr", (object v, long style) => NullIfDbNull(v) == null ? null : Dates.Str(Dates.ToDate(NullIfDbNull(v)), (int)style), true);
+        c.CreateFunction("ms_format", (object v, string fmt) => NullIfDbNull(v) == null ? null : Dates.ToDate(NullIfDbNull(v)).ToString(fmt, Dates.Inv), true);
+        c.CreateFunction("ms_weekday", (object d) => NullIfDbNull(d) == null ? null : (object)((long)Dates.ToDate(NullIfDbNull(d)).DayOfWeek + 1), true);
         c.CreateFunction("ms_newid", () => Guid.NewGuid().ToString().ToUpperInvariant());
     }
 }

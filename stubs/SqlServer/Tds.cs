@@ -90,8 +90,7 @@ sealed class TokenWriter : ISink
         b.Write((byte)0x81); b.Write((ushort)rs.Cols.Count);
         for (int i = 0; i < rs.Cols.Count; i++)
         {
-            var m = info[i];
-            b.Write(0); b.Write((ushort)0x0009); TypeInfo(m);
+            b.Write(0); b.Write((ushort)0x0009); TypeInfo(info[i]);
             BVar(rs.Cols[i].Name);
         }
         foreach (var row in rs.Rows)
@@ -101,7 +100,7 @@ sealed class TokenWriter : ISink
         }
     }
 
-    void TypeInfo(M m)
+    void TypeInfo(ColumnMeta m)
     {
         b.Write(m.type);
         switch (m.type)
@@ -113,10 +112,10 @@ sealed class TokenWriter : ISink
     }
 
     // int, bit, float, decimal(38,s), datetime, and nvarchar (PLP as nvarchar(max) past 4000 chars).
-    sealed class M { public byte type, len, scale; public bool plp; }
-    static M Meta(string t, IEnumerable<object> values)
+    sealed class ColumnMeta { public byte type, len, scale; public bool plp; }
+    static ColumnMeta Meta(string t, IEnumerable<object> values)
     {
-        var m = new M();
+        var m = new ColumnMeta();
         switch (Translator.Base(t))
         {
             case "int": m.type = 0x26; m.len = 4; break;
@@ -129,7 +128,7 @@ sealed class TokenWriter : ISink
         return m;
     }
 
-    void Value(M m, object v)
+    void Value(ColumnMeta m, object v)
     {
         switch (m.type)
         {
@@ -162,8 +161,8 @@ sealed class TokenWriter : ISink
 
 sealed class TdsSession
 {
-    readonly NetworkStream s; int packetSize = 4096; Engine eng; long txCounter;
-    public TdsSession(TcpClient c) { s = c.GetStream(); c.NoDelay = true; }
+    readonly NetworkStream stream; int packetSize = 4096; Engine eng; long txCounter;
+    public TdsSession(TcpClient c) { stream = c.GetStream(); c.NoDelay = true; }
 
     public void Run()
     {
@@ -181,14 +180,14 @@ sealed class TdsSession
                     case 0x06: { var w = new TokenWriter(); w.Attention(); Send(w.Finish()); break; }
                     case 0x01: Request(msg, (w, r) => Batch(w, r)); break;
                     case 0x03: Request(msg, (w, r) => Rpc(w, r)); break;
-                    case 0x0E: Request(msg, (w, r) => Tm(w, r)); break;
+                    case 0x0E: Request(msg, (w, r) => TransactionManagerRequest(w, r)); break;
                     default: return;
                 }
             }
         }
         catch (IOException) { }
         catch (Exception e) { Console.Error.WriteLine("session error: " + e); }
-        finally { eng?.Dispose(); s.Dispose(); }
+        finally { eng?.Dispose(); stream.Dispose(); }
     }
 
     byte[] Read(out byte type, out byte status)
@@ -205,7 +204,7 @@ sealed class TdsSession
     }
     bool Fill(byte[] a)
     {
-        for (int o = 0; o < a.Length;) { int n = s.Read(a, o, a.Length - o); if (n <= 0) return false; o += n; }
+        for (int o = 0; o < a.Length;) { int n = stream.Read(a, o, a.Length - o); if (n <= 0) return false; o += n; }
         return true;
     }
     void Send(byte[] payload)
@@ -216,9 +215,9 @@ sealed class TdsSession
             int n = Math.Min(max, payload.Length - off); bool last = off + n >= payload.Length;
             var pk = new byte[n + 8];
             pk[0] = 4; pk[1] = (byte)(last ? 1 : 0); pk[2] = (byte)((n + 8) >> 8); pk[3] = (byte)(n + 8); pk[6] = id++;
-            Array.Copy(payload, off, pk, 8, n); s.Write(pk); off += n;
+            Array.Copy(payload, off, pk, 8, n); stream.Write(pk); off += n;
         } while (off < payload.Length);
-        s.Flush();
+        stream.Flush();
     }
 
     static byte[] PreLogin()
@@ -270,21 +269,21 @@ sealed class TdsSession
     void Batch(TokenWriter w, BinaryReader r)
     {
         string sql = Encoding.Unicode.GetString(r.ReadBytes((int)(r.BaseStream.Length - r.BaseStream.Position)));
-        Tx(w); Guard(w, false, () => eng.Batch(sql, null, w, false));
+        AssignTxId(w); Guard(w, false, () => eng.Batch(sql, null, w, false));
         if (!w.EndsWithDone && !w.Error) w.Done(0xFD, 0, 0, 0);
     }
 
-    void Tx(TokenWriter w) { if (!eng.InTx) w.TxId = ++txCounter; else w.TxId = txCounter; }
+    void AssignTxId(TokenWriter w) { if (!eng.InTx) w.TxId = ++txCounter; else w.TxId = txCounter; }
 
     // Transaction-manager request: 5 begin, 7 commit, 8 rollback (SqlConnection.BeginTransaction etc.).
-    void Tm(TokenWriter w, BinaryReader r)
+    void TransactionManagerRequest(TokenWriter w, BinaryReader r)
     {
         ushort req = r.ReadUInt16();
         Guard(w, false, () =>
         {
             switch (req)
             {
-                case 5: Tx(w); eng.Begin(w); break;
+                case 5: AssignTxId(w); eng.Begin(w); break;
                 case 7: w.TxId = txCounter; eng.Commit(w); break;
                 case 8: w.TxId = txCounter; eng.Rollback(w); break;
                 default: throw new SqlError(50000, $"Unsupported transaction manager request {req}.");
@@ -296,11 +295,11 @@ sealed class TdsSession
     // One RPC: sp_executesql (sent by id 10: statement, declarations, values) or a stored procedure by name.
     void Rpc(TokenWriter w, BinaryReader r)
     {
-        Tx(w);
+        AssignTxId(w);
         ushort nl = r.ReadUInt16(); string name = null; int procId = 0;
         if (nl == 0xFFFF) procId = r.ReadUInt16(); else name = Encoding.Unicode.GetString(r.ReadBytes(nl * 2));
         r.ReadUInt16(); // option flags
-        var args = new List<(string name, Val v)>();
+        var args = new List<(string name, Val value)>();
         while (r.BaseStream.Position < r.BaseStream.Length)
         {
             int pl = r.ReadByte(); string pn = Encoding.Unicode.GetString(r.ReadBytes(pl * 2));
@@ -311,7 +310,7 @@ sealed class TdsSession
         Guard(w, true, () =>
         {
             if (name != null) eng.CallProc(name, args, w);
-            else if (procId == 10) eng.Batch(Conv.Str(args[0].v.V), args.Skip(2).ToDictionary(a => a.name.ToLowerInvariant(), a => a.v), w, true);
+            else if (procId == 10) eng.Batch(Conv.Str(args[0].value.Value), args.Skip(2).ToDictionary(a => a.name.ToLowerInvariant(), a => a.value), w, true);
             else throw new SqlError(2812, $"Unsupported system procedure id {procId}.");
             w.ProcEnd();
         });

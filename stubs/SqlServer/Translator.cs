@@ -7,19 +7,19 @@ using System.Text;
 
 namespace SqlServerStandIn;
 
-enum K { Ident, QIdent, Str, Num, Param, Op }
+enum TokenKind { Ident, QIdent, Str, Num, Param, Op }
 
 sealed class Tok
 {
-    public K Kind; public string Text; public string U; public int Pos;
-    public Tok(K k, string t, int pos) { Kind = k; Text = t; U = t.ToUpperInvariant(); Pos = pos; }
-    public bool Is(string u) => (Kind == K.Ident || Kind == K.Op) && U == u;
+    public TokenKind Kind; public string Text; public string Upper; public int Pos;
+    public Tok(TokenKind k, string t, int pos) { Kind = k; Text = t; Upper = t.ToUpperInvariant(); Pos = pos; }
+    public bool Is(string u) => (Kind == TokenKind.Ident || Kind == TokenKind.Op) && Upper == u;
 }
 
 abstract class Node { }
 sealed class TokN : Node { public Tok T; public TokN(Tok t) { T = t; } }
 sealed class NameN : Node { public List<Tok> Parts = new(); public string Last => Parts[^1].Text; }
-sealed class CallN : Node { public NameN Fn; public List<List<Node>> Args = new(); public string U => Fn.Parts[^1].U; }
+sealed class CallN : Node { public NameN Fn; public List<List<Node>> Args = new(); public string Upper => Fn.Parts[^1].Upper; }
 sealed class GroupN : Node { public List<Node> Inner; public GroupN(List<Node> i) { Inner = i; } }
 sealed class RawN : Node { public string Sql, Type; public RawN(string s, string t = null) { Sql = s; Type = t; } }
 
@@ -46,31 +46,31 @@ static class Lexer
             {
                 var sb = new StringBuilder(); i++;
                 while (i < n) { if (s[i] == '\'') { if (i + 1 < n && s[i + 1] == '\'') { sb.Append('\''); i += 2; continue; } i++; break; } sb.Append(s[i++]); }
-                r.Add(new Tok(K.Str, sb.ToString(), st)); continue;
+                r.Add(new Tok(TokenKind.Str, sb.ToString(), st)); continue;
             }
             if (c == '[')
             {
                 i++; while (i < n && s[i] != ']') i++;
-                r.Add(new Tok(K.QIdent, s.Substring(st + 1, i - st - 1), st)); i++; continue;
+                r.Add(new Tok(TokenKind.QIdent, s.Substring(st + 1, i - st - 1), st)); i++; continue;
             }
             if (c == '@')
             {
                 i++; while (i < n && IsId(s[i])) i++;
-                r.Add(new Tok(K.Param, s.Substring(st, i - st), st)); continue;
+                r.Add(new Tok(TokenKind.Param, s.Substring(st, i - st), st)); continue;
             }
             if (char.IsDigit(c))
             {
                 while (i < n && (char.IsDigit(s[i]) || s[i] == '.')) i++;
-                r.Add(new Tok(K.Num, s.Substring(st, i - st), st)); continue;
+                r.Add(new Tok(TokenKind.Num, s.Substring(st, i - st), st)); continue;
             }
             if (char.IsLetter(c) || c == '_')
             {
                 while (i < n && IsId(s[i])) i++;
-                r.Add(new Tok(K.Ident, s.Substring(st, i - st), st)); continue;
+                r.Add(new Tok(TokenKind.Ident, s.Substring(st, i - st), st)); continue;
             }
             string two = i + 1 < n ? s.Substring(i, 2) : "";
-            if (two is "<=" or ">=" or "<>") { r.Add(new Tok(K.Op, two, st)); i += 2; continue; }
-            r.Add(new Tok(K.Op, c.ToString(), st)); i++;
+            if (two is "<=" or ">=" or "<>") { r.Add(new Tok(TokenKind.Op, two, st)); i += 2; continue; }
+            r.Add(new Tok(TokenKind.Op, c.ToString(), st)); i++;
         }
         return r;
     }
@@ -92,11 +92,11 @@ static class Lexer
             var k = t[i];
             if (k.Is(")")) { i++; return r; }
             if (k.Is("(")) { i++; r.Add(new GroupN(Tree(t, ref i))); continue; }
-            bool nameStart = k.Kind == K.QIdent || (k.Kind == K.Ident && !Kw.Contains(k.Text));
+            bool nameStart = k.Kind == TokenKind.QIdent || (k.Kind == TokenKind.Ident && !Kw.Contains(k.Text));
             if (!nameStart) { r.Add(new TokN(k)); i++; continue; }
             var nm = new NameN(); nm.Parts.Add(k); i++;
-            while (i + 1 < t.Count && t[i].Is(".") && t[i + 1].Kind is K.Ident or K.QIdent) { nm.Parts.Add(t[i + 1]); i += 2; }
-            if (i < t.Count && t[i].Is("(") && nm.Parts[^1].Kind == K.Ident)
+            while (i + 1 < t.Count && t[i].Is(".") && t[i + 1].Kind is TokenKind.Ident or TokenKind.QIdent) { nm.Parts.Add(t[i + 1]); i += 2; }
+            if (i < t.Count && t[i].Is("(") && nm.Parts[^1].Kind == TokenKind.Ident)
             {
                 i++; var inner = Tree(t, ref i);
                 var call = new CallN { Fn = nm }; if (inner.Count > 0) call.Args = Split(inner);
@@ -114,8 +114,8 @@ static class Lexer
         return r;
     }
 
-    public static bool IsKw(Node n, string u) => n is TokN t && t.T.Kind == K.Ident && t.T.U == u;
-    public static bool IsOp(Node n, string op) => n is TokN t && t.T.Kind == K.Op && t.T.Text == op;
+    public static bool IsKw(Node n, string u) => n is TokN t && t.T.Kind == TokenKind.Ident && t.T.Upper == u;
+    public static bool IsOp(Node n, string op) => n is TokN t && t.T.Kind == TokenKind.Op && t.T.Text == op;
 }
 
 // Splits a batch into statements at ';'. CREATE VIEW / PROCEDURE take the rest of the batch.
@@ -124,7 +124,7 @@ static class Parser
     public static List<Stmt> Parse(string src)
     {
         var t = Lexer.Lex(src); var r = new List<Stmt>(); var s = new Stmt { Src = src }; int depth = 0;
-        bool rest = t.Count > 1 && t[0].U == "CREATE" && t[1].U is "VIEW" or "PROCEDURE";
+        bool rest = t.Count > 1 && t[0].Upper == "CREATE" && t[1].Upper is "VIEW" or "PROCEDURE";
         foreach (var k in t)
         {
             if (k.Is("(")) depth++; else if (k.Is(")")) depth--;
@@ -139,11 +139,11 @@ static class Parser
 sealed class Translated { public string Sql, Verb; public List<Item> Items; }
 
 // Translates one statement or expression. colType maps a column name to its declared T-SQL type;
-// ptypes maps a lowercase parameter name (with '@') to the T-SQL type of its value.
+// paramTypes maps a lowercase parameter name (with '@') to the T-SQL type of its value.
 sealed class Translator
 {
-    readonly Func<string, string> colType; readonly Dictionary<string, string> ptypes;
-    public Translator(Func<string, string> colType, Dictionary<string, string> ptypes) { this.colType = colType; this.ptypes = ptypes ?? new(); }
+    readonly Func<string, string> colType; readonly Dictionary<string, string> paramTypes;
+    public Translator(Func<string, string> colType, Dictionary<string, string> paramTypes) { this.colType = colType; this.paramTypes = paramTypes ?? new(); }
 
     public static string Fam(string t)
     {
@@ -175,9 +175,9 @@ sealed class Translator
     static string Verb(List<Node> s)
     {
         if (s.Count == 0) return "";
-        if (s[0] is TokN { T.U: "WITH" })
-            foreach (var n in s) if (n is TokN t && t.T.U is "SELECT" or "INSERT" or "UPDATE" or "DELETE") return t.T.U;
-        return s[0] is TokN k ? k.T.U : "";
+        if (s[0] is TokN { T.Upper: "WITH" })
+            foreach (var n in s) if (n is TokN t && t.T.Upper is "SELECT" or "INSERT" or "UPDATE" or "DELETE") return t.T.Upper;
+        return s[0] is TokN k ? k.T.Upper : "";
     }
 
     // Sequence-level rewrites on T-SQL nodes: TOP n -> LIMIT n, quoted aliases (AS 'x'), nested joins.
@@ -192,8 +192,8 @@ sealed class Translator
                 limit = Render(new List<Node> { s[i + 1] });
                 s.RemoveRange(i, 2); i--; continue;
             }
-            if (Lexer.IsKw(s[i], "AS") && i + 1 < s.Count && s[i + 1] is TokN { T.Kind: K.Str } a)
-                s[i + 1] = new RawN(Q(a.T.Text));
+            if (Lexer.IsKw(s[i], "AS") && i + 1 < s.Count && s[i + 1] is TokN { T.Kind: TokenKind.Str } a)
+                s[i + 1] = new RawN(QuoteIdent(a.T.Text));
         }
         if (limit != null) s.Add(new RawN("LIMIT " + limit));
         while (NestJoin(s)) { }
@@ -239,7 +239,7 @@ sealed class Translator
                 if (ct != vt && ct is "date" or "bit" or "num") o[i + 1] = Wrap(ct switch { "date" => "ms_dt", "bit" => "ms_bit", _ => "ms_num" }, o[i + 1]);
                 continue;
             }
-            if (s[i] is not TokN { T.Kind: K.Op } op) { if (Lexer.IsKw(s[i], "BETWEEN") && i + 3 < s.Count && Lexer.IsKw(s[i + 2], "AND")) { Cmp(s, o, i - 1, i + 1); Cmp(s, o, i - 1, i + 3); } continue; }
+            if (s[i] is not TokN { T.Kind: TokenKind.Op } op) { if (Lexer.IsKw(s[i], "BETWEEN") && i + 3 < s.Count && Lexer.IsKw(s[i + 2], "AND")) { Cmp(s, o, i - 1, i + 1); Cmp(s, o, i - 1, i + 3); } continue; }
             switch (op.T.Text)
             {
                 case "=": case "<>": case "<": case ">": case "<=": case ">=": Cmp(s, o, i - 1, i + 1); break;
@@ -274,27 +274,27 @@ sealed class Translator
         _ => n
     };
 
-    string A(CallN c, int k) => Render(Seq(c.Args[k], true));
-    string AT(CallN c, int k) => TypeSeq(c.Args[k]);
+    string ArgSql(CallN c, int k) => Render(Seq(c.Args[k], true));
+    string ArgType(CallN c, int k) => TypeSeq(c.Args[k]);
     // The date part argument of DATEADD / DATEPART, lowercase.
     static string Part(CallN c) => c.Args[0].Count == 1 && c.Args[0][0] is NameN nm ? nm.Last.ToLowerInvariant() : "";
 
     Node Call(CallN c)
     {
         int n = c.Args.Count;
-        string Args() => string.Join(", ", Enumerable.Range(0, n).Select(k => A(c, k)));
-        switch (c.U)
+        string Args() => string.Join(", ", Enumerable.Range(0, n).Select(k => ArgSql(c, k)));
+        switch (c.Upper)
         {
             case "GETDATE": return new RawN("ms_now()");
             case "ISNULL":
-                { string a1 = A(c, 1); if (Fam(AT(c, 0)) == "date" && Fam(AT(c, 1)) != "date") a1 = "ms_dt(" + a1 + ")"; return new RawN("ifnull(" + A(c, 0) + ", " + a1 + ")"); }
+                { string a1 = ArgSql(c, 1); if (Fam(ArgType(c, 0)) == "date" && Fam(ArgType(c, 1)) != "date") a1 = "ms_dt(" + a1 + ")"; return new RawN("ifnull(" + ArgSql(c, 0) + ", " + a1 + ")"); }
             case "CONCAT": return new RawN("ms_concat(" + Args() + ")");
-            case "FORMAT": return new RawN($"ms_format({A(c, 0)}, {A(c, 1)})");
+            case "FORMAT": return new RawN($"ms_format({ArgSql(c, 0)}, {ArgSql(c, 1)})");
             case "DATEADD":   // dates are day numbers
-                if (Part(c) is "day" or "dd" or "d") return new RawN($"(ms_dt({A(c, 2)}) + {A(c, 1)})");
+                if (Part(c) is "day" or "dd" or "d") return new RawN($"(ms_dt({ArgSql(c, 2)}) + {ArgSql(c, 1)})");
                 throw new SqlError(155, $"DATEADD({Part(c)}, ...) is not supported by the stand-in.");
             case "DATEPART":
-                if (Part(c) is "weekday" or "dw") return new RawN($"ms_weekday(ms_dt({A(c, 1)}))");
+                if (Part(c) is "weekday" or "dw") return new RawN($"ms_weekday(ms_dt({ArgSql(c, 1)}))");
                 throw new SqlError(155, $"DATEPART({Part(c)}, ...) is not supported by the stand-in.");
             case "NEWID": return new RawN("ms_newid()");
             case "SCOPE_IDENTITY": return new RawN("last_insert_rowid()");
@@ -304,7 +304,7 @@ sealed class Translator
                     var e = a.Take(asAt).ToList();
                     return new RawN(CastTo(Render(Seq(e, true)), TypeSeq(e), TypeName(a[asAt + 1]), null));
                 }
-            case "CONVERT": return new RawN(CastTo(A(c, 1), AT(c, 1), TypeName(c.Args[0][0]), n > 2 ? A(c, 2) : null));
+            case "CONVERT": return new RawN(CastTo(ArgSql(c, 1), ArgType(c, 1), TypeName(c.Args[0][0]), n > 2 ? ArgSql(c, 2) : null));
         }
         return new RawN(Render(new List<Node> { c.Fn }) + "(" + Args() + ")");
     }
@@ -345,9 +345,9 @@ sealed class Translator
             case TokN t:
                 switch (t.T.Kind)
                 {
-                    case K.Str: return "nvarchar";
-                    case K.Num: return t.T.Text.Contains('.') ? $"decimal(38,{t.T.Text.Length - t.T.Text.IndexOf('.') - 1})" : "int";
-                    case K.Param: return ptypes.TryGetValue(t.T.Text.ToLowerInvariant(), out var pt) ? pt : null;
+                    case TokenKind.Str: return "nvarchar";
+                    case TokenKind.Num: return t.T.Text.Contains('.') ? $"decimal(38,{t.T.Text.Length - t.T.Text.IndexOf('.') - 1})" : "int";
+                    case TokenKind.Param: return paramTypes.TryGetValue(t.T.Text.ToLowerInvariant(), out var pt) ? pt : null;
                 }
                 return null;
         }
@@ -356,7 +356,7 @@ sealed class Translator
 
     string CallType(CallN c)
     {
-        switch (c.U)
+        switch (c.Upper)
         {
             case "GETDATE": return "datetime";
             case "DATEADD": return Fam(TypeSeq(c.Args[2])) == "date" ? TypeSeq(c.Args[2]) : "datetime";
@@ -385,8 +385,8 @@ sealed class Translator
         string best = null; int rank = -1; bool allStr = true, any = false;
         foreach (var n in s)
         {
-            if (n is TokN { T.Kind: K.Op }) { if (((TokN)n).T.Text is "=" or "<" or ">" or "<=" or ">=" or "<>") return "int"; continue; }
-            if (n is TokN k && k.T.Kind == K.Ident && k.T.U is "AND" or "OR" or "NOT" or "IS" or "LIKE" or "IN" or "EXISTS" or "BETWEEN") return "int";
+            if (n is TokN { T.Kind: TokenKind.Op }) { if (((TokN)n).T.Text is "=" or "<" or ">" or "<=" or ">=" or "<>") return "int"; continue; }
+            if (n is TokN k && k.T.Kind == TokenKind.Ident && k.T.Upper is "AND" or "OR" or "NOT" or "IS" or "LIKE" or "IN" or "EXISTS" or "BETWEEN") return "int";
             var t = TypeOf(n); if (t == null) continue;
             any = true; var f = Fam(t); if (f != "str") allStr = false;
             int rk = f == "date" ? 9 : Base(t) switch { "float" => 8, "decimal" => 7, "int" => 5, "bit" => 3, _ => 1 };
@@ -406,7 +406,7 @@ sealed class Translator
         i++;
         if (i < s.Count && Lexer.IsKw(s[i], "DISTINCT")) i++;
         int e = i;
-        while (e < s.Count && !(s[e] is TokN t && t.T.Kind == K.Ident && t.T.U is "FROM" or "WHERE" or "GROUP" or "ORDER" or "UNION")) e++;
+        while (e < s.Count && !(s[e] is TokN t && t.T.Kind == TokenKind.Ident && t.T.Upper is "FROM" or "WHERE" or "GROUP" or "ORDER" or "UNION")) e++;
         var items = new List<Item>();
         foreach (var it in Lexer.Split(s.GetRange(i, e - i)))
         {
@@ -423,7 +423,7 @@ sealed class Translator
     static string AliasName(Node n) => n switch { NameN nm => nm.Last, RawN r => r.Sql.Trim('"'), _ => "" };
 
     // ---- rendering ----
-    public static string Q(string id) => "\"" + id.Replace("\"", "\"\"") + "\"";
+    public static string QuoteIdent(string id) => "\"" + id.Replace("\"", "\"\"") + "\"";
     public static string Render(List<Node> s)
     {
         var sb = new StringBuilder();
@@ -449,13 +449,13 @@ sealed class Translator
         var parts = nm.Parts.ToList();
         int dbo = parts.FindLastIndex(p => p.Text.Equals("dbo", StringComparison.OrdinalIgnoreCase));
         if (dbo >= 0 && dbo < parts.Count - 1) parts.RemoveRange(0, dbo + 1);
-        return string.Join(".", parts.Select(p => p.Kind == K.QIdent ? Q(p.Text) : p.Text));
+        return string.Join(".", parts.Select(p => p.Kind == TokenKind.QIdent ? QuoteIdent(p.Text) : p.Text));
     }
     static string RenderTok(Tok t) => t.Kind switch
     {
-        K.Str => "'" + t.Text.Replace("'", "''") + "'",
-        K.QIdent => Q(t.Text),
-        K.Param => t.Text.ToLowerInvariant(),
+        TokenKind.Str => "'" + t.Text.Replace("'", "''") + "'",
+        TokenKind.QIdent => QuoteIdent(t.Text),
+        TokenKind.Param => t.Text.ToLowerInvariant(),
         _ => t.Text
     };
 }
