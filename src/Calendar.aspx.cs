@@ -78,8 +78,7 @@ namespace ThreeDLabManager
                 // reload.
                 if (redirect == true)
                 {
-                    string url = "~/Calendar.aspx";
-                    Response.Redirect(url);
+                    Response.Redirect("~/Calendar.aspx");
                 }
 
                 // determine the user's role.
@@ -177,11 +176,11 @@ namespace ThreeDLabManager
             // names would otherwise be added twice.
             SqlCourseDS.SelectParameters.Clear();
             SqlCourseDS.SelectParameters.Add("uid", Uid);
-            int keyInt = 0;
+            int termKeyId = 0;
             // If the term selection is empty or not a number, the key stays 0, which means all
             // terms for admin roles.
-            int.TryParse(ddlTerm.SelectedValue, out keyInt);
-            SqlCourseDS.SelectParameters.Add("termKeyId", keyInt.ToString());
+            int.TryParse(ddlTerm.SelectedValue, out termKeyId);
+            SqlCourseDS.SelectParameters.Add("termKeyId", termKeyId.ToString());
 
         }
 

@@ -65,9 +65,8 @@ namespace ThreeDLabManager
         {
             System.Web.UI.WebControls.GridView gv = (System.Web.UI.WebControls.GridView)sender;
 
-            string s = e.Keys[0].ToString();
             int kid;
-            if (!Int32.TryParse(s, out kid)) return;
+            if (!Int32.TryParse(e.Keys[0].ToString(), out kid)) return;
 
             ResourceUsageDB ru = ResourceUsageDB.GetByEventId(kid);
             ru.EventKeyId = kid;

@@ -31,10 +31,6 @@ namespace ThreeDLabManager
             
             if (!Page.IsPostBack)
             {
-                DateTime dt = DateTime.Now;
-                DateTime twoWeeksAgo = dt.AddDays(-14);
-                string twoWeeksAgoStr = twoWeeksAgo.ToShortDateString();
-
                 Parameter uid = new Parameter("uid", System.TypeCode.String, Uid);
                 // The window starts at the date 14 days back, so usage from earlier that day is
                 // still included.
@@ -63,9 +59,7 @@ namespace ThreeDLabManager
             // If we are editing...
             if (gv.EditIndex > -1 && e.Row.RowIndex == gv.EditIndex)
             {
-                int editIndex = gv.EditIndex;
-                GridViewRow gvr = e.Row;
-                TableCellCollection tcc = gvr.Cells;
+                TableCellCollection tcc = e.Row.Cells;
 
                 // Cell 3 holds the full usage start and cell 6 the usage end; edit controls live
                 // in cells 4, 5 and 7.
@@ -134,16 +128,13 @@ namespace ThreeDLabManager
         {
             GridView gv = (GridView)sender;
             int editIndex = gv.EditIndex;
-            GridViewRow gvr = gv.Rows[editIndex];
-            TableCellCollection tcc = gvr.Cells;
+            TableCellCollection tcc = gv.Rows[editIndex].Cells;
 
             // Get the data key.
             //
-            object oEventId = gv.DataKeys[editIndex].Value;
-
             int eventId;
 
-            if (!int.TryParse(oEventId.ToString(), out eventId)) return;
+            if (!int.TryParse(gv.DataKeys[editIndex].Value.ToString(), out eventId)) return;
 
             ResourceUsageDB ru = ResourceUsageDB.GetByEventId(eventId);
             ru.EventKeyId = eventId;
@@ -196,7 +187,7 @@ namespace ThreeDLabManager
 
             if (txtComments != null)
             {
-                ru.Comments = txtComments.Text.ToString();
+                ru.Comments = txtComments.Text;
             }
 
             if (cbxMReq != null)
@@ -225,8 +216,7 @@ namespace ThreeDLabManager
         {
             log.Debug("Maintenance Request Email for " + Uid + " is starting.");
 
-            var context = Context.GetOwinContext();
-            ApplicationUserManager userMgr = context.GetUserManager<ApplicationUserManager>();
+            ApplicationUserManager userMgr = Context.GetOwinContext().GetUserManager<ApplicationUserManager>();
 
             ApplicationUser user = userMgr.FindById(Uid);
 

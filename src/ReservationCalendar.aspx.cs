@@ -146,8 +146,7 @@ namespace ThreeDLabManager
 
         public static string GetLegend(HttpContext context)
         {
-            string legend = "<div>Resource Legend:&nbsp;&nbsp;" + BuildLegend(context) + "</div>";
-            return (legend);
+            return "<div>Resource Legend:&nbsp;&nbsp;" + BuildLegend(context) + "</div>";
         }
 
         private static string BuildLegend(HttpContext context)
@@ -280,8 +279,8 @@ namespace ThreeDLabManager
             int.TryParse(HttpContext.Current.Session["UserRole"].ToString(), out uRole);
             if (uRole > 9 || (idList != null && idList.Contains(improperEvent.eventKeyId)))
             {
-                int updatedConflictingRow = EventDAO.updateEventTime(improperEvent.eventKeyId, ParseDateFromCalendar(improperEvent.start), ParseDateFromCalendar(improperEvent.end), HttpContext.Current.Session["uid"].ToString());
-                if (updatedConflictingRow > 0)
+                int rowsAffected = EventDAO.updateEventTime(improperEvent.eventKeyId, ParseDateFromCalendar(improperEvent.start), ParseDateFromCalendar(improperEvent.end), HttpContext.Current.Session["uid"].ToString());
+                if (rowsAffected > 0)
                 {
                     returnString = "updated event with id:" + improperEvent.eventKeyId + " updated start to: " + improperEvent.start + " updated end to: " + improperEvent.end;
                 }
@@ -296,10 +295,10 @@ namespace ThreeDLabManager
         {
             string returnString = string.Empty;
             int eventKeyId = improperEvent.eventKeyId;
-            int rv;
-            int.TryParse(HttpContext.Current.Session["UserRole"].ToString(), out rv);
+            int uRole;
+            int.TryParse(HttpContext.Current.Session["UserRole"].ToString(), out uRole);
             int instructorValue = Utility.GetRoleValueFromRoleName("instructor");
-            if (rv >= instructorValue)
+            if (uRole >= instructorValue)
             {
                 EventDAO.deleteEvent(improperEvent, HttpContext.Current.Session["uid"].ToString());
                 returnString = "deleted event with id:" + eventKeyId;
@@ -320,7 +319,7 @@ namespace ThreeDLabManager
         public static int addEvent(ImproperCalendarEvent improperEvent)
         {
             int returnVal = -1;
-            int.TryParse(improperEvent.equipmentKeyId.ToString(), out int equipmentKeyId);
+            int equipmentKeyId = improperEvent.equipmentKeyId;
             if (equipmentKeyId < 1) { return -1; }  // should never occur
 
             CalendarState cs = new CalendarState();
@@ -374,8 +373,7 @@ namespace ThreeDLabManager
             {
                 return myDate;
             }
-            string s = t.ToString();
-            if (DateTime.TryParse(s, out myDate))
+            if (DateTime.TryParse(t.ToString(), out myDate))
             {
                 return myDate;
             }
@@ -392,8 +390,7 @@ namespace ThreeDLabManager
             Regex r = new Regex(Pattern, RegexOptions.IgnoreCase);
 
             // Match the regular expression pattern against a text string.
-            Match m = r.Match(str);
-            return m.Success;
+            return r.Match(str).Success;
 
         }
 
@@ -412,11 +409,11 @@ namespace ThreeDLabManager
             ResourceId = int.Parse(ddlAvailableResources.SelectedValue);
             if ( ddlUser.Visible )
                 {
-                string cmd;
+                string sql;
                 if ( ResourceId > 0 && !String.IsNullOrWhiteSpace(CrnCode) )
                     {
-                    cmd = "SELECT Id, Email FROM courseEnrollment LEFT OUTER JOIN AspNetUsers ON Id = AspNetUsersId ";
-                    cmd += "WHERE crn = @crn";
+                    sql = "SELECT Id, Email FROM courseEnrollment LEFT OUTER JOIN AspNetUsers ON Id = AspNetUsersId ";
+                    sql += "WHERE crn = @crn";
                     Parameter crnParameter = SqlUserSelDS.SelectParameters["crn"];
                     if (crnParameter == null)
                         {
@@ -429,16 +426,15 @@ namespace ThreeDLabManager
                     }
                 else if ( !String.IsNullOrWhiteSpace(CrnCode) )
                     {
-                    cmd = "SELECT -1 AS Id, 'Select a Resource First' AS Email ";
+                    sql = "SELECT -1 AS Id, 'Select a Resource First' AS Email ";
                     }
                 else
                     {
-                    cmd = "SELECT -1 AS Id, 'Select a Course First' AS Email ";
+                    sql = "SELECT -1 AS Id, 'Select a Course First' AS Email ";
                     }
-                SqlUserSelDS.SelectCommand = cmd;
+                SqlUserSelDS.SelectCommand = sql;
                 ddlUser.DataBind();
-                ListItemCollection lic = ddlUser.Items;
-                lic.Insert(0, new ListItem("Add an Instructor Reservation", Uid));
+                ddlUser.Items.Insert(0, new ListItem("Add an Instructor Reservation", Uid));
                 CalendarUid = Uid;
                 }
         }
@@ -452,26 +448,22 @@ namespace ThreeDLabManager
         [WebMethod(true)]
         public static int Ddl_SelectedIndexChanged(ImproperCalendarEvent sels)
         {
-            string s = sels.title;
-            string instructorUid = sels.description;
+            string crnCode = sels.title;
             int equipmentKeyId = sels.equipmentKeyId;
             string userUid = sels.userId;
             int termKeyId = sels.eventKeyId;
 
-            HttpContext context = HttpContext.Current;
-            var items = context.Items;
-
             CalendarState calendarState = new ThreeDLabManager.Models.CalendarState();
 
-            if (s != null)
+            if (crnCode != null)
             {
-                calendarState.CrnCode = s.ToString();
+                calendarState.CrnCode = crnCode;
             }
-            int parsedInt; if (int.TryParse(equipmentKeyId.ToString(), out parsedInt)) { calendarState.ResourceId = parsedInt; }
-            int parsedInt2; if (int.TryParse(termKeyId.ToString(), out parsedInt2)) { calendarState.TermId = parsedInt2; }
-            if (userUid != null && userUid.ToString().Length > 30)
+            calendarState.ResourceId = equipmentKeyId;
+            calendarState.TermId = termKeyId;
+            if (userUid != null && userUid.Length > 30)
             {
-                calendarState.CalendarUid = userUid.ToString();
+                calendarState.CalendarUid = userUid;
             }
             else { calendarState.CalendarUid = calendarState.Uid; }
             return 1;
@@ -494,16 +486,16 @@ namespace ThreeDLabManager
             ResourceId = 0;
             if (ddlUser.Visible )
                 {
-                string cmd;
+                string sql;
                 if ( !String.IsNullOrWhiteSpace(CrnCode) && !CrnCode.Equals("0") )
                     {
-                    cmd = "SELECT -1 AS Id, 'Select a Resource First' AS Email ";
+                    sql = "SELECT -1 AS Id, 'Select a Resource First' AS Email ";
                     }
                 else
                     {
-                    cmd = "SELECT -1 AS Id, 'Select a Course First' AS Email ";
+                    sql = "SELECT -1 AS Id, 'Select a Course First' AS Email ";
                     }
-                SqlUserSelDS.SelectCommand = cmd;
+                SqlUserSelDS.SelectCommand = sql;
                 ddlUser.DataBind();
                 }
             

@@ -77,8 +77,7 @@ namespace ThreeDLabManager
         protected void Page_Load(object sender, EventArgs e)
         {
             lblSiteName.Text = "CALVEVAN Lab Site";
-            String v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            lblCopyVersion.Text = "&copy; 2016-" + DateTime.Now.ToString("yyyy") + "  ver.-" + v;
+            lblCopyVersion.Text = "&copy; 2016-" + DateTime.Now.ToString("yyyy") + "  ver.-" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
 
         private void ResetSessionVars()
@@ -88,8 +87,6 @@ namespace ThreeDLabManager
 
         public static string GetMenu(HttpContext context)
         {
-            String requestUrl = context.Request.Url.AbsolutePath;
-
             if (System.Web.HttpContext.Current.Session["userRole"] == null) { System.Web.HttpContext.Current.Session["userRole"] = "0"; }
 
             String menu = MenuItems.BuildMenu(context);

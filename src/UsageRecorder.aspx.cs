@@ -19,7 +19,6 @@ namespace ThreeDLabManager
 
             if (!Page.IsPostBack)
             {
-                string userName = Context.User.Identity.Name;
                 string uid = HttpContext.Current.Session["uid"].ToString();  //uid
 
                 int uRole;
@@ -50,12 +49,12 @@ namespace ThreeDLabManager
             {
                 Entity.ResourceUsageDB ur = Entity.ResourceUsageDB.GetByEventId( id );
                 ur.EventKeyId = id;
-                DateTime dateTime;
-                DateTime dateTime2;
-                if (DateTime.TryParse(lblDate.Text + " " + txtStart.Text, out dateTime) && DateTime.TryParse(lblDate.Text + " " + txtEnd.Text, out dateTime2))
+                DateTime usageStart;
+                DateTime usageEnd;
+                if (DateTime.TryParse(lblDate.Text + " " + txtStart.Text, out usageStart) && DateTime.TryParse(lblDate.Text + " " + txtEnd.Text, out usageEnd))
                 {
-                    ur.UsageStart = dateTime;
-                    ur.UsageEnd = dateTime2 < dateTime ? dateTime2.AddDays(1) : dateTime2;
+                    ur.UsageStart = usageStart;
+                    ur.UsageEnd = usageEnd < usageStart ? usageEnd.AddDays(1) : usageEnd;
                     ur.Save();
                 }
             }
@@ -82,14 +81,14 @@ namespace ThreeDLabManager
             lblEid.Text = b.CommandArgument;
             lblDate.Text = b.Text;
 
-            string s = "SELECT ISNULL(FORMAT(usageStart, 'h:mm tt'), '') AS usageStart FROM equipmentUsage WHERE event_id = " + id;
-            object o = Entity.Utility.ExecuteScalar(s);
+            string sql = "SELECT ISNULL(FORMAT(usageStart, 'h:mm tt'), '') AS usageStart FROM equipmentUsage WHERE event_id = " + id;
+            object o = Entity.Utility.ExecuteScalar(sql);
             if (o != null)
             {
                 txtStart.Text = o.ToString();
             }
-            s = "SELECT ISNULL(FORMAT(usageEnd, 'h:mm tt'), '') AS usageEnd FROM equipmentUsage WHERE event_id = " + id;
-            o = Entity.Utility.ExecuteScalar(s);
+            sql = "SELECT ISNULL(FORMAT(usageEnd, 'h:mm tt'), '') AS usageEnd FROM equipmentUsage WHERE event_id = " + id;
+            o = Entity.Utility.ExecuteScalar(sql);
             if (o != null)
             {
                 txtEnd.Text = o.ToString();

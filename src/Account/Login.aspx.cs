@@ -142,21 +142,20 @@ namespace ThreeDLabManager.Account
 
                   log.Debug(string.Format("{0} loading roles", Email.Text));
 
-                  dynamic roles = new ThreeDLabManager.Massive.AspNetRoles();
-                  var rolesSQL = @"SELECT * FROM AspNetRoles ORDER BY RoleValue DESC";
-                  var _roles = roles.Query(rolesSQL);
+                  dynamic rolesTable = new ThreeDLabManager.Massive.AspNetRoles();
+                  var roles = rolesTable.Query(@"SELECT * FROM AspNetRoles ORDER BY RoleValue DESC");
                   // Roles come back highest RoleValue first, so the first role the user holds sets
                   // UserRole and the loop stops. If no role matches, or none parses as an int,
                   // UserRole stays 0.
-                  foreach (var _role in _roles)
+                  foreach (var role in roles)
                   {
-                    string _roleName = _role.Name.ToString();
-                    if (manager.IsInRole(Uid, _roleName))
+                    string roleName = role.Name.ToString();
+                    if (manager.IsInRole(Uid, roleName))
                     {
-                      int numVal;
-                      if (int.TryParse(_role.RoleValue.ToString(), out numVal))
+                      int roleValue;
+                      if (int.TryParse(role.RoleValue.ToString(), out roleValue))
                       {
-                        UserRole = numVal;
+                        UserRole = roleValue;
                         break;
                       }
                     }
@@ -177,10 +176,10 @@ namespace ThreeDLabManager.Account
                 string redirectUrl = Request.QueryString["ReturnUrl"];
   
                 // Redirect to default page
-                if (redirectUrl == null || string.IsNullOrEmpty(redirectUrl.ToString()))
+                if (redirectUrl == null || string.IsNullOrEmpty(redirectUrl))
                   redirectUrl = "~/";
 
-                IdentityHelper.RedirectToReturnUrl(redirectUrl.ToString(), Response);
+                IdentityHelper.RedirectToReturnUrl(redirectUrl, Response);
                 break;
               case SignInStatus.LockedOut:
                 RecordLoginAttempt(Email.Text, 0);
@@ -241,13 +240,13 @@ namespace ThreeDLabManager.Account
       {
         connection.Open();
 
-        SqlCommand SQLDAO = new SqlCommand("UserLogin", connection);
+        SqlCommand cmd = new SqlCommand("UserLogin", connection);
 
-        SQLDAO.CommandType = CommandType.StoredProcedure;
-        SQLDAO.Parameters.Add(new SqlParameter("@email", email));
-        SQLDAO.Parameters.Add(new SqlParameter("@loginSuccess", success));
+        cmd.CommandType = CommandType.StoredProcedure;
+        cmd.Parameters.Add(new SqlParameter("@email", email));
+        cmd.Parameters.Add(new SqlParameter("@loginSuccess", success));
 
-        SQLDAO.ExecuteNonQuery();
+        cmd.ExecuteNonQuery();
       }
     }
 
@@ -259,10 +258,10 @@ namespace ThreeDLabManager.Account
       object value = ThreeDLabManager.Entity.Utility.ExecuteScalar(sql);
       if (value != null)
       {
-        int intValue;
-        // If the value does not parse, intValue is 0.
-        int.TryParse(value.ToString(), out intValue);
-        Page.Session["termId"] = intValue;
+        int termId;
+        // If the value does not parse, termId is 0.
+        int.TryParse(value.ToString(), out termId);
+        Page.Session["termId"] = termId;
       }
       else
       {
@@ -272,10 +271,8 @@ namespace ThreeDLabManager.Account
       Page.Session["courseId"] = 0;
       Page.Session["resourceId"] = 0;
       Page.Session["equipId"] = 0;
-      Page.Session["courseId"] = 0;
 
       Page.Session["crnCode"] = "0";
-      Page.Session["calendarStartDate"] = DateTime.Now;
       Page.Session["calendarStartDate"] = DateTime.Now;
     }
 
