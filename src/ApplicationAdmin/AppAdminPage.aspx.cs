@@ -182,8 +182,7 @@ namespace ThreeDLabManager.ApplicationAdmin
             newHours.SiteKeyId = SiteId;
             newHours.TermKeyId = TermId;
 
-            int returnCode = newHours.Save();
-            if (returnCode > 0)
+            if (newHours.Save() > 0)
             {
                 gvSpecialHours.DataBind();
             }
@@ -237,7 +236,7 @@ namespace ThreeDLabManager.ApplicationAdmin
             if (File.Exists(Server.MapPath("~/Images/siteMainLogo.jpg")))
             {
                 backup = Server.MapPath("~/Images/siteMainLogo.jpg") + DateTime.Now.ToString("yyyyMMdd_HHmmss.bak");
-                File.Copy(@Server.MapPath("~/Images/siteMainLogo.jpg"), @backup);
+                File.Copy(Server.MapPath("~/Images/siteMainLogo.jpg"), backup);
             }
             /* Save the uploaded file over the old logo, whatever it was named. */
             postedFile.SaveAs(Server.MapPath("~/Images/siteMainLogo.jpg"));
@@ -251,7 +250,7 @@ namespace ThreeDLabManager.ApplicationAdmin
             if (File.Exists(Server.MapPath("~/Images/favicon.ico")))
             {
                 backup = Server.MapPath("~/Images/favicon.ico") + DateTime.Now.ToString("yyyyMMdd_HHmmss.bak");
-                File.Copy(@Server.MapPath("~/Images/favicon.ico"), @backup);
+                File.Copy(Server.MapPath("~/Images/favicon.ico"), backup);
             }
             /* Save the uploaded file over the old icon, whatever it was named. */
             postedFile.SaveAs(Server.MapPath("~/Images/favicon.ico"));

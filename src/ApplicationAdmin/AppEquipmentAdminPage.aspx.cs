@@ -102,7 +102,7 @@ namespace ThreeDLabManager.ApplicationAdmin
                     EqCatId = intEquipmentCatalogKeyId;
                     SqlAssignedEquipDS.SelectParameters["equipmentCatalogKeyId"].DefaultValue = EqCatId.ToString();
                     // open the connection
-                    EquipmentCatalogDB equip = EquipmentCatalogDB.GetByKeyId(intEquipmentCatalogKeyId, ConfigurationManager.ConnectionStrings["MainConnectionString"].ConnectionString);
+                    EquipmentCatalogDB equip = EquipmentCatalogDB.GetByKeyId(intEquipmentCatalogKeyId, connectionString);
                     lblEdit.Text = "Update the information for " + equip.EquipmentDescription + ":";
                     txtDescription.Text = equip.EquipmentDescription;
                     txtModelNumber.Text = equip.EquipmentModelNumber;
@@ -290,8 +290,7 @@ namespace ThreeDLabManager.ApplicationAdmin
 
         protected void lbxImages_SelectedIndexChanged(object sender, EventArgs e)
         {
-            string strImgFileName = lbxImages.SelectedValue;
-            txtImageLink.Text = strImgFileName;
+            txtImageLink.Text = lbxImages.SelectedValue;
             pnlImages.Visible = false;
         }
 
@@ -337,8 +336,7 @@ namespace ThreeDLabManager.ApplicationAdmin
 
         protected void lbxDataSheets_SelectedIndexChanged(object sender, EventArgs e)
         {
-            string strImgFileName = lbxDataSheets.SelectedValue;
-            txtDatasheetLink.Text = strImgFileName;
+            txtDatasheetLink.Text = lbxDataSheets.SelectedValue;
             pnlDataSheets.Visible = false;
         }
 
@@ -380,14 +378,14 @@ namespace ThreeDLabManager.ApplicationAdmin
                     new SqlParameter("@labKeyId", ddlRoom.SelectedItem.Value));
 
                 string strSel = "SELECT TOP 1 resourceGroupsKeyId FROM dbo.equipmentCatalog WHERE (equipmentCatalogKeyId = " + intEquipCatKeyId + ")";
-                object tmpResourceGroupsKeyId = Utility.ExecuteScalar(strSel);
-                if (tmpResourceGroupsKeyId == null || string.IsNullOrEmpty(tmpResourceGroupsKeyId.ToString()))
+                object resourceGroupsKeyId = Utility.ExecuteScalar(strSel);
+                if (resourceGroupsKeyId == null || string.IsNullOrEmpty(resourceGroupsKeyId.ToString()))
                 {
                     EquipmentCatalogDB equip = EquipmentCatalogDB.GetByKeyId(intEquipCatKeyId, connectionString);
                     strSel = "SELECT TOP 1 resourceGroupsKeyId FROM dbo.resourceGroups WHERE (resourceGroupsKeyId = " +
                              equip.resourceGroupsKeyId + ")";
-                    object resourceTest = Utility.ExecuteScalar(strSel);
-                    if (resourceTest == null || string.IsNullOrEmpty(resourceTest.ToString()))
+                    object existingGroupKeyId = Utility.ExecuteScalar(strSel);
+                    if (existingGroupKeyId == null || string.IsNullOrEmpty(existingGroupKeyId.ToString()))
                     {
                         resourceGroupsDB.GetByKeyId(equip.resourceGroupsKeyId, connectionString);
                     }
@@ -425,9 +423,9 @@ namespace ThreeDLabManager.ApplicationAdmin
 
                 if (buttonEdit.Text.Equals("Confirm Removal"))
                 {
-                    string equipSerialNum = gvr.Cells[1].Text;
+                    string siteEquipmentKeyIdText = gvr.Cells[1].Text;
                     int intSiteEquipmentKeyId;
-                    int.TryParse(equipSerialNum, out intSiteEquipmentKeyId);
+                    int.TryParse(siteEquipmentKeyIdText, out intSiteEquipmentKeyId);
                     string strDelete = "UPDATE siteEquipment SET lastUpdated = GETDATE(), inActive = 1 WHERE siteEquipmentKeyId = " + intSiteEquipmentKeyId;
 
                     // open the connection
@@ -573,12 +571,12 @@ namespace ThreeDLabManager.ApplicationAdmin
             }
             else if (btnAddGroup.Text.Equals("Confirm Delete"))
             {
-                int intKeyId;
-                int.TryParse(ddlEqGroupSel.SelectedValue, out intKeyId);
-                if (intKeyId > 0)
+                int groupKeyId;
+                int.TryParse(ddlEqGroupSel.SelectedValue, out groupKeyId);
+                if (groupKeyId > 0)
                 {
                     resourceGroupsDB groupDb = new resourceGroupsDB();
-                    groupDb.Delete(intKeyId);
+                    groupDb.Delete(groupKeyId);
                 }
                 btnAddGroup.Text = "Cancel";
                 btnAddGroup_Click(sender, e);
@@ -599,13 +597,13 @@ namespace ThreeDLabManager.ApplicationAdmin
         {
             if (btnSaveGroup.Text.Equals("Save Changes"))
             {
-                int intKeyId;
-                int.TryParse(ddlEqGroupSel.SelectedValue, out intKeyId);
+                int groupKeyId;
+                int.TryParse(ddlEqGroupSel.SelectedValue, out groupKeyId);
                 resourceGroupsDB groupDb = new resourceGroupsDB();
 
                 var updateData = new { resourceGroupName = txtAddGroup.Text };
 
-                groupDb.Update(updateData, intKeyId);
+                groupDb.Update(updateData, groupKeyId);
 
                 ddlEqGroupSel.DataBind();
                 ddlGroupsKeyId.DataBind();
@@ -682,7 +680,7 @@ namespace ThreeDLabManager.ApplicationAdmin
                 string backup = datasheetFilepath + fileName + (DateTime.Now.ToString("yyyyMMdd_HHmmss.bak", CultureInfo.InvariantCulture));
                 System.IO.File.Copy(datasheetFilepath + fileName, backup);
             }
-            uploadedFile.SaveAs(Server.MapPath("~/Datasheets/") + fileName);
+            uploadedFile.SaveAs(datasheetFilepath + fileName);
             FillDataSheetListBox();
 
         }

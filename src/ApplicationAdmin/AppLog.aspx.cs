@@ -26,8 +26,8 @@ namespace ThreeDLabManager.ApplicationAdmin
                 // if the user is not logged in, go to the login page
                 Response.Redirect("~/Account/Login?ReturnUrl=~/ApplicationAdmin/AppLog.aspx");
             }
-            var dbStore = new ApplicationDbContext();
-            var userManager = new UserManager<ApplicationUser>(new UserStore<ApplicationUser>(dbStore));
+            var db = new ApplicationDbContext();
+            var userManager = new UserManager<ApplicationUser>(new UserStore<ApplicationUser>(db));
 
             // Users are found by e-mail, so the login name must be the e-mail address; no match
             // makes user null and the next line throws.
@@ -60,9 +60,9 @@ namespace ThreeDLabManager.ApplicationAdmin
             DataKey k = gv.SelectedDataKey;
             // The selected row's data key is joined straight into the SQL text, and the value is
             // used as it stands.
-            string xpt = Entity.Utility.GetScalarString("SELECT Exception FROM Log WHERE Id = " + k.Value);
+            string exceptionText = Entity.Utility.GetScalarString("SELECT Exception FROM Log WHERE Id = " + k.Value);
             lblMessage.Text = msg;
-            lblException.Text = xpt;
+            lblException.Text = exceptionText;
 
         }
     }

@@ -118,11 +118,11 @@ namespace ThreeDLabManager
                       
             if( currentIds != null &&  currentIds.Contains(chours.RoomHoursKeyId) )
             {
-                RoomHours RH = RoomHours.GetRoomHoursByKeyId(chours.RoomHoursKeyId);
+                RoomHours storedHours = RoomHours.GetRoomHoursByKeyId(chours.RoomHoursKeyId);
                    
-                 RH.Comments = chours.Comments;
+                 storedHours.Comments = chours.Comments;
 
-                if (CheckAndSave(RH) > 0)
+                if (CheckAndSave(storedHours) > 0)
                 {
                     result = "updated event with id:" + chours.RoomHoursKeyId + " updated comments to: " + chours.Comments;
                 }
@@ -147,13 +147,13 @@ namespace ThreeDLabManager
 
             if (currentIds != null && currentIds.Contains(chours.RoomHoursKeyId))
             {
-                RoomHours RH = RoomHours.GetRoomHoursByKeyId(chours.RoomHoursKeyId);
+                RoomHours storedHours = RoomHours.GetRoomHoursByKeyId(chours.RoomHoursKeyId);
 
-                RH.Dates = chours.Dates;
-                RH.OpenTime = chours.OpenTime;
-                RH.CloseTime = chours.CloseTime;
+                storedHours.Dates = chours.Dates;
+                storedHours.OpenTime = chours.OpenTime;
+                storedHours.CloseTime = chours.CloseTime;
 
-                RH.Save();
+                storedHours.Save();
 
                 result = "updated hours for event with id:" + chours.RoomHoursKeyId;                
             }
@@ -188,15 +188,13 @@ namespace ThreeDLabManager
         [WebMethod(true)]
         public static int addHours(RoomHours improperEvent)
         {
-            CalendarState myCS = new CalendarState();
+            CalendarState calendarState = new CalendarState();
             int newId = -1;
 
-            if(string.IsNullOrWhiteSpace(myCS.CrnCode) )
+            if(string.IsNullOrWhiteSpace(calendarState.CrnCode) )
             {
                 return -2; //crn not set yet. unable to update
             }
-            string OpenTime = improperEvent.OpenTime;
-            string CloseTime = improperEvent.CloseTime; 
 
             DateTime firstDate = new DateTime(improperEvent.Dates.Ticks);
 
@@ -204,10 +202,10 @@ namespace ThreeDLabManager
             {
                 Comments = improperEvent.Comments,
                 Dates = firstDate,
-                OpenTime = OpenTime,
-                CloseTime = CloseTime,
-                Crn = myCS.CrnCode,
-                TermKeyId = myCS.TermId
+                OpenTime = improperEvent.OpenTime,
+                CloseTime = improperEvent.CloseTime,
+                Crn = calendarState.CrnCode,
+                TermKeyId = calendarState.TermId
             };
             if (improperEvent.Days != 1)
             {
@@ -217,7 +215,7 @@ namespace ThreeDLabManager
             {
                 //Event repeats daily.  Add a set of events.
                 int startDay = (int)firstDate.DayOfWeek;
-                Term t = Term.GetTermFromTermKeyId(myCS.TermId);
+                Term t = Term.GetTermFromTermKeyId(calendarState.TermId);
                 DateTime currentDay = new DateTime(t.TermStart.Ticks);
                 while (currentDay.CompareTo(new DateTime(t.TermEnd.Ticks)) < 1)
                 {
@@ -279,36 +277,33 @@ namespace ThreeDLabManager
         [WebMethod(true)]
         public static int Crn_SelectedIndexChanged(RoomHours sels)
         {
-            string sel = sels.HoursType;
-            string Comment = sels.Comments;
+            string hoursType = sels.HoursType;
+            string crn = sels.Comments;
             int termKeyId = sels.TermKeyId;
             
-            CalendarState myCS = new CalendarState();
+            CalendarState calendarState = new CalendarState();
             int retVal;
-            if (sel != null)
+            if (hoursType != null)
             {
-                int.TryParse(sel.ToString(), out retVal);
+                int.TryParse(hoursType, out retVal);
             }
             
-            if (Comment != null)
+            if (crn != null)
             {
-                myCS.CrnCode = Comment.ToString();
+                calendarState.CrnCode = crn;
             }
-            if (int.TryParse(termKeyId.ToString(), out retVal))
-            {
-                myCS.TermId = retVal;
-            }
+            calendarState.TermId = termKeyId;
             return 1;
         }
         protected void ddlCrn_SelectedIndexChanged(object sender, EventArgs e)
         {
             CrnCode = ddlCrn.SelectedValue;
-            object retVal = ExecuteScalarWithParameters("SELECT CONCAT(shortSiteName, ' Room ', RoomNum) FROM crn " +
+            object roomLabel = ExecuteScalarWithParameters("SELECT CONCAT(shortSiteName, ' Room ', RoomNum) FROM crn " +
                 " INNER JOIN Lab ON crn.LabKeyId = Lab.LabKeyId " +
                 " INNER JOIN site ON Lab.siteKeyId = site.siteKeyId WHERE crn = @crn", CreateParameter("@crn", CrnCode));
-            if (retVal != null)
+            if (roomLabel != null)
             {
-                lblCalendarTitle.Text = retVal.ToString() + " Open Hours:";
+                lblCalendarTitle.Text = roomLabel.ToString() + " Open Hours:";
             }
             else
             {

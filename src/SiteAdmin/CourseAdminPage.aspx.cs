@@ -42,8 +42,8 @@ namespace ThreeDLabManager.SiteAdmin
           Response.Redirect("~/Account/Login?ReturnUrl=SiteAdmin/CourseAdminPage.aspx");
         }
 
-        var con = new ApplicationDbContext();
-        UserManager<ApplicationUser> manager = new UserManager<ApplicationUser>(new UserStore<ApplicationUser>(con));
+        var db = new ApplicationDbContext();
+        UserManager<ApplicationUser> manager = new UserManager<ApplicationUser>(new UserStore<ApplicationUser>(db));
         string aspNetId = manager.FindByEmail(Context.User.Identity.Name).Id;
         cbxEditRoom.Visible = false;
         if (manager.IsInRole(aspNetId, "appAdmin"))
@@ -182,18 +182,17 @@ namespace ThreeDLabManager.SiteAdmin
           crnArray = new string[1];
           crnArray[0] = selectedCrn.ToString();
         }
-        foreach (String tmpCrn in crnArray)
+        foreach (String crn in crnArray)
         {
-          var cEquipment = new CourseEquipment();
           if (action.Equals("Add"))
           {
-            string addEnrollment = "INSERT INTO courseEquipment (equipmentCatalogKeyId, crn) ";
-            addEnrollment += " VALUES (@equipmentCatalogKeyId, @crn);";
+            string insertEquipmentSql = "INSERT INTO courseEquipment (equipmentCatalogKeyId, crn) ";
+            insertEquipmentSql += " VALUES (@equipmentCatalogKeyId, @crn);";
             try
             {
-              recordsAffected = ExecuteParameterizedNonQuery(addEnrollment,
+              recordsAffected = ExecuteParameterizedNonQuery(insertEquipmentSql,
                 new SqlParameter("@equipmentCatalogKeyId", selectedEquipment),
-                new SqlParameter("@crn", tmpCrn));
+                new SqlParameter("@crn", crn));
             }
             catch (Exception e)
             {
@@ -202,18 +201,18 @@ namespace ThreeDLabManager.SiteAdmin
           }
           else if (action.Equals("Remove"))
           {
-            string deleteEnrollment;
-            deleteEnrollment = "DELETE FROM courseEquipment WHERE equipmentCatalogKeyId = @equipmentCatalogKeyId";
-            deleteEnrollment += " AND crn = @crn;";
+            string deleteEquipmentSql;
+            deleteEquipmentSql = "DELETE FROM courseEquipment WHERE equipmentCatalogKeyId = @equipmentCatalogKeyId";
+            deleteEquipmentSql += " AND crn = @crn;";
             try
             {
-              recordsAffected = ExecuteParameterizedNonQuery(deleteEnrollment,
+              recordsAffected = ExecuteParameterizedNonQuery(deleteEquipmentSql,
                 new SqlParameter("@equipmentCatalogKeyId", selectedEquipment),
-                new SqlParameter("@crn", tmpCrn));
+                new SqlParameter("@crn", crn));
             }
             catch (Exception e)
             {
-              log.Error("Error deleting record - " + deleteEnrollment, e);
+              log.Error("Error deleting record - " + deleteEquipmentSql, e);
             }
           }
         }
@@ -233,10 +232,9 @@ namespace ThreeDLabManager.SiteAdmin
 
     private static string GetAllAvailableCrns(string crn)
     {
-      var sqlcmd = "SELECT crn FROM crn WHERE courseKeyId = (SELECT courseKeyId FROM crn WHERE crn = '" + crn;
-      sqlcmd += "') AND termKeyId = (SELECT termKeyId FROM crn WHERE crn = '" + crn + "');";
-      string crns = Utility.GetSqlList(sqlcmd);
-      return crns;
+      var sql = "SELECT crn FROM crn WHERE courseKeyId = (SELECT courseKeyId FROM crn WHERE crn = '" + crn;
+      sql += "') AND termKeyId = (SELECT termKeyId FROM crn WHERE crn = '" + crn + "');";
+      return Utility.GetSqlList(sql);
     }
 
 
@@ -295,15 +293,14 @@ namespace ThreeDLabManager.SiteAdmin
       int selectedCrn;
       if ((TermId > 0) && int.TryParse(ddlCourse.SelectedValue, out selectedCrn))
       {
-        var cEnrollment = new CourseEnrollment();
         if (action.Equals("Add"))
         {
-          string addEnrollment;
-          addEnrollment = "INSERT INTO courseInstructor (AspNetUsersId, crn) ";
-          addEnrollment += " VALUES (@AspNetUsersId, @crn);";
+          string insertInstructorSql;
+          insertInstructorSql = "INSERT INTO courseInstructor (AspNetUsersId, crn) ";
+          insertInstructorSql += " VALUES (@AspNetUsersId, @crn);";
           try
           {
-            recordsAffected = ExecuteParameterizedNonQuery(addEnrollment,
+            recordsAffected = ExecuteParameterizedNonQuery(insertInstructorSql,
               new SqlParameter("@AspNetUsersId", selectedUserId),
               new SqlParameter("@crn", selectedCrn.ToString()));
           }
@@ -314,18 +311,18 @@ namespace ThreeDLabManager.SiteAdmin
         }
         else if (action.Equals("Remove"))
         {
-          string deleteEnrollment;
-          deleteEnrollment = "DELETE FROM courseInstructor WHERE AspNetUsersId = @AspNetUsersId";
-          deleteEnrollment += " AND crn = @crn;";
+          string deleteInstructorSql;
+          deleteInstructorSql = "DELETE FROM courseInstructor WHERE AspNetUsersId = @AspNetUsersId";
+          deleteInstructorSql += " AND crn = @crn;";
           try
           {
-            recordsAffected = ExecuteParameterizedNonQuery(deleteEnrollment,
+            recordsAffected = ExecuteParameterizedNonQuery(deleteInstructorSql,
               new SqlParameter("@AspNetUsersId", selectedUserId),
               new SqlParameter("@crn", selectedCrn.ToString()));
           }
           catch (Exception e)
           {
-            log.Error("Error deleting record - " + deleteEnrollment, e);
+            log.Error("Error deleting record - " + deleteInstructorSql, e);
           }
         }
       }
@@ -397,7 +394,6 @@ namespace ThreeDLabManager.SiteAdmin
       int selectedCrn;
       if (int.TryParse(ddlCourse.SelectedValue, out selectedCrn))
       {
-        var cEnrollment = new CourseEnrollment();
         if (action.Equals("Add"))
         {
           string addEnrollment = "INSERT INTO courseEnrollment (AspNetUsersId, crn) VALUES (@AspNetUsersId, @crn);";
@@ -440,17 +436,17 @@ namespace ThreeDLabManager.SiteAdmin
 
       lsbEnrolled.DataBind();
 
-      object Crn = Utility.ExecuteScalar("SELECT CONCAT(course, '-',courseSection) FROM crn LEFT OUTER JOIN course c ON "
+      object courseLabel = Utility.ExecuteScalar("SELECT CONCAT(course, '-',courseSection) FROM crn LEFT OUTER JOIN course c ON "
         + "c.courseKeyId = crn.courseKeyId WHERE crn = '" + CrnCode + "'");
-      string Course = Crn == null ? "" : Crn.ToString();
+      string courseName = courseLabel == null ? "" : courseLabel.ToString();
 
-      object term = Utility.ExecuteScalar("SELECT termDescription FROM term WHERE termKeyId = " + TermId);
-      string Term = term == null ? "" : term.ToString();
+      object termResult = Utility.ExecuteScalar("SELECT termDescription FROM term WHERE termKeyId = " + TermId);
+      string termDescription = termResult == null ? "" : termResult.ToString();
 
 
-      lblEquipmentAssigment.Text = "Equipment Assigment for " + Course + " - " + Term;
-      lblCourseInstructorAssigment.Text = "Course Instructor Assigment for " + Course + " - " + Term;
-      lblCourseEnrollment.Text = "Course Enrollment for " + Course + " - " + Term;
+      lblEquipmentAssigment.Text = "Equipment Assigment for " + courseName + " - " + termDescription;
+      lblCourseInstructorAssigment.Text = "Course Instructor Assigment for " + courseName + " - " + termDescription;
+      lblCourseEnrollment.Text = "Course Enrollment for " + courseName + " - " + termDescription;
     }
 
     protected void btnApplyFilter_Click(object sender, EventArgs e)
@@ -511,26 +507,24 @@ namespace ThreeDLabManager.SiteAdmin
       // Convert the Excel worksheet to a DataTable in a DataSet
       System.Data.DataSet worksheetContents = excelReader.AsDataSet();
       DataTableCollection workSheets = worksheetContents.Tables;
-      DataTable ds = workSheets[0];
-      // Get the worksheet name
-      string sheetName = ds.TableName;
-      int nameIndex = 3;
+      DataTable sheet = workSheets[0];
+      int termIndex = 3;
       int crnIndex = 4;
       int courseIndex = 5;
       int instIndex = 6;
-      int emailIndex = 8;
-      int campusIndex = 22;
-      DataRow firstRow = ds.Rows[0];
+      int siteIndex = 8;
+      int studentEmailIndex = 22;
+      DataRow headerRow = sheet.Rows[0];
       // Get the columns or search for the indexes to those columns
       // Column: calvevanEmail.  Might be pidm.
-      object[] headers = firstRow.ItemArray;
+      object[] headers = headerRow.ItemArray;
       for (int col = 0; col < headers.Length; col++)
       {
         string colName = headers[col].ToString().ToLower();
         switch (colName)
         {
           case "term":
-            nameIndex = col;
+            termIndex = col;
             break;
           case "crn":
             crnIndex = col;
@@ -543,25 +537,25 @@ namespace ThreeDLabManager.SiteAdmin
             break;
           case "campus":
           case "nsccemail":
-            campusIndex = col;
+            studentEmailIndex = col;
             break;
         }
       }
       // Process the work sheet
       // Get the 1st row in the spreadsheet to pull out the term code
-      DataRow row = null;
-      if (ds.Rows.Count > 1)
+      DataRow firstDataRow = null;
+      if (sheet.Rows.Count > 1)
       {
-        row = ds.Rows[1];
-        AddTerm2Db(row[nameIndex]);
+        firstDataRow = sheet.Rows[1];
+        AddTerm2Db(firstDataRow[termIndex]);
       }
 
       HashSet<string> instructors = new HashSet<string>();
 
       // Start at i = 1 to skip the header
-      for (int i = 1; i < ds.Rows.Count; i++)
+      for (int i = 1; i < sheet.Rows.Count; i++)
       {
-        DataRow dataRow = ds.Rows[i];
+        DataRow dataRow = sheet.Rows[i];
         // Use email as the username for each user account
         // Make sure the courses are Labs and add the user and password for each row
         if (IsALabCourse(dataRow[courseIndex]))
@@ -569,30 +563,30 @@ namespace ThreeDLabManager.SiteAdmin
           log.Info("Add the user to AspNetUsers");
           try
           {
-            AddUserAndRole(dataRow[campusIndex], "authenticatedUser");
+            AddUserAndRole(dataRow[studentEmailIndex], "authenticatedUser");
 
             log.Info("Enroll the user");
             string enrollQuery = "EXEC AddStudentEnrollment @0, @1";
             var aspNetRoles = new AspNetRoles();
-            aspNetRoles.Execute(enrollQuery, new[] { dataRow[campusIndex], dataRow[crnIndex] });
+            aspNetRoles.Execute(enrollQuery, new[] { dataRow[studentEmailIndex], dataRow[crnIndex] });
             log.Info("User add finished");
 
             // Add instructors from the crn sheet - DO THIS DURING THE ADD USER
             if (dataRow[instIndex] != DBNull.Value)
             {
               instructors.Add(dataRow[instIndex] + "-" + dataRow[courseIndex] + "-" + dataRow[crnIndex]
-                + "-" + dataRow[emailIndex]);
+                + "-" + dataRow[siteIndex]);
             }
           }
           catch (Exception e)
           {
-            log.Error("Import error. Did not add " + dataRow[campusIndex], e);
+            log.Error("Import error. Did not add " + dataRow[studentEmailIndex], e);
           }
         }
       }
       midpointUserCount  = GetAspNetUsersCount();
 
-      if (row != null) AddInstructors(instructors, row[nameIndex].ToString()); // All instructors are the same term
+      if (firstDataRow != null) AddInstructors(instructors, firstDataRow[termIndex].ToString()); // All instructors are the same term
       finalUserCount = GetAspNetUsersCount();
 
       lblUploadStatus.Text = string.Format("{0} new students and {1} new instructors were added.", midpointUserCount - initialUserCount, finalUserCount - midpointUserCount);
@@ -643,7 +637,7 @@ namespace ThreeDLabManager.SiteAdmin
       DateTime endDate = SqlDataReaderExtensions.CollegeTermToDate(term).AddDays(112);
       string TermInsert = "INSERT INTO term (calvevanTermCode, termDescription, termStart, termEnd) ";
       TermInsert += " VALUES (@term, '', @termStart, @termEnd)";
-      int count = ExecuteParameterizedNonQuery(TermInsert,
+      ExecuteParameterizedNonQuery(TermInsert,
         new SqlParameter("@term", term),
         new SqlParameter("@termStart", startDate.ToString("yyyy-MM-dd")),
         new SqlParameter("@termEnd", endDate.ToString("yyyy-MM-dd")));
@@ -660,19 +654,18 @@ namespace ThreeDLabManager.SiteAdmin
     private void AddInstructors(HashSet<string> instructors, string term)
     {
       log.Info("Instructors and crns add started");
-      foreach (string crnItem in instructors)
+      foreach (string instructorEntry in instructors)
       {
         try
         {
-          string[] inst_crs_crn_email = crnItem.Split(new[] { "-" }, StringSplitOptions.None);
-          if (inst_crs_crn_email.Length < 5) continue;
-          string[] nameFromFile = inst_crs_crn_email[0].Split(new[] { " " }, StringSplitOptions.None);
-          string loginEmail = (nameFromFile[1].Substring(0, 1) + nameFromFile[0]).ToLower();
-          string email = loginEmail + "@college.example";
-          string course = inst_crs_crn_email[1].Substring(0, 6);
-          string crn = inst_crs_crn_email[2];
-          string crnAspNetUID = inst_crs_crn_email[3];
-          string instLetter = inst_crs_crn_email[4];
+          string[] fields = instructorEntry.Split(new[] { "-" }, StringSplitOptions.None);
+          if (fields.Length < 5) continue;
+          string[] nameFromFile = fields[0].Split(new[] { " " }, StringSplitOptions.None);
+          string loginName = (nameFromFile[1].Substring(0, 1) + nameFromFile[0]).ToLower();
+          string email = loginName + "@college.example";
+          string course = fields[1].Substring(0, 6);
+          string section = fields[2];
+          string crn = fields[3];
           string query = "";
 
           // Don't need to check if user exists since this method does it.
@@ -685,27 +678,27 @@ namespace ThreeDLabManager.SiteAdmin
           var courseInstructor = new CourseInstructor();
           try
           {
-            courseInstructor.Execute(query, new[] { email, crnAspNetUID });
+            courseInstructor.Execute(query, new[] { email, crn });
           }
           catch(Exception e)
           {
-            log.Error("Could not add instructor " + email + " to " + crnAspNetUID + " in database", e);
+            log.Error("Could not add instructor " + email + " to " + crn + " in database", e);
           }
 
           // Add the section to the CRN database using lab rooms assigned
-          int labKeyId = GetDefaultLab(inst_crs_crn_email); // 1 Lab 1, 2 Lab 2
+          int labKeyId = GetDefaultLab(fields); // 1 Lab 1, 2 Lab 2
           query = "EXEC AddCrn @0, @1, @2, @3, @4, @5";
           var cCrn = new Crn();
           try
           {
-            cCrn.Execute(query, new object[] { crnAspNetUID, course, crn, term, email, labKeyId });
+            cCrn.Execute(query, new object[] { crn, course, section, term, email, labKeyId });
           }
           catch( Exception e)
           {
-            log.Error("Could not add crn " + crnAspNetUID + " to database", e);
+            log.Error("Could not add crn " + crn + " to database", e);
           }
 
-          AddDefaultEquip(crnAspNetUID);
+          AddDefaultEquip(crn);
         }
         catch (Exception e)
         {
@@ -716,11 +709,11 @@ namespace ThreeDLabManager.SiteAdmin
     }
 
 
-    private int GetDefaultLab(string[] first)
+    private int GetDefaultLab(string[] instructorFields)
     {
-      string course = first[1].Substring(0, 6);
-      string email = first[4];
-      int labId = email.Contains("S") ? 2 : 1;
+      string course = instructorFields[1].Substring(0, 6);
+      string siteCode = instructorFields[4];
+      int labId = siteCode.Contains("S") ? 2 : 1;
       // Using course number for the last n semesters, assign the crn to the right room automatically
       string query = "SELECT TOP 1 crn.LabKeyId FROM crn INNER JOIN course AS c ON crn.courseKeyId = c.courseKeyId ";
       query += " INNER JOIN Lab AS l ON crn.LabKeyId = l.LabKeyId INNER JOIN term AS t ON crn.termKeyId = t.termKeyId ";
@@ -784,7 +777,7 @@ namespace ThreeDLabManager.SiteAdmin
       }
       finally
       {
-        if (cmd.Connection.State.ToString() == "Open") cmd.Connection.Close();
+        if (cmd.Connection.State == ConnectionState.Open) cmd.Connection.Close();
       }
       return count;
     }
@@ -832,21 +825,20 @@ namespace ThreeDLabManager.SiteAdmin
         byte[] passwordBytes = new byte[9];
         using (var rng = new System.Security.Cryptography.RNGCryptoServiceProvider()) rng.GetBytes(passwordBytes);
         string initialPassword = Convert.ToBase64String(passwordBytes);
-        var portalResult = manager.Create(newUser, initialPassword);
-        if (portalResult.Succeeded)
+        var identityResult = manager.Create(newUser, initialPassword);
+        if (identityResult.Succeeded)
         {
           log.Info("User added, set role to " + role);
           if (!manager.IsInRole(manager.FindByEmail(calvevanEmail.ToString()).Id, role))
           {
-            portalResult = manager.AddToRole(manager.FindByEmail(calvevanEmail.ToString()).Id, role);
+            identityResult = manager.AddToRole(manager.FindByEmail(calvevanEmail.ToString()).Id, role);
           }
           string userId = manager.FindByEmail(calvevanEmail.ToString()).Id;
           string query = "UPDATE AspNetUsers SET EmailConfirmed = '1' WHERE Id = '" + userId + "'";
           Utility.ExecuteNonQuery(query);
           retVal = true;
-          var manager2 = Context.GetOwinContext().GetUserManager<ApplicationUserManager>();
+          var appUserManager = Context.GetOwinContext().GetUserManager<ApplicationUserManager>();
 
-          string nl = Environment.NewLine;
           string absoluteUri = Request.Url.AbsoluteUri;
           string absolutePath = Request.Url.AbsolutePath;
           string baseUri = absoluteUri.Replace(absolutePath, "/");
@@ -877,8 +869,8 @@ namespace ThreeDLabManager.SiteAdmin
           message += "<br>Best regards,<br>CALVEVAN Staff";
           message += "</body></html>";
 
-          var user = manager2.FindByName(calvevanEmail.ToString());
-          manager2.SendEmail(user.Id, "Welcome to the CALVEVAN Hybrid Lab Reservation System!  Set Your Password", message);
+          var user = appUserManager.FindByName(calvevanEmail.ToString());
+          appUserManager.SendEmail(user.Id, "Welcome to the CALVEVAN Hybrid Lab Reservation System!  Set Your Password", message);
         }
       }
       catch(Exception e)
@@ -905,14 +897,14 @@ namespace ThreeDLabManager.SiteAdmin
 
     protected void cbxEditRoom_CheckedChanged(object sender, EventArgs e)
     {
-      string term = ddlLab.SelectedValue;
-      if (string.IsNullOrWhiteSpace(term) || term.Equals("0"))
+      string labId = ddlLab.SelectedValue;
+      if (string.IsNullOrWhiteSpace(labId) || labId.Equals("0"))
       {
         cbxEditRoom.Checked = false;
         return;
       }
       ddlLab.DataBind();
-      ddlLab.SelectedValue = term;
+      ddlLab.SelectedValue = labId;
     }
 
 
