@@ -126,7 +126,7 @@ namespace ThreeDLabManager.Entity
         /// Always returns an object. When no row matches, or on any error, the fields stay null and
         /// LastUpdated stays DateTime.MinValue.
         /// </summary>
-        internal static LabSite GetByKeyID(object o)
+        internal static LabSite GetByKeyID(object siteKeyId)
         {
             LabSite retVal = new LabSite();
             SqlConnection sqlConn = new SqlConnection(connectionString);
@@ -136,7 +136,7 @@ namespace ThreeDLabManager.Entity
                 ISNULL(sitePostalCode,'') AS sitePostalCode, ISNULL(siteContactEmail,'') AS siteContactEmail, ISNULL(siteContact,'') AS siteContact, 
                 ISNULL(siteContactTelephone,'') AS siteContactTelephone, ISNULL(lastUpdated,'') AS lastUpdated FROM site WHERE siteKeyId = @siteKeyId";
             SqlCommand sqlCmd = new SqlCommand(sql, sqlConn);
-            sqlCmd.Parameters.AddWithValue("@siteKeyId", o);
+            sqlCmd.Parameters.AddWithValue("@siteKeyId", siteKeyId);
 
             try
             {
@@ -144,7 +144,7 @@ namespace ThreeDLabManager.Entity
                 SqlDataReader reader = sqlCmd.ExecuteReader();
                 while (reader.Read())
                 {
-                    retVal.SiteKeyId = o.ToString();
+                    retVal.SiteKeyId = siteKeyId.ToString();
                     retVal.SiteName = reader.GetString(0);
                     retVal.ShortSiteName = reader.GetString(1);
                     retVal.SiteAddress = reader.GetString(2);

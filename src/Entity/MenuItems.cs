@@ -45,9 +45,9 @@ namespace ThreeDLabManager.Entity
         internal static string BuildMenu(HttpContext context)
         {
             // Throws when the session has no userRole. A value that is not a number gives role 0.
-            string roleInt = context.Session["userRole"].ToString();
+            string roleText = context.Session["userRole"].ToString();
             int role = 0;
-            int.TryParse(roleInt, out role);
+            int.TryParse(roleText, out role);
 
             List<MenuItems> level1 = GetMenuItems(0, role, context);
             string ret = "<ul class=\"nav navbar-nav\"> ";
@@ -91,7 +91,7 @@ namespace ThreeDLabManager.Entity
         private static List<MenuItems> GetMenuItems(int parentId, int role, HttpContext context)
         {
             List<MenuItems> retVal = new List<MenuItems>();
-            SqlConnection sqlConn = new SqlConnection(ConfigurationManager.ConnectionStrings["MainConnectionString"].ConnectionString);
+            SqlConnection sqlConn = new SqlConnection(connectionString);
             SqlCommand sqlCmd;
             string sql = "SELECT m.menuItemsKeyId, m.menuText, m.menuTarget, m.menuItemOrder, m.menuItemDescription, m.menuItemParentId,m.userMinimumRole, ";
             sql += "m.userMaximumRole, (SELECT COUNT(*) FROM [v_menuItems] v WHERE (v.[menuItemParentId] = m.[menuItemsKeyId])) AS hasChildren ";

@@ -58,10 +58,10 @@ namespace ThreeDLabManager.Entity
         private int Update()
         {
             int rtnVal = -2;
-            string us = DbFormatDate(UsageStart);
-            string ue = DbFormatDate(UsageEnd);
-            string sql = "UPDATE resourceUsage SET event_id = " + EventKeyId + ", usageStart = " + us;
-            sql += ", usageEnd = " + ue + ", comments = @comments, commentsReviewed = " + (CommentsReviewed ? 1 : 0);
+            string usageStartSql = DbFormatDate(UsageStart);
+            string usageEndSql = DbFormatDate(UsageEnd);
+            string sql = "UPDATE resourceUsage SET event_id = " + EventKeyId + ", usageStart = " + usageStartSql;
+            sql += ", usageEnd = " + usageEndSql + ", comments = @comments, commentsReviewed = " + (CommentsReviewed ? 1 : 0);
             sql += ", maintenanceRequested = " + (MaintenanceRequested ? 1 : 0) + ", lastUpdated = GETDATE() WHERE resourceUsageKeyId = " + ResourceUsageKeyId;
             SqlCommand cmd = Utility.GetSqlCommand(sql);
             try
@@ -86,10 +86,10 @@ namespace ThreeDLabManager.Entity
         private int Insert()
         {
             int rtnVal = -2;
-            string us = DbFormatDate(UsageStart);
-            string ue = DbFormatDate(UsageEnd);
+            string usageStartSql = DbFormatDate(UsageStart);
+            string usageEndSql = DbFormatDate(UsageEnd);
             string sql = "INSERT INTO resourceUsage (event_id, usageStart, usageEnd, comments, commentsReviewed, maintenanceRequested, lastUpdated) ";
-            sql += " VALUES (" + EventKeyId + ", " + us + ", " + ue + ", @comments, " + (CommentsReviewed?1:0);
+            sql += " VALUES (" + EventKeyId + ", " + usageStartSql + ", " + usageEndSql + ", @comments, " + (CommentsReviewed?1:0);
             sql += ", " + (MaintenanceRequested?1:0) + ", GETDATE())";
             SqlCommand cmd = Utility.GetSqlCommand(sql);
             try
@@ -131,8 +131,8 @@ namespace ThreeDLabManager.Entity
             string sql = "SELECT resourceUsageKeyId FROM resourceUsage WHERE event_id = " + eventKeyId;
             try
             {
-                object o = Utility.ExecuteScalar(sql);
-                if (o == null || !(Int32.TryParse(o.ToString(), out rtnVal))) return -4;
+                object scalar = Utility.ExecuteScalar(sql);
+                if (scalar == null || !(Int32.TryParse(scalar.ToString(), out rtnVal))) return -4;
             }
             catch (Exception ex)
             {
@@ -141,9 +141,9 @@ namespace ThreeDLabManager.Entity
 
             return rtnVal;
         }
-        internal static ResourceUsageDB GetByEventId(int eid)
+        internal static ResourceUsageDB GetByEventId(int eventKeyId)
         {
-            return GetByKeyId(GetKeyIdFromEventId(eid));
+            return GetByKeyId(GetKeyIdFromEventId(eventKeyId));
         }
 
         internal static ResourceUsageDB GetByKeyId(int kid)

@@ -99,12 +99,12 @@ namespace ThreeDLabManager.Entity
                 SqlCommand cmd = Utility.GetSqlCommand(sql);
                 AddTextParameters(cmd);
                 Utility.OpenSqlCommand(cmd);
-                object retVal = cmd.ExecuteScalar();
+                object newId = cmd.ExecuteScalar();
                 Utility.CloseSqlCommand(cmd);
 
-                if (retVal != null)
+                if (newId != null)
                 {
-                    Int32.TryParse(retVal.ToString(), out rtnValue);
+                    Int32.TryParse(newId.ToString(), out rtnValue);
                 }
 
             }
@@ -164,24 +164,23 @@ namespace ThreeDLabManager.Entity
 
         internal static string GetRoomHoursJson(DateTime start, DateTime end, string CrnCode)
         {
-            string s = "";
             int termKeyId = 0;
 
-            object retVal = ExecuteCrnScalar("SELECT termKeyId FROM crn WHERE crn = @crn", CrnCode);
+            object termScalar = ExecuteCrnScalar("SELECT termKeyId FROM crn WHERE crn = @crn", CrnCode);
 
             DateTime currentKnown = DateTime.Now.AddDays(RESTRICTED_SCHEDULING_DAYS * -1);
 
             List<RoomHours> rhl = new List<RoomHours>();
             List<RoomHours> tmpList = new List<RoomHours>();
 
-            object retVal2 = ExecuteCrnScalar("SELECT LabKeyId FROM crn WHERE crn = @crn", CrnCode);
+            object labScalar = ExecuteCrnScalar("SELECT LabKeyId FROM crn WHERE crn = @crn", CrnCode);
             int roomKeyId = -1;
-            if (retVal2 != null)
+            if (labScalar != null)
             {
-                Int32.TryParse(retVal2.ToString(), out roomKeyId);
+                Int32.TryParse(labScalar.ToString(), out roomKeyId);
             }
 
-            if (retVal != null && Int32.TryParse(retVal.ToString(), out termKeyId))
+            if (termScalar != null && Int32.TryParse(termScalar.ToString(), out termKeyId))
             {
                 if (end.Ticks > currentKnown.Ticks)
                 {
@@ -208,9 +207,9 @@ namespace ThreeDLabManager.Entity
                             tmpList = RoomHours.GetRoomHoursByStartEndDateCrn(currentKnown, end, CrnCode, termKeyId);
                         }
 
-                        foreach (RoomHours mtTmp in tmpList)
+                        foreach (RoomHours roomHour in tmpList)
                         {
-                            rhl.Add(mtTmp);
+                            rhl.Add(roomHour);
                         }
                     }
                 }
@@ -220,16 +219,14 @@ namespace ThreeDLabManager.Entity
                 }
             }
 
-            s = GenerateClosedHourString(start, end, rhl);
-
-            return s;
+            return GenerateClosedHourString(start, end, rhl);
         }
 
         private static string GenerateClosedHourString(DateTime start, DateTime end, List<RoomHours> rhl)
         {
             RoomHours rh = null;
             string s = "";
-            string end1 = "\", \"overlap\": false, \"rendering\": \"background\", \"color\": \"#FF6600\" },";
+            string endString = "\", \"overlap\": false, \"rendering\": \"background\", \"color\": \"#FF6600\" },";
             DateTime tmpDate = new DateTime(start.Ticks);
             string date = tmpDate.ToString("yyyy-MM-dd");
             string nextDate = tmpDate.AddDays(1).ToString("yyyy-MM-dd");
@@ -240,7 +237,7 @@ namespace ThreeDLabManager.Entity
             {
                 if (counter < rhl.Count)
                 {
-                    rh = (RoomHours)(rhl[counter]);
+                    rh = rhl[counter];
                 }
                 else
                 {
@@ -251,16 +248,15 @@ namespace ThreeDLabManager.Entity
                 {
                     if (!currentOpen.Equals("00:00:00"))
                     {
-                        int r = tmpDate.CompareTo(rh.Dates);
-                        if (r < 0)
+                        if (tmpDate.CompareTo(rh.Dates) < 0)
                         {
-                            s += "{ \"start\": \"" + date + "T" + currentOpen + "\", \"end\": \"" + nextDate + "T00:00:00" + end1;
+                            s += "{ \"start\": \"" + date + "T" + currentOpen + "\", \"end\": \"" + nextDate + "T00:00:00" + endString;
                             currentOpen = "00:00:00";
                             tmpDate = tmpDate.AddDays(1.0);
                         }
                         else
                         {
-                            s += "{ \"start\": \"" + date + "T" + currentOpen + "\", \"end\": \"" + date + "T" + rh.OpenTime + end1;
+                            s += "{ \"start\": \"" + date + "T" + currentOpen + "\", \"end\": \"" + date + "T" + rh.OpenTime + endString;
                             currentOpen = rh.CloseTime;
                             break;
                         }
@@ -271,19 +267,19 @@ namespace ThreeDLabManager.Entity
 
                     if (tmpDate.CompareTo(rh.Dates) < 0)
                     {
-                        s += "{ \"start\": \"" + date + "T00:00:00\", \"end\": \"" + nextDate + "T00:00:00" + end1;
+                        s += "{ \"start\": \"" + date + "T00:00:00\", \"end\": \"" + nextDate + "T00:00:00" + endString;
                         tmpDate = tmpDate.AddDays(1.0);
                     }
                     else
                     {
                         if (currentOpen.Equals("00:00:00"))
                         {
-                            s += "{ \"start\": \"" + date + "T00:00:00\", \"end\": \"" + date + "T" + rh.OpenTime + end1;
+                            s += "{ \"start\": \"" + date + "T00:00:00\", \"end\": \"" + date + "T" + rh.OpenTime + endString;
                             currentOpen = rh.CloseTime;
                         }
                         else
                         {
-                            s += "{ \"start\": \"" + date + "T" + currentOpen + "\", \"end\": \"" + date + "T" + rh.OpenTime + end1;
+                            s += "{ \"start\": \"" + date + "T" + currentOpen + "\", \"end\": \"" + date + "T" + rh.OpenTime + endString;
                             currentOpen = rh.CloseTime;
                         }
                         break;
@@ -427,19 +423,19 @@ namespace ThreeDLabManager.Entity
 
         private static int GetSeconds(string time)
         {
-            string[] tmpArray = time.Split(':');
+            string[] timeParts = time.Split(':');
             int seconds = 0;
-            if (tmpArray.Length > 0)
+            if (timeParts.Length > 0)
             {
-                seconds += (Int32.Parse(tmpArray[0]) * 60) * 60;
+                seconds += (Int32.Parse(timeParts[0]) * 60) * 60;
             }
-            if (tmpArray.Length > 1)
+            if (timeParts.Length > 1)
             {
-                seconds += Int32.Parse(tmpArray[1]) * 60;
+                seconds += Int32.Parse(timeParts[1]) * 60;
             }
-            if (tmpArray.Length > 2)
+            if (timeParts.Length > 2)
             {
-                seconds += Int32.Parse(tmpArray[2]);
+                seconds += Int32.Parse(timeParts[2]);
             }
             return seconds;
         }
@@ -470,27 +466,26 @@ namespace ThreeDLabManager.Entity
         internal string convertCalendarEventIntoJsonString()
         {
             string rtnValue = String.Empty;
-            string a_day = "true";
-            string t_a = this.Comments;
+            string allDay = "true";
             if (OpenTime.Equals(CloseTime))
             {
-                a_day = "true";
+                allDay = "true";
             }
             else
             {
-                a_day = "false";
+                allDay = "false";
             }
 
-            string scho = ",\"color\": \"#00ccff\",\"textColor\": \"#FFFFFF\"";
+            string colorJson = ",\"color\": \"#00ccff\",\"textColor\": \"#FFFFFF\"";
 
             rtnValue = "{";
             rtnValue += "\"id\": " + RoomHoursKeyId;
             rtnValue += ",\"title\": \"" + System.Web.HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Server.HtmlEncode(Comments)) + "\"";
             rtnValue += ",\"start\":  \"" + Dates.ToString("yyyy-MM-dd") + "T" + OpenTime + "\"";
             rtnValue += ",\"end\": \"" + Dates.ToString("yyyy-MM-dd") + "T" + CloseTime + "\"";
-            rtnValue += ",\"allDay\": " + a_day;
-            rtnValue += ",\"description\": \"" + System.Web.HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Server.HtmlEncode(t_a)) + "\"";
-            rtnValue += scho;
+            rtnValue += ",\"allDay\": " + allDay;
+            rtnValue += ",\"description\": \"" + System.Web.HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Server.HtmlEncode(Comments)) + "\"";
+            rtnValue += colorJson;
             rtnValue += ",\"eventKeyId\": " + RoomHoursKeyId;
             rtnValue += ",\"editable\": true";
             rtnValue += "},";
@@ -510,20 +505,20 @@ namespace ThreeDLabManager.Entity
                 int year = int.Parse(startTime.ToString("yyyy"));
                 int month = int.Parse(startTime.ToString("MM"));
                 int day = int.Parse(startTime.ToString("dd"));
-                DateTime d1 = new DateTime(year, month, day);
-                d1 = d1.AddDays(RESTRICTED_SCHEDULING_DAYS);
+                DateTime restrictedWindowEnd = new DateTime(year, month, day);
+                restrictedWindowEnd = restrictedWindowEnd.AddDays(RESTRICTED_SCHEDULING_DAYS);
 
                 List<RoomHours> rhl = null;
 
-                if (d1.Ticks < DateTime.Now.Ticks)
+                if (restrictedWindowEnd.Ticks < DateTime.Now.Ticks)
                 {
                     rhl = GetRoomHoursByStartEndDateCrn(startTime, endTime, crn, term);
                 }
                 else
                 {
-                    object retVal = ExecuteCrnScalar("SELECT LabKeyId FROM crn WHERE crn = @crn", crn);
+                    object labScalar = ExecuteCrnScalar("SELECT LabKeyId FROM crn WHERE crn = @crn", crn);
                     int labKeyId = 0;
-                    if (retVal != null && Int32.TryParse(retVal.ToString(), out labKeyId) && labKeyId > 0)
+                    if (labScalar != null && Int32.TryParse(labScalar.ToString(), out labKeyId) && labKeyId > 0)
                     {
                         rhl = GetRoomHoursByStartEndDateRoom(startTime, endTime, labKeyId, term);
                     }

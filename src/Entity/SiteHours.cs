@@ -48,7 +48,7 @@ namespace ThreeDLabManager.Entity
         private static SqlParameter Param(string name, string value)
         {
             // A null text value is stored as an empty string.
-            return new SqlParameter(name, (object)value ?? "");
+            return new SqlParameter(name, value ?? "");
         }
         private SqlParameter[] GetTextParameters()
         {
@@ -95,13 +95,13 @@ namespace ThreeDLabManager.Entity
             try
             {
                 // The new key is the identity the insert itself made, read in the same batch.
-                object ans = ExecuteScalar(sql + "; SELECT SCOPE_IDENTITY()", GetTextParameters());
-                int a;
+                object scalar = ExecuteScalar(sql + "; SELECT SCOPE_IDENTITY()", GetTextParameters());
+                int newId;
                 // The id stays -1 when no key comes back or the insert throws. Callers get
                 // -1 on any failure.
-                if ((ans != null) && Int32.TryParse(ans.ToString(), out a))
+                if ((scalar != null) && Int32.TryParse(scalar.ToString(), out newId))
                 {
-                    id = a;
+                    id = newId;
                 }
             }
             catch (Exception ex)
@@ -135,11 +135,11 @@ namespace ThreeDLabManager.Entity
         }
         public static IEnumerable<SiteHours> GetSiteOpenHours(DateTime start, DateTime end)
         {
-            CalendarState cst = new CalendarState();
+            CalendarState calendarState = new CalendarState();
             List<SiteHours> sh = new List<SiteHours>();
             DateTime current = start;
-            string crn = cst.CrnCode;
-            Term term = Term.GetTermFromTermKeyId(cst.TermId);
+            string crn = calendarState.CrnCode;
+            Term term = Term.GetTermFromTermKeyId(calendarState.TermId);
             List<SiteHours> normal = GetNormalOpenHours(crn);
             List<SiteHours> schedule = GetScheduledOpenHours(crn, start, end);
             int schedIndex = 0;
@@ -154,9 +154,9 @@ namespace ThreeDLabManager.Entity
                 //  if so push those in
                 //  else push the normal open hours in
                 SiteHours item = new SiteHours();
-                // DayOfWeek runs from Sunday = 0 to Saturday = 6, as days does. day is the index of
+                // DayOfWeek runs from Sunday = 0 to Saturday = 6, as days does. normalIndex is the index of
                 // the normal row for this weekday, or -1 when the site has none for it.
-                int day = normal.FindIndex(n => n.Days == (int) current.DayOfWeek);
+                int normalIndex = normal.FindIndex(n => n.Days == (int) current.DayOfWeek);
                 //Use a holiday, the non-term time, so that nothing is displayed
                 if ((current.CompareTo(term.TermStart) < 0) || (current.CompareTo(term.TermEnd) > 0))
                 {
@@ -188,7 +188,7 @@ namespace ThreeDLabManager.Entity
                         }
                         else
                         {
-                            if ((day < 0) || (normal[day] == null))
+                            if ((normalIndex < 0) || (normal[normalIndex] == null))
                             {
                                 item.SiteHoursId = 0;
                                 item.HoursType = "Normal";
@@ -200,14 +200,14 @@ namespace ThreeDLabManager.Entity
                             else
                             {
                                 //Retrieve the normal one
-                                item = (SiteHours)normal[day].MemberwiseClone();
+                                item = (SiteHours)normal[normalIndex].MemberwiseClone();
                                 item.Dates = new DateTime(current.Ticks);
                             }
                         }
                     }
                     else
                     {
-                        if ((day < 0) || (normal[day] == null))
+                        if ((normalIndex < 0) || (normal[normalIndex] == null))
                         {
                             item.SiteHoursId = 0;
                             item.HoursType = "Normal";
@@ -219,7 +219,7 @@ namespace ThreeDLabManager.Entity
                         else
                         {
                             //Retrieve the normal one
-                            item = (SiteHours)normal[day].MemberwiseClone();
+                            item = (SiteHours)normal[normalIndex].MemberwiseClone();
                             item.Dates = new DateTime(current.Ticks);
                         }
                     }
@@ -235,15 +235,15 @@ namespace ThreeDLabManager.Entity
             int term;
             // When the crn is not found, site falls back to the empty string and term to -1. The
             // query below then runs with those values.
-            object test1 = ExecuteScalar("SELECT siteKeyId FROM crn INNER JOIN Lab ON crn.LabKeyId = Lab.LabKeyId WHERE crn = @crn", Param("@crn", crn));
-            if (test1 == null)
+            object scalar = ExecuteScalar("SELECT siteKeyId FROM crn INNER JOIN Lab ON crn.LabKeyId = Lab.LabKeyId WHERE crn = @crn", Param("@crn", crn));
+            if (scalar == null)
             {
-                test1 = "";
+                scalar = "";
             }
-            site = test1.ToString();
+            site = scalar.ToString();
 
-            test1 = ExecuteScalar("SELECT termKeyId FROM crn WHERE crn = @crn", Param("@crn", crn)); 
-            if ((test1 == null) || (!Int32.TryParse(test1.ToString(), out term)))
+            scalar = ExecuteScalar("SELECT termKeyId FROM crn WHERE crn = @crn", Param("@crn", crn)); 
+            if ((scalar == null) || (!Int32.TryParse(scalar.ToString(), out term)))
                 {
                     term = -1;
                 }
@@ -253,8 +253,8 @@ namespace ThreeDLabManager.Entity
         {
             List<SiteHours> sh = new List<SiteHours>();
 
-            string starttest = start.ToString("yyyyMMdd");
-            string endtest = end.ToString("yyyyMMdd");
+            string startText = start.ToString("yyyyMMdd");
+            string endText = end.ToString("yyyyMMdd");
             
             string sql = "SELECT siteHoursKeyId, hoursType, dates, openTime, closeTime, comments FROM SiteHours ";
             // The range is start inclusive and end exclusive, which matches the day loop in
@@ -265,8 +265,8 @@ namespace ThreeDLabManager.Entity
             
             SqlConnection conn = new SqlConnection(connectionString);
             SqlCommand comm = new SqlCommand(sql, conn);
-            comm.Parameters.AddWithValue("@start", starttest);
-            comm.Parameters.AddWithValue("@end", endtest);
+            comm.Parameters.AddWithValue("@start", startText);
+            comm.Parameters.AddWithValue("@end", endText);
             comm.Parameters.Add(Param("@site", site));
             try
             {
@@ -295,15 +295,15 @@ namespace ThreeDLabManager.Entity
         {
             string site = "";
             int term;
-            object test1 = ExecuteScalar("SELECT siteKeyId FROM crn INNER JOIN Lab ON crn.LabKeyId = Lab.LabKeyId WHERE crn = @crn", Param("@crn", crn));
-            if (test1 == null)
+            object scalar = ExecuteScalar("SELECT siteKeyId FROM crn INNER JOIN Lab ON crn.LabKeyId = Lab.LabKeyId WHERE crn = @crn", Param("@crn", crn));
+            if (scalar == null)
             {
-                test1 = "";
+                scalar = "";
             }
-            site = test1.ToString();
+            site = scalar.ToString();
 
-            test1 = ExecuteScalar("SELECT termKeyId FROM crn WHERE crn = @crn", Param("@crn", crn));
-            if ((test1 == null) || (!Int32.TryParse(test1.ToString(), out term)))
+            scalar = ExecuteScalar("SELECT termKeyId FROM crn WHERE crn = @crn", Param("@crn", crn));
+            if ((scalar == null) || (!Int32.TryParse(scalar.ToString(), out term)))
             {
                 term = -1;
             }

@@ -129,16 +129,16 @@ namespace ThreeDLabManager.Entity
                     // Other values are expected in the "M/d/yyyy h:mm:ss tt" text form, e.g.
                     // "3/1/2012 5:44:00 PM" gives 17:44:00. If a part is missing, indexing throws
                     // and the catch returns the default.
-                    var timeData = reader.GetValue(columnIndex).ToString().Split(' ');
-                    var dateData = timeData[0].Split('/'); //yyyy 0-month 1-day
+                    var dateTimeParts = reader.GetValue(columnIndex).ToString().Split(' ');
+                    var dateData = dateTimeParts[0].Split('/'); //yyyy 0-month 1-day
 
                     // Code to get the time
                     int hours = 0;
                     int minutes = 0;
                     int seconds = 0;
-                    if (timeData[1] != null)
+                    if (dateTimeParts[1] != null)
                     {
-                        var time = timeData[1].Split(':');
+                        var time = dateTimeParts[1].Split(':');
                         if (int.TryParse(time[0], out hours) && int.TryParse(time[1], out minutes) &&
                             int.TryParse(time[2], out seconds))
                         {
@@ -147,9 +147,9 @@ namespace ThreeDLabManager.Entity
                             {
                                 hours = 0;
                             }
-                            if (timeData[2] != null)
+                            if (dateTimeParts[2] != null)
                             {
-                                var pm = timeData[2];
+                                var pm = dateTimeParts[2];
                                 if (pm != null && pm.Equals("PM"))
                                 {
                                     hours = hours + 12;

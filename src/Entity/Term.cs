@@ -76,11 +76,11 @@ namespace ThreeDLabManager.Entity{
 
     		// On a database error ExecuteScalar returns 0. That parses to id 0, which Save treats
     		// as not found.
-    		object obj = Utility.ExecuteScalar(cmd);
+    		object scalar = Utility.ExecuteScalar(cmd);
 
     		//utility returns null if there was no value returned, 
     		//couldn't find this record, so return -1
-    		if (obj != null && !Int32.TryParse(obj.ToString(), out id))
+    		if (scalar != null && !Int32.TryParse(scalar.ToString(), out id))
     		{
     			// -2 marks a value that exists but is not numeric.
     			id = -2;

@@ -106,8 +106,7 @@ namespace ThreeDLabManager.Entity{
         internal static SqlCommand GetSqlCommand(string query)
         {
             SqlConnection conn = new SqlConnection(connectionString);
-            SqlCommand cmd = new SqlCommand(query, conn);
-            return cmd;
+            return new SqlCommand(query, conn);
         }
 
         internal static void OpenSqlCommand(SqlCommand cmd)
@@ -137,7 +136,7 @@ namespace ThreeDLabManager.Entity{
         /// <returns></returns>
         internal static string FormatTableToCsv(string tableName)
         {
-            char charSeparator = '\n'; //will be used to sepearte the lines with chomp 
+            char LF = '\n'; //will be used to sepearte the lines with chomp 
             char CR = '\r'; //this is a new line character for excel files
             string myCsvString = "";
 
@@ -163,14 +162,14 @@ namespace ThreeDLabManager.Entity{
                 sqlDataReader = cmd.ExecuteReader();
                 DataTable schema = sqlDataReader.GetSchemaTable();
 
-                //chopping the last character off included CR and charSeparator
+                //chopping the last character off included CR and LF
                 foreach (DataRow myField in schema.AsEnumerable())
                 {
                     // The first item of each schema row is the column name.
                     myCsvString += myField.ItemArray[0] + ",";
                 }
                 // Removes the trailing "," and ends the line with CR LF.
-                myCsvString = myCsvString.Substring(0,myCsvString.Length - 1) + CR + charSeparator;
+                myCsvString = myCsvString.Substring(0,myCsvString.Length - 1) + CR + LF;
 
                 while (sqlDataReader.Read())
                 {
@@ -180,7 +179,7 @@ namespace ThreeDLabManager.Entity{
                         // double quotes doubled, so commas, quotes and line breaks stay in the value.
                         myCsvString += "\"" + sqlDataReader.GetValue(i).ToString().Replace("\"", "\"\"") + "\",";
                     }
-                    myCsvString = myCsvString.Substring(0, myCsvString.Length - 1) + CR + charSeparator;
+                    myCsvString = myCsvString.Substring(0, myCsvString.Length - 1) + CR + LF;
                 }
             }
             catch (Exception ex)
@@ -226,17 +225,16 @@ namespace ThreeDLabManager.Entity{
             DateTime.TryParse(dateTimeHint, out hintTime);
             
             
-            DateTime returnTime;
 
 
             //identifing the needed blocks time *and time block block
             string[] dateElements = hintTime.ToString("M/d/yyyy", CultureInfo.InvariantCulture).Split(dateSeparators);
-            int dsYear;
-            Int32.TryParse(dateElements[2], out dsYear);
-            int dsMonth;
-            Int32.TryParse(dateElements[0], out dsMonth);
-            int dsDay;
-            Int32.TryParse(dateElements[1], out dsDay);
+            int hintYear;
+            Int32.TryParse(dateElements[2], out hintYear);
+            int hintMonth;
+            Int32.TryParse(dateElements[0], out hintMonth);
+            int hintDay;
+            Int32.TryParse(dateElements[1], out hintDay);
 
             timeParts = timeToParse.Split(timeSeperators);
 
@@ -264,9 +262,7 @@ namespace ThreeDLabManager.Entity{
             Int32.TryParse(timeParts[1], out minutes);
 
             
-            returnTime = new DateTime(dsYear, dsMonth, dsDay, hours, minutes, 0);
-
-            return returnTime;
+            return new DateTime(hintYear, hintMonth, hintDay, hours, minutes, 0);
         }
 
         #endregion
