@@ -52,7 +52,7 @@ namespace ThreeDLabManager.AppCode
             //
             // Format: {"id": 1, "title": "Lunch", "start": "2011-06-04T06:00:00", ...},
             //
-            string linkUrl = description;
+            string shownDescription = description;
 
             //check if an admin is logged in or not to see event info. 
             int userRole;
@@ -63,7 +63,7 @@ namespace ThreeDLabManager.AppCode
             // the authenticatedUser level. The title still shows.
             if (userId != uid && userRole <= Entity.Utility.GetRoleValueFromRoleName("authenticatedUser"))
             {
-                linkUrl = "Locked";
+                shownDescription = "Locked";
             }
 
  
@@ -92,9 +92,7 @@ namespace ThreeDLabManager.AppCode
                 }
             }
 
-            string color = ",\"color\": \"#ff0033\",\"textColor\": \"#000000\"";
-
-            color = ColorizeEvent();
+            string color = ColorizeEvent();
             
             jsonString = "{";
 
@@ -105,7 +103,7 @@ namespace ThreeDLabManager.AppCode
             jsonString +=  ",\"start\":  \"" + start.ToString("yyyy-MM-ddTHH:mm:ss") +"\"";
             jsonString +=  ",\"end\": \"" + end.ToString("yyyy-MM-ddTHH:mm:ss") + "\"";
             jsonString +=  ",\"allDay\": " + allDay ;
-            jsonString +=  ",\"description\": \"" + HttpContext.Current.Server.HtmlEncode(linkUrl) + "\"";
+            jsonString +=  ",\"description\": \"" + HttpContext.Current.Server.HtmlEncode(shownDescription) + "\"";
             jsonString += color;
             jsonString += ",\"eventKeyId\": " +  eventKeyId ;
             jsonString += ",\"editable\": " + editable.ToString().ToLower();
@@ -158,29 +156,25 @@ namespace ThreeDLabManager.AppCode
         {
             string allDay = "true";
             string title = string.Empty;
-            string linkUrl = string.Empty;
+            string shownDescription = string.Empty;
       
             //checking event is self book or not to see event info. 
             if(userId.Equals(uid))
             {
                 title = this.title;
-                linkUrl = this.description;
+                shownDescription = this.description;
             }
             else
             {
                 title = "Locked";
-                linkUrl = "Locked";
+                shownDescription = "Locked";
             }
 
-            long longS = ConvertToTimestamp(start);
-
-            string tempS = longS.ToString();
+            string startStamp = ConvertToTimestamp(start).ToString();
             
-            long longE = ConvertToTimestamp(end);
+            string endStamp = ConvertToTimestamp(end).ToString();
 
-            string tempE = longE.ToString();
-
-            if (tempS.Equals(tempE))
+            if (startStamp.Equals(endStamp))
             {
                 if (start.Hour == 0 && start.Minute == 0 && start.Second == 0)
                 {
@@ -215,7 +209,7 @@ namespace ThreeDLabManager.AppCode
                     + "',start:  " + ConvertToTimestamp(start).ToString() 
                     + ",end: " + ConvertToTimestamp(end).ToString()  
                     + ",allDay:" + allDay 
-                    + ",description: '" + HttpContext.Current.Server.HtmlEncode(linkUrl) + "'},";
+                    + ",description: '" + HttpContext.Current.Server.HtmlEncode(shownDescription) + "'},";
         }
 
         private long ConvertToTimestamp(DateTime value)
@@ -225,12 +219,11 @@ namespace ThreeDLabManager.AppCode
             long epochTicks = new DateTime(1970, 1, 1).Ticks;
             // Local and Unspecified kinds are shifted from server local time to UTC. Utc values
             // are left as they are.
-            long utcTicks = value.ToUniversalTime().Ticks - epochTicks;
+            long ticksSinceEpoch = value.ToUniversalTime().Ticks - epochTicks;
 
             // There are 10,000,000 ticks per second. For example, 1970-01-02 00:00 UTC gives
             // 86400.
-            long result = (long)(utcTicks / 10000000);
-            return result;
+            return ticksSinceEpoch / TimeSpan.TicksPerSecond;
         }
 
         /// <summary>
@@ -367,7 +360,7 @@ namespace ThreeDLabManager.AppCode
             // rows for the requested unit.
             sql += " ) x WHERE x.equipmentKeyId = @equipmentKeyId";
 
-            object obj = null;
+            object countValue = null;
 
             SqlCommand command = Entity.Utility.GetSqlCommand(sql);
 
@@ -380,7 +373,7 @@ namespace ThreeDLabManager.AppCode
 
                 command.Connection.Open();
 
-                obj = command.ExecuteScalar();
+                countValue = command.ExecuteScalar();
             }
             catch (Exception err)
             {
@@ -395,7 +388,7 @@ namespace ThreeDLabManager.AppCode
 
             // A null result (after a caught error) or a non-numeric count is treated as a
             // conflict.
-            if (obj == null || !int.TryParse(obj.ToString(), out count))
+            if (countValue == null || !int.TryParse(countValue.ToString(), out count))
             {
                 log.Error("Error counting the number of resources. ");
                 output = true;

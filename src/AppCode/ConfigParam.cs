@@ -18,7 +18,7 @@ namespace ThreeDLabManager.AppCode
         /// <summary>
         /// Returns null when no row matches; if several rows match, the last one read wins.
         /// </summary>
-        public static string Get(string p)
+        public static string Get(string paramCode)
         {
             string returnVal = null;
             string sql = "SELECT param_val FROM config_params WHERE param_code = @param_code";
@@ -26,7 +26,7 @@ namespace ThreeDLabManager.AppCode
             using (SqlConnection sqlConn = new SqlConnection(connectionString))
             using (SqlCommand sqlCmd = new SqlCommand(sql, sqlConn))
             {
-                sqlCmd.Parameters.AddWithValue("@param_code", p);
+                sqlCmd.Parameters.AddWithValue("@param_code", paramCode);
                 sqlConn.Open();
                 SqlDataReader reader = sqlCmd.ExecuteReader();
                 while (reader.Read())

@@ -109,8 +109,8 @@ namespace ThreeDLabManager.AppCode
                 conn.Open();
                 // The batch returns the new row's key from SCOPE_IDENTITY(); a failed insert
                 // throws, the catch logs it and -1 is returned.
-                object obj = cmd.ExecuteScalar();
-                int.TryParse(obj.ToString(), out kid);
+                object newKey = cmd.ExecuteScalar();
+                int.TryParse(newKey.ToString(), out kid);
             }
             catch (Exception ex)
             {

@@ -25,8 +25,6 @@ namespace ThreeDLabManager.AppCode
             CalendarState cs = new CalendarState();
             List<CalendarEvent> result = new List<CalendarEvent>();
             string uid = cs.Uid;
-            string userName = cs.UserName;
-            int termKeyId = cs.TermId;
 
             if (uid == null || cs.TermId < 0)
             {
@@ -128,8 +126,7 @@ namespace ThreeDLabManager.AppCode
         {
             string sql = "SELECT siteEquipmentKeyId FROM siteEquipment WHERE equipmentCatalogKeyId IN (" + eqList;
             sql = sql + ") GROUP BY siteEquipmentKeyId;";
-            string result = Entity.Utility.GetSqlList(sql);
-            return result;
+            return Entity.Utility.GetSqlList(sql);
         }
 
         /// <summary>
@@ -142,8 +139,7 @@ namespace ThreeDLabManager.AppCode
         {
             string sql = "SELECT equipmentCatalogKeyId FROM courseEquipment WHERE crn IN (" + crnList;
             sql = sql + ") GROUP BY equipmentCatalogKeyId;";
-            string result = Entity.Utility.GetSqlList(sql);
-            return result;
+            return Entity.Utility.GetSqlList(sql);
         }
         /// <summary>
         /// Returns a List of Crn in the form  String of ('1234','5678')
@@ -151,7 +147,6 @@ namespace ThreeDLabManager.AppCode
         /// <returns></returns>
         private static string GetAllAvailableCrns(CalendarState cs)
         {
-            String crnList = "";
             String sql = "";
             string safeUid = (cs.Uid ?? "").Replace("'", "''");
 
@@ -181,8 +176,7 @@ namespace ThreeDLabManager.AppCode
                 sql = sql + " GROUP BY courseEnrollment.crn;";
             }
             //return a string of crns "('1034','4234')
-            crnList = Entity.Utility.GetSqlList(sql);
-            return crnList;
+            return Entity.Utility.GetSqlList(sql);
         }
 
 
@@ -246,15 +240,14 @@ namespace ThreeDLabManager.AppCode
                 return -2;
             }
 
-            string whoChanged = uid;
+            string ownerId = uid;
             if (!uid.Equals(ourEvent.userId))
             {
                 //send email notification 
-                HttpContext context = HttpContext.Current;
-                ApplicationUserManager manager = context.GetOwinContext().GetUserManager<ApplicationUserManager>();
-                whoChanged = ourEvent.userId;
+                ApplicationUserManager manager = HttpContext.Current.GetOwinContext().GetUserManager<ApplicationUserManager>();
+                ownerId = ourEvent.userId;
                 ApplicationUser updatedBy = manager.FindById(uid);
-                ApplicationUser person = manager.FindById(whoChanged);
+                ApplicationUser person = manager.FindById(ownerId);
                 string equipmentDetailsForEmail = "";
                 string sql = "SELECT CONCAT(ec.equipmentDescription, ': ', se.equipmentSerialNumber, ' - ', e.description) ";
                 sql += "AS EventDesc FROM equipmentCatalog AS ec INNER JOIN siteEquipment AS se ON ";
@@ -287,7 +280,7 @@ namespace ThreeDLabManager.AppCode
             cmd.Parameters.AddWithValue("@event_start", start);
             cmd.Parameters.AddWithValue("@event_end", end);
             cmd.Parameters.AddWithValue("@event_id", eventKeyId);
-            cmd.Parameters.AddWithValue("@userId", whoChanged);
+            cmd.Parameters.AddWithValue("@userId", ownerId);
 
             try
             {
@@ -347,16 +340,15 @@ namespace ThreeDLabManager.AppCode
             string comment = ourEvent.description;
 
 
-            string whoChanged = uid;
+            string ownerId = uid;
             if (!uid.Equals(ourEvent.userId))
             {
 
                 //send email notification 
-                HttpContext context = HttpContext.Current;
-                ApplicationUserManager manager = context.GetOwinContext().GetUserManager<ApplicationUserManager>();
-                whoChanged = ourEvent.userId;
+                ApplicationUserManager manager = HttpContext.Current.GetOwinContext().GetUserManager<ApplicationUserManager>();
+                ownerId = ourEvent.userId;
                 ApplicationUser updatedBy = manager.FindById(uid);
-                ApplicationUser person = manager.FindById(whoChanged);
+                ApplicationUser person = manager.FindById(ownerId);
                 string equipmentDetailsForEmail = "";
                 string sql = "SELECT CONCAT(ec.equipmentDescription, ': ', se.equipmentSerialNumber, ' - ', e.description) ";
                 sql += "AS EventDesc FROM equipmentCatalog AS ec INNER JOIN siteEquipment AS se ON ";

@@ -2,7 +2,7 @@ using System.Web;
 
 namespace ThreeDLabManager.AppCode
 {
-    //this variation is simply because our jason isn't coming in correctly,
+    //this variation is simply because our JSON isn't coming in correctly,
     //the Start and End are only coming in with date information.
     public class ImproperCalendarEvent
     {

@@ -34,16 +34,16 @@ namespace ThreeDLabManager.AppCode
         /// </summary>
         internal static string GetSiteEquipByGroup(int groupId = 0)
         {
-            string retStr = GetSiteCatalogIdString();
+            string catalogIdList = GetSiteCatalogIdString();
             // An empty list is still "(0)", three characters, so this length test always passes.
-            if (groupId != 0 && retStr.Length >= 3)
+            if (groupId != 0 && catalogIdList.Length >= 3)
             {
                 // The leading 0 keeps the list valid SQL when no rows match, giving "(0)".
                 string catIdList = "(0,";
                 SqlConnection conn = new SqlConnection(connectionString);
-                // retStr is joined straight into the SQL text; it is built only from integers read
+                // catalogIdList is joined straight into the SQL text; it is built only from integers read
                 // by GetSiteCatalogIdString.
-                string sql = "SELECT [equipmentCatalogKeyId] FROM equipmentCatalog WHERE resourceGroupsKeyId = @groupId AND equipmentCatalogKeyId IN " + retStr;
+                string sql = "SELECT [equipmentCatalogKeyId] FROM equipmentCatalog WHERE resourceGroupsKeyId = @groupId AND equipmentCatalogKeyId IN " + catalogIdList;
                 SqlCommand cmd = new SqlCommand(sql, conn);
                 cmd.Parameters.AddWithValue("@groupId", groupId);
 
@@ -63,10 +63,10 @@ namespace ThreeDLabManager.AppCode
                     catIdList = catIdList.Substring(0, catIdList.Length - 1);
                 }
                 catIdList += ")";
-                retStr = catIdList;
+                catalogIdList = catIdList;
             }
 
-            return retStr;
+            return catalogIdList;
         }
 
 
@@ -90,11 +90,11 @@ namespace ThreeDLabManager.AppCode
                     equip.EquipmentSerialNumber = rdr.GetString(0);
                     // The rate is parsed from its text form first, so any numeric column type
                     // yields a double; GetDouble is tried only when parsing fails.
-                    object obj = rdr["hourlyRate"];
+                    object rateValue = rdr["hourlyRate"];
                     try
                     {
                         double tempHourlyRate;
-                        if (double.TryParse(obj.ToString(), out tempHourlyRate))
+                        if (double.TryParse(rateValue.ToString(), out tempHourlyRate))
                         {
                             equip.HourlyRate = tempHourlyRate;
                         }

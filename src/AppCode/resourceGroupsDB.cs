@@ -110,8 +110,8 @@ namespace ThreeDLabManager.AppCode
             {
                 conn.Open();
                 // The batch returns the new row's key from SCOPE_IDENTITY().
-                object obj = cmd.ExecuteScalar();
-                int.TryParse(obj.ToString(), out kid);
+                object newKey = cmd.ExecuteScalar();
+                int.TryParse(newKey.ToString(), out kid);
             }
             catch (Exception ex)
             {

@@ -13,14 +13,14 @@ namespace ThreeDLabManager.Massive
         {
             string uid = "";
 
-            dynamic user = new ThreeDLabManager.Massive.AspNetUsers();
+            dynamic users = new ThreeDLabManager.Massive.AspNetUsers();
 
-            dynamic oUid = user.Scalar("SELECT Id FROM AspNetUsers WHERE Email = @0", email);
+            dynamic idValue = users.Scalar("SELECT Id FROM AspNetUsers WHERE Email = @0", email);
 
             // A missing row gives null, so the empty default is kept.
-            if(oUid != null)
+            if(idValue != null)
             {
-                uid = oUid.ToString();
+                uid = idValue.ToString();
             }
 
             return uid;

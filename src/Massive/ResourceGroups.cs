@@ -13,13 +13,9 @@ namespace ThreeDLabManager.Massive
         /// </summary>
         internal static int InsertIntoResourceGroups(string grpName)
         {
-            int returnVal = -1;
-
             dynamic resGrp = new ThreeDLabManager.Massive.ResourceGroups();
             // The batch returns the new row's key from SCOPE_IDENTITY().
-            returnVal = Convert.ToInt32(resGrp.Scalar("INSERT INTO dbo.resourceGroups (resourceGroupName) VALUES (@0); SELECT SCOPE_IDENTITY()", grpName));
-
-            return returnVal;
+            return Convert.ToInt32(resGrp.Scalar("INSERT INTO dbo.resourceGroups (resourceGroupName) VALUES (@0); SELECT SCOPE_IDENTITY()", grpName));
         }
 
     }

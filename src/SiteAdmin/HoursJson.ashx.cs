@@ -18,9 +18,6 @@ namespace ThreeDLabManager.SiteAdmin
             
             log.Debug("Entering HoursJson.ashx");
     
-            string start = context.Request.QueryString["start"];
-            string end = context.Request.QueryString["end"];
-
             CalendarState cs = new CalendarState();
             DateTime dt = new DateTime();
             DateTime.TryParse(context.Request.QueryString["start"], out dt);
