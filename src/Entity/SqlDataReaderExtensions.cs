@@ -129,7 +129,7 @@ namespace ThreeDLabManager.Entity
                     // Other values are expected in the "M/d/yyyy h:mm:ss tt" text form, e.g.
                     // "3/1/2012 5:44:00 PM" gives 17:44:00. If a part is missing, indexing throws
                     // and the catch returns the default.
-                    var dateTimeParts = reader.GetValue(columnIndex).ToString().Split(' ');
+                    var dateTimeParts = val.ToString().Split(' ');
                     var dateData = dateTimeParts[0].Split('/'); //yyyy 0-month 1-day
 
                     // Code to get the time
